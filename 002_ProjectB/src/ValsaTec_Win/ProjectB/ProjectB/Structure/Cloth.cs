@@ -1,0 +1,8 @@
+namespace ProjectB
+{
+    public enum ClothType
+    {
+        Flag,
+        Sail,
+    };
+}

@@ -2,11 +2,9 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using System.Windows.Forms;
 using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace ProjectB
@@ -91,19 +89,8 @@ namespace ProjectB
 
             if (Renderer != null)
             {
-                IntPtr hWnd = this.Window.Handle;
-                Control ctrl = System.Windows.Forms.Control.FromHandle(hWnd);
-                Form ownerForm = ctrl.FindForm();
+                Window.IsBorderless = GraphicsDeviceManager.IsFullScreen;
 
-                if (GraphicsDeviceManager.IsFullScreen)
-                {
-                    ownerForm.FormBorderStyle = FormBorderStyle.None;
-                }
-                else
-                {
-                    ownerForm.FormBorderStyle = FormBorderStyle.FixedSingle;
-                }
-                
                 Renderer.WindowBufferResize();
             }
         }
@@ -359,7 +346,7 @@ namespace ProjectB
                         m_initialGameStarted = true;
                         Scenarios.MenuScreen.MakeNewWorld(RunTime, true);
                     }
-                    GameSettings.Status = GameSettings.GameStatus.Started;
+                    GameSettings.Status = GameSaves.RequestSelector(this, Controller.Master) ? GameSettings.GameStatus.RequestDevice : GameSettings.GameStatus.Started;
                 }
             }
             else if (GameSettings.Status == GameSettings.GameStatus.RequestDevice)

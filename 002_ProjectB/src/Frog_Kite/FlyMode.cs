@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using ProjectBCustomTypes;
 
 namespace ProjectB
 {
@@ -443,6 +442,7 @@ namespace ProjectB
             rtl.FrameTime = dt * scale;
 
             m_world.Cinematics.Update(runTime);
+            m_world.Triggers.Update(runTime, m_world);
             m_world.MetricData.TimePlayed += runTime.FrameTime;
 
             // Update Kite

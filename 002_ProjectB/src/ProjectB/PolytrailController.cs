@@ -433,7 +433,7 @@ namespace ProjectB
             vel.Z = vel.Z * velMag;
             velocities[a] = vel;
            
-            Vector3 pos = new Vector3(emissionRadius.X * MathUtil.Rand(-1, 1), emissionRadius.Y * MathUtil.Rand(-1, 1), emissionRadius.Z * MathUtil.Rand(-1, 1));
+            Vector3 pos = new Vector3(emissionRadius.X * MathUtil.Rand(-1f, 1f), emissionRadius.Y * MathUtil.Rand(-1f, 1f), emissionRadius.Z * MathUtil.Rand(-1f, 1f));
             Vector3.Transform(ref pos, ref direction, out pos);
             pos.X += position.X;
             pos.Y += position.Y;

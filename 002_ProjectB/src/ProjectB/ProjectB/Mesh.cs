@@ -23,6 +23,11 @@ namespace ProjectB
 
     VertexBufferBinding[] m_bufferArray;
 
+    // Workers fill meshes while the main thread waits for them, and under OpenGL only the main thread may
+    // touch the GPU: the setters keep a copy, which reaches its buffer when the main thread binds the mesh.
+    Dictionary<VertexBuffer, Array> m_staged = new Dictionary<VertexBuffer, Array>();
+    Dictionary<VertexBuffer, Array> m_pending = new Dictionary<VertexBuffer, Array>();
+
     public Mesh(Handle<Material> material)
     {
       m_material = material;
@@ -81,12 +86,41 @@ namespace ProjectB
 
     public VertexBufferBinding[] Buffers
     {
-      get { return m_bufferArray; }
+      get { Upload(); return m_bufferArray; }
+    }
+
+    void Stage<T>(VertexBuffer buffer, T[] value) where T : struct
+    {
+      lock (m_pending)
+      {
+        Array copy;
+        if (!m_staged.TryGetValue(buffer, out copy) || copy.Length != value.Length)
+        {
+          copy = new T[value.Length];
+          m_staged[buffer] = copy;
+        }
+        Array.Copy(value, copy, value.Length);
+        m_pending[buffer] = copy;
+      }
+    }
+
+    void Upload()
+    {
+      lock (m_pending)
+      {
+        foreach (var pending in m_pending)
+        {
+          if (pending.Value is Vector3[] vectors) pending.Key.SetData(vectors);
+          else if (pending.Value is Vector2[] coords) pending.Key.SetData(coords);
+          else pending.Key.SetData((Color[])pending.Value);
+        }
+        m_pending.Clear();
+      }
     }
 
     public Vector3[] Positions
     {
-      set { if (m_positions != null) m_positions.SetData<Vector3>(value); }
+      set { if (m_positions != null) Stage(m_positions, value); }
     }
 
     public VertexBuffer PositionBuffer
@@ -104,7 +138,7 @@ namespace ProjectB
 
     public Vector3[] Normals
     {
-      set { if (m_normals != null) m_normals.SetData<Vector3>(value); }
+      set { if (m_normals != null) Stage(m_normals, value); }
     }
 
     public VertexBuffer NormalBuffer
@@ -115,7 +149,7 @@ namespace ProjectB
 
     public Vector3[] Tangents
     {
-      set { if (m_tangents != null) m_tangents.SetData<Vector3>(value); }
+      set { if (m_tangents != null) Stage(m_tangents, value); }
     }
 
     public VertexBuffer TangentBuffer
@@ -126,7 +160,7 @@ namespace ProjectB
 
     public Vector2[] TexCoords
     {
-      set { if(m_uvs != null) m_uvs.SetData<Vector2>(value); }
+      set { if(m_uvs != null) Stage(m_uvs, value); }
     }
 
     public VertexBuffer TexCoordBuffer
@@ -137,7 +171,7 @@ namespace ProjectB
 
     public Color[] Colors
     {
-      set { if(m_colors != null) m_colors.SetData<Color>(value); }
+      set { if(m_colors != null) Stage(m_colors, value); }
     }
 
     public VertexBuffer ColorBuffer

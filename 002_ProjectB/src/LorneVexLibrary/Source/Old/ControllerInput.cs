@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
-namespace LorneVex
+namespace ProjectB
 {
     public class ControllerInput
     {
@@ -26,13 +26,13 @@ namespace LorneVex
         public ControllerInput()
         {
             m_masterController = PlayerIndex.One;
-            m_buttonNextState = new bool[(int)( Button.Num )];
-            m_buttonState = new bool[(int)(Button.Num)];
-            m_buttonStatePrevious = new bool[ (int)( Button.Num ) ];
-            m_buttonLastPress = new float[ (int)( Button.Num ) ];
-            m_buttonLastUse = new float[ (int)( Button.Num ) ];
-            m_buttonLastUseWait = new float[ (int)( Button.Num ) ];
-            m_buttonHeldTime = new float[ (int)( Button.Num ) ];
+            m_buttonNextState = new bool[(int)( Button.LAST )];
+            m_buttonState = new bool[(int)(Button.LAST)];
+            m_buttonStatePrevious = new bool[ (int)( Button.LAST ) ];
+            m_buttonLastPress = new float[ (int)( Button.LAST ) ];
+            m_buttonLastUse = new float[ (int)( Button.LAST ) ];
+            m_buttonLastUseWait = new float[ (int)( Button.LAST ) ];
+            m_buttonHeldTime = new float[ (int)( Button.LAST ) ];
 
             m_analogStickL = Vector2.Zero;
             m_analogStickR = Vector2.Zero;
@@ -146,7 +146,7 @@ namespace LorneVex
         {
             m_vibrations.Clear();
             GamePad.SetVibration( m_masterController, 0.0f, 0.0f );
-            for( int i = 0; i < (int)( Button.Num ); i++ )
+            for( int i = 0; i < (int)( Button.LAST ); i++ )
             {
                 m_buttonStatePrevious[ i ] = false;
                 m_buttonState[ i ] = false;
@@ -442,7 +442,7 @@ namespace LorneVex
         //--------------------------------------------------------------------------
         public void ClearNextStates()
         {
-            for( int i = 0; i < (int)( Button.Num ); i++ )
+            for( int i = 0; i < (int)( Button.LAST ); i++ )
             {
                 m_buttonNextState[ i ] = false;
             }
@@ -457,7 +457,7 @@ namespace LorneVex
         //--------------------------------------------------------------------------
         public void PropagateNextStates( float frameTime )
         {
-            for( int i = 0; i < (int)( Button.Num ); i++ )
+            for( int i = 0; i < (int)( Button.LAST ); i++ )
             {
                 bool current = m_buttonNextState[ i ];
                 bool previous = m_buttonState[ i ];

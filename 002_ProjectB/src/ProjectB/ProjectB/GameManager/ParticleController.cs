@@ -467,7 +467,7 @@ namespace ProjectB
                 WindSystem wind = entity.Wind;
                 if (wind != null)
                 {
-                    if (MathUtil.Rand(0, 1) < 0.9f)
+                    if (MathUtil.Rand(0f, 1f) < 0.9f)
                     {
                         wind = null;
                     }
@@ -663,10 +663,10 @@ namespace ProjectB
                     lifeTimes[i] = (1f / life);
                     lifes[i] = life;
 
-                    Vector3 off = new Vector3(MathUtil.Rand(-1, 1), MathUtil.Rand(-1, 1), MathUtil.Rand(-1, 1));
+                    Vector3 off = new Vector3(MathUtil.Rand(-1f, 1f), MathUtil.Rand(-1f, 1f), MathUtil.Rand(-1f, 1f));
                     off.Normalize();
 
-                    float lenscale = MathUtil.Rand(0, 1);
+                    float lenscale = MathUtil.Rand(0f, 1f);
 
                     off.X = lenscale * off.X * emissionRadius.X;
                     off.Y = lenscale * off.Y * emissionRadius.Y;
@@ -728,10 +728,10 @@ namespace ProjectB
                     lifeTimes[i] = (1f / life);
                     lifes[i] = life;
 
-                    Vector3 off = new Vector3(MathUtil.Rand(-1, 1), MathUtil.Rand(-1, 1), MathUtil.Rand(-1, 1));
+                    Vector3 off = new Vector3(MathUtil.Rand(-1f, 1f), MathUtil.Rand(-1f, 1f), MathUtil.Rand(-1f, 1f));
                     off.Normalize();
 
-                    float lenscale = MathUtil.Rand(0, 1);
+                    float lenscale = MathUtil.Rand(0f, 1f);
 
                     off.X = lenscale * off.X * emissionRadius.X;
                     off.Y = lenscale * off.Y * emissionRadius.Y;

@@ -481,7 +481,7 @@ namespace ProjectB
 
         public void UpdateTerrainPalette(Terrain.TerrainPalette selected)
         {
-            if (selected == Terrain.TerrainPalette.None)
+            if (selected == Terrain.TerrainPalette.Rock)
             {
                 m_terrainPaletteRotation = TerrainPaletteRotations[0];
             }

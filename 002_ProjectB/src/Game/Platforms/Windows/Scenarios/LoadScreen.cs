@@ -5,7 +5,6 @@ using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -197,12 +196,6 @@ namespace ProjectB
 
                 runTime.Update(dt);
                 Update(runTime);
-                Draw(Game.Renderer, runTime);
-                // Render all in preperation for present,
-                
-                Game.GraphicsDevice.Present();
-                // but present and reset in the active loop.
-                
             } while (m_loadLocks.IsHeld());
 
             // Reset the lock for safe destruction all time sensitive management.

@@ -4,5 +4,6 @@ namespace ProjectB
     {
         Flag,
         Sail,
+        BackSail,
     };
 }

@@ -322,7 +322,7 @@ namespace ProjectB
                 // alt-enter
                 if (Controller.KeyState.IsKeyDown(Keys.LeftAlt) || Controller.KeyState.IsKeyDown(Keys.RightAlt))
                 {
-                    if (Controller.KeyState.IsKeyDown(Keys.Enter))
+                    if (Controller.KeyState.IsKeyDown(Keys.Enter) && Controller.UseButtonClick(Button.Start, 0.5f, true))
                     {
                         GraphicsDeviceManager.ToggleFullScreen();
                     }

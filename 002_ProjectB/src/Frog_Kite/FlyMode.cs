@@ -642,7 +642,7 @@ namespace ProjectB
             
             RenderHelper.Update(runTime, Game.Shaders, m_camera.Spatial.Forward, m_camera.Spatial.Up, m_camera.Spatial.Right, rendererSunDir, m_sun, 500.0f);
             
-            if (Game.Controller.KeyState.IsKeyDown(Keys.OemTilde))
+            if (Game.Controller.Pushed(Button.Back))
             {
                 m_textFlyDataOn = !m_textFlyDataOn;
             }

@@ -77,7 +77,7 @@ namespace ProjectB
             }
             else if (scene != null)
             {
-                if (m_game.Controller.UseButton(Button.Start, 0.5f))
+                if (m_game.Controller.UseButton(Button.Start, 0.5f, true))
                 {
                     m_overlayActive = true;
                     m_gameOverlay.SwitchModeStart(runTime);

@@ -407,6 +407,7 @@ namespace ProjectB {
 			Material = new Handle<Material>(data.Material);
 
 			ReleaseLife = data.ReleaseLife;
+			ReleaseRateMin = data.ReleaseRate;
 
 			Acceleration = data.Acceleration;
 			Offset = data.Offset;

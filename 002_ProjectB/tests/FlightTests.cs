@@ -1,0 +1,128 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace ProjectB.Tests
+{
+    [Collection("Game")]
+    public class FlightTests
+    {
+        private readonly GameFixture F;
+        public FlightTests(GameFixture fixture) { F = fixture; }
+
+        // only inside code that runs on the game thread
+        private World World { get { return F.Game.Scenarios.World; } }
+
+        [Fact]
+        public void TheLoadScreenTurnsReadyAndEnterStartsFlyingOverANewIsland()
+        {
+            F.EnsureFlying();
+            Assert.True(F.SawReadyBeforeStart);
+            F.Run(() =>
+            {
+                Assert.Equal(new Vector2(800, 450), F.Game.ViewportSize);
+                Assert.Equal(GameSettings.GameStatus.Started, F.Game.GameSettings.Status);
+                Assert.Equal(ScenarioManager.Scene.Game, F.Game.Scenarios.CurrentScene);
+                World world = F.Game.Scenarios.World;
+                Assert.True(world.GameLoaded);
+                // an island: high ground in the middle, sea floor at the edge
+                Assert.True(world.Terrain.GetSmoothHeight(0, 0) > world.Terrain.GetSmoothHeight(500, 500));
+            });
+        }
+
+        [Fact]
+        public void TheKiteFliesUnderTheKeysAndTildeShowsTheFlyData()
+        {
+            F.ToScene(ScenarioManager.Scene.Game);
+            Vector3 before = F.Run(() => World.Kite.Entity.Spatial.Position);
+            GameFixture.Key("e", 2.0);
+            Vector3 after = F.Run(() => World.Kite.Entity.Spatial.Position);
+            Assert.True((after - before).Length() > 0.5f, $"kite stayed at {before}");
+
+            bool shown = F.Run(() => F.Game.Renderer.DebugDisplay);
+            GameFixture.Key("grave", 0.5);
+            Assert.NotEqual(shown, F.Run(() => F.Game.Renderer.DebugDisplay));
+            GameFixture.Key("grave", 0.5);
+            Assert.Equal(shown, F.Run(() => F.Game.Renderer.DebugDisplay));
+        }
+
+        [Fact]
+        public void FlyingThroughAGateCleansesItAndTimeSlowsNearAnUncleanOne()
+        {
+            F.ToScene(ScenarioManager.Scene.Game);
+            Vector3 gatePosition = new Vector3(340, 440, 30);
+            F.Run(() =>
+            {
+                World world = World;
+                PropEntity gate = new PropEntity(new Handle<Prop>("prp_gate"), F.Game);
+                gate.Spatial.Position = gatePosition;
+                world.PropWorld.Add(gate);
+                world.SaveWorldToData();
+                world.RebuildWorldFromData(F.Game);
+            });
+            int index = F.Run(() => World.Gates.Gates.FindIndex(g => g.Position == gatePosition));
+            Assert.True(index >= 0);
+
+            // hold the kite just before the gate: the world slows down
+            for (int i = 0; i < 10; i++)
+            {
+                F.Run(() => { World.Kite.Entity.Spatial.Position = gatePosition - new Vector3(0, 3, 0); World.Kite.Velocity = Vector3.Zero; });
+            }
+            Assert.True(F.Run(() => World.TimeScaleEnv) < 1.0f);
+
+            // then through it
+            for (int i = 0; i < 200 && !F.Run(() => World.Gates.Gates[index].Cleansed); i++)
+            {
+                F.Run(() => { World.Kite.Entity.Spatial.Position = gatePosition - new Vector3(0, 0.05f, 0); World.Kite.Velocity = new Vector3(0, 5, 0); });
+            }
+            Assert.True(F.Run(() => World.Gates.Gates[index].Cleansed));
+            Assert.True(F.Run(() => World.Gates.CleansedCount) >= 1);
+        }
+
+        [Fact]
+        public void BadgesAreEarnedWithAMessageOnTheRight()
+        {
+            F.ToScene(ScenarioManager.Scene.Game);
+            GameFixture.Key("e", 1.5);
+            F.Wait(() => World.Triggers.TriggerList.TrueForAll(t => t.Earned), 20);
+            F.Run(() =>
+            {
+                World world = World;
+                Assert.All(world.MetricData.TriggerDates, date => Assert.True(date > 0));
+                Assert.True(world.MetricData.FlyMeters > 1.0f);
+            });
+
+            // the Awakening message is posted to the overlay on the right
+            F.Run(() =>
+            {
+                F.Game.Scenarios.World.Triggers.Reset();
+                IList messages = (IList)typeof(MessageOverlay).GetField("m_activeMessageList", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(F.Game.Scenarios.MessageOverlayRight);
+                messages.Clear();
+            });
+            F.Wait(() => World.Triggers.TriggerList[0].Earned, 10);
+            F.Frames(2);
+            Assert.True(F.Run(() => ((IList)typeof(MessageOverlay).GetField("m_activeMessageList", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(F.Game.Scenarios.MessageOverlayRight)).Count) > 0);
+        }
+
+        [Fact]
+        public void ClimbingPastTheCloudsEndsInCreditsAndANewWorld()
+        {
+            F.ToScene(ScenarioManager.Scene.Game);
+            for (int i = 0; i < 5; i++)
+            {
+                F.Run(() => World.Kite.Entity.Spatial.Position = new Vector3(348, 444, 330));
+            }
+            F.Wait(() => World.Kite.Entity.Spatial.Position.Z < 50, 40);
+            F.Run(() =>
+            {
+                Vector3 kite = World.Kite.Entity.Spatial.Position;
+                Assert.True(Math.Abs(kite.X - 348) < 5 && Math.Abs(kite.Y - 444) < 5, $"kite at {kite}");
+                Assert.Equal(ScenarioManager.Scene.Game, F.Game.Scenarios.CurrentScene);
+            });
+        }
+    }
+}

@@ -124,5 +124,51 @@ namespace ProjectB.Tests
                 Assert.Equal(ScenarioManager.Scene.Game, F.Game.Scenarios.CurrentScene);
             });
         }
+
+        private void AddProp(string prop, Vector3 position, float intensity)
+        {
+            F.Run(() =>
+            {
+                PropEntity entity = new PropEntity(new Handle<Prop>(prop), F.Game);
+                entity.Spatial.Position = position;
+                entity.Intensity = intensity;
+                World.PropWorld.Add(entity);
+                World.SaveWorldToData();
+                World.RebuildWorldFromData(F.Game);
+            });
+        }
+
+        [Fact]
+        public void HoldingGGrabsAMooringInRangeAndLettingGoReleasesIt()
+        {
+            F.ToScene(ScenarioManager.Scene.Game);
+            Vector3 kite = F.Run(() => World.Kite.Entity.Spatial.Position);
+            AddProp("prp_mooring", kite + new Vector3(3, 0, 0), 1);
+            Assert.Contains(F.Run(() => World.Moorings.Anchors), a => a.Position == kite + new Vector3(3, 0, 0));
+
+            GameFixture.Xdotool("keydown g");
+            F.Wait(() => World.Kite.Anchored, 10);
+            GameFixture.Xdotool("keyup g");
+            F.Wait(() => !World.Kite.Anchored, 10);
+        }
+
+        [Fact]
+        public void TheGuideBirdLeadsToTheNearestGateStrongerThanWhatIsCleansed()
+        {
+            F.ToScene(ScenarioManager.Scene.Game);
+            Vector3 kite = new Vector3(-200, -200, 40);
+            Vector3 nearWeak = kite + new Vector3(10, 0, 0), farStrong = kite + new Vector3(0, 60, 0);
+            AddProp("prp_gate", nearWeak, 1);
+            AddProp("prp_gate", farStrong, 3);
+            F.Run(() =>
+            {
+                GuideTargetSystem targets = World.GuideTargets;
+                Assert.Equal(farStrong, targets.GetBestTarget(kite, 1));
+                Assert.Equal(nearWeak, targets.GetBestTarget(kite, 3));
+                targets.Reset();
+                Assert.Equal(kite, targets.GetBestTarget(kite, 0));
+                targets.SetTargets(F.Game, World.PropWorld);
+            });
+        }
     }
 }

@@ -105,6 +105,56 @@ namespace ProjectB.Tests
     }
 
     [Collection("Game")]
+    public class ParticleAndTrailTests
+    {
+        private readonly GameFixture F;
+        public ParticleAndTrailTests(GameFixture fixture) { F = fixture; }
+
+        [Fact]
+        public void AnEmitterSpreadsItsParticlesOverItsEmissionRadius()
+        {
+            F.Wait(() => F.Game.GameSettings.Status != GameSettings.GameStatus.InitializingApplication, 600);
+            F.Run(() =>
+            {
+                ParticleController particles = new ParticleController(F.Game);
+                Vector3 origin = new Vector3(10, 20, 30);
+                particles.CreateParticle(new Handle<ParticleType>("prt_def"), origin, Quaternion.Identity);
+                float farthest = 0;
+                for (int i = 0; i < particles.ParticleGroup.Alive.Length; i++)
+                {
+                    if (particles.ParticleGroup.Alive[i])
+                    {
+                        farthest = Math.Max(farthest, (particles.ParticleGroup.Positions[i] - origin).Length());
+                    }
+                }
+                Assert.InRange(farthest, 0.1f, 0.6f);
+            });
+        }
+
+        [Fact]
+        public void AStillTrailGrowsAtItsReleaseRate()
+        {
+            F.Wait(() => F.Game.GameSettings.Status != GameSettings.GameStatus.InitializingApplication, 600);
+            int nodes = F.Run(() =>
+            {
+                PolytrailController trails = new PolytrailController(F.Game);
+                Spatial kite = new Spatial();
+                kite.Position = new Vector3(5, 5, 20);
+                trails.CreatePolytrail(new Handle<PolytrailType>("plt_def"), kite);
+                RunTime runTime = new RunTime();
+                runTime.FrameTime = 0.1f;
+                for (int i = 0; i < 10; i++)
+                {
+                    trails.Update(runTime, null);
+                }
+                GC.KeepAlive(kite);
+                return trails.PolytrailEntities[0].NodeCount;
+            });
+            Assert.True(nodes > 5, $"{nodes} nodes");
+        }
+    }
+
+    [Collection("Game")]
     public class SoundAndWindowTests
     {
         private readonly GameFixture F;

@@ -94,18 +94,11 @@ namespace ProjectB.Tests
                 Assert.True(world.MetricData.FlyMeters > 1.0f);
             });
 
-            // the Awakening message is posted to the overlay on the right
-            F.Run(() =>
-            {
-                F.Game.Scenarios.World.Triggers.Reset();
-                IList messages = (IList)typeof(MessageOverlay).GetField("m_activeMessageList", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .GetValue(F.Game.Scenarios.MessageOverlayRight);
-                messages.Clear();
-            });
+            // earning Awakening again posts its ten-second message to the overlay on the right
+            F.Run(() => World.Triggers.Reset());
             F.Wait(() => World.Triggers.TriggerList[0].Earned, 10);
             F.Frames(2);
-            Assert.True(F.Run(() => ((IList)typeof(MessageOverlay).GetField("m_activeMessageList", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(F.Game.Scenarios.MessageOverlayRight)).Count) > 0);
+            Assert.True(F.Run(() => NewestMessageTime(F.Game.Scenarios.MessageOverlayRight)) > 9.0f);
         }
 
         [Fact]
@@ -123,6 +116,17 @@ namespace ProjectB.Tests
                 Assert.True(Math.Abs(kite.X - 348) < 5 && Math.Abs(kite.Y - 444) < 5, $"kite at {kite}");
                 Assert.Equal(ScenarioManager.Scene.Game, F.Game.Scenarios.CurrentScene);
             });
+        }
+
+        private static float NewestMessageTime(MessageOverlay overlay)
+        {
+            float newest = 0;
+            IList messages = (IList)typeof(MessageOverlay).GetField("m_activeMessageList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(overlay);
+            foreach (object message in messages)
+            {
+                newest = Math.Max(newest, (float)message.GetType().GetField("Time").GetValue(message));
+            }
+            return newest;
         }
 
         private void AddProp(string prop, Vector3 position, float intensity)

@@ -41,6 +41,20 @@ namespace ProjectB.Tests
             Vector3 after = F.Run(() => World.Kite.Entity.Spatial.Position);
             Assert.True((after - before).Length() > 0.5f, $"kite stayed at {before}");
 
+            // each frame of flying adds its time to the time played, once
+            F.Run(() =>
+            {
+                RunTime runTime = F.Game.RunTime;
+                float played = World.MetricData.TimePlayed, flown = 0;
+                for (int i = 0; i < 5; i++)
+                {
+                    runTime.Update(1.0f / 60);
+                    F.Game.Scenarios.Update(runTime);
+                    flown += runTime.FrameTime;
+                }
+                Assert.True(Math.Abs(World.MetricData.TimePlayed - played - flown) < 0.005f, $"time played grew by {World.MetricData.TimePlayed - played} over {flown} s");
+            });
+
             bool shown = F.Run(() => F.Game.Renderer.DebugDisplay);
             GameFixture.Key("grave", 0.5);
             Assert.NotEqual(shown, F.Run(() => F.Game.Renderer.DebugDisplay));

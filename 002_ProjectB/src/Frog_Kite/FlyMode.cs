@@ -443,7 +443,6 @@ namespace ProjectB
 
             m_world.Cinematics.Update(runTime);
             m_world.Triggers.Update(runTime, m_world);
-            m_world.MetricData.TimePlayed += runTime.FrameTime;
 
             // Update Kite
             KiteController.Update(Game, m_world.Kite, runTime);

@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
 namespace ProjectB.Tests
@@ -58,6 +59,55 @@ namespace ProjectB.Tests
 
             camera.LookAt(new Vector3(0, 1, 0), Vector3.UnitZ);
             Assert.NotEqual(view * projection, camera.BoundingFrustum.Matrix);
+        }
+
+        [Fact]
+        public void ABoundedViewportIsClippedAtItsParentsEdges()
+        {
+            Viewport bounded = new ViewportPosition(0.5f, 0.5f, 1.5f, 1.5f).GetBoundedViewport(new Viewport(400, 0, 400, 450));
+            Assert.Equal(new Rectangle(600, 225, 200, 225), bounded.Bounds);
+        }
+
+        [Fact]
+        public void AChildSpatialFollowsItsParentAndGrandparent()
+        {
+            Spatial grandparent = new Spatial(), parent = new Spatial(), child = new Spatial();
+            parent.Parent = grandparent;
+            child.Parent = parent;
+            child.Position = new Vector3(1, 0, 0);
+            Assert.Equal(new Vector3(1, 0, 0), child.Position);
+            grandparent.Position = new Vector3(0, 10, 0);
+            Assert.Equal(new Vector3(1, 10, 0), child.Position);
+            parent.Position = new Vector3(0, 0, 5);
+            Assert.Equal(new Vector3(1, 10, 5), child.Position);
+
+            Transform moved = Transform.Default, offset = Transform.Default;
+            moved.Position = new Vector3(1, 2, 3);
+            offset.Position = new Vector3(10, 0, 0);
+            moved.ApplyTranslation(ref offset);
+            Assert.Equal(new Vector3(11, 2, 3), moved.Position);
+            moved.Apply(ref offset);
+            Assert.Equal(new Vector3(21, 2, 3), moved.Position);
+        }
+
+        [Fact]
+        public void ARotationIsRecoveredFromItsBasis()
+        {
+            // one rotation for each branch: positive trace, then X, Y and Z the largest on the diagonal
+            Quaternion[] rotations =
+            {
+                Quaternion.CreateFromAxisAngle(Vector3.Normalize(new Vector3(0.2f, 0.3f, 1)), 0.5f),
+                Quaternion.CreateFromAxisAngle(Vector3.Normalize(new Vector3(1, 0.3f, 0.2f)), 2.5f),
+                Quaternion.CreateFromAxisAngle(Vector3.Normalize(new Vector3(0.2f, 1, 0.3f)), 2.5f),
+                Quaternion.CreateFromAxisAngle(Vector3.Normalize(new Vector3(0.3f, 0.2f, 1)), 2.5f),
+            };
+            foreach (Quaternion rotation in rotations)
+            {
+                Matrix m = Matrix.CreateFromQuaternion(rotation);
+                Transform transform = Transform.Default;
+                transform.SetRotation(new Vector3(m.M13, m.M23, m.M33), new Vector3(m.M11, m.M21, m.M31), new Vector3(m.M12, m.M22, m.M32));
+                AssertMatrix(m, Matrix.CreateFromQuaternion(transform.Rotation));
+            }
         }
 
         private static void AssertMatrix(Matrix expected, Matrix actual)

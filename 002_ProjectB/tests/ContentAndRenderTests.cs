@@ -44,6 +44,45 @@ namespace ProjectB.Tests
         }
 
         [Fact]
+        public void AnAssetSetReleasesWhatItLoadedAndLoadsItAgain()
+        {
+            F.Wait(() => F.Game.GameSettings.Status != GameSettings.GameStatus.InitializingApplication, 600);
+            F.Run(() =>
+            {
+                AssetManager assets = F.Game.Assets;
+                Handle<AssetSet> set = new Handle<AssetSet>("asset_def");
+                Handle<Prop> gate = new Handle<Prop>("prp_gate");
+
+                // a reload keeps one use of each asset, so one unload releases them with the set
+                assets.Reload("asset_def");
+                assets.Unload(set);
+                Assert.False(assets.IsLoaded(set));
+                Assert.False(F.Game.Props.IsLoaded(gate));
+                assets.Load("asset_def");
+                Assert.True(F.Game.Props.IsLoaded(gate));
+
+                // a set and a trail listed in another set are released with their last use
+                foreach (string type in new[] { "assetset", "polytrail" })
+                {
+                    string name = type == "assetset" ? "asset_def" : "plt_def";
+                    assets.AddLoad(new AssetData { AssetName = name, AssetType = type });
+                    assets.DecrementUsage(new DoubleHandle<AssetData>(name, type));
+                }
+                Assert.False(assets.IsLoaded(set));
+                assets.Load("asset_def");
+                Assert.True(F.Game.Props.IsLoaded(gate));
+
+                // shaders come back after all were unloaded
+                ShaderManager shaders = new ShaderManager(F.Game.Content);
+                shaders.Unload();
+                Handle<Effect> effect = shaders.Load("fx_def");
+                Assert.True(shaders.IsLoaded(effect));
+                Assert.False(shaders.Get(effect).Effect.IsDisposed);
+                shaders.Unload();
+            });
+        }
+
+        [Fact]
         public void MaterialDataBecomesAMaterialAndItsShaderSkipsParametersTheEffectLacks()
         {
             F.Wait(() => F.Game.GameSettings.Status != GameSettings.GameStatus.InitializingApplication, 600);
@@ -78,6 +117,7 @@ namespace ProjectB.Tests
             {
                 Mesh mesh = new Mesh(new Handle<Material>("mat_def"));
                 mesh.PositionBuffer = new VertexBuffer(F.Game.GraphicsDevice, F.Game.Buffers.CreatePositionBuffer(1).VertexDeclaration, 3, BufferUsage.None);
+                mesh.IndexBuffer = new IndexBuffer(F.Game.GraphicsDevice, IndexElementSize.SixteenBits, 3, BufferUsage.None);
                 mesh.FinalizeBinding();
 
                 // as the geometry workers do: fill on the pool while this (main) thread waits, reuse the array after
@@ -88,6 +128,7 @@ namespace ProjectB.Tests
                 ThreadPool.QueueUserWorkItem(state =>
                 {
                     mesh.Positions = scratch;
+                    mesh.Indices = new ushort[] { 2, 1, 0 };
                     scratch[0] = new Vector3(-1);
                     done.Set();
                 });
@@ -97,6 +138,9 @@ namespace ProjectB.Tests
                 F.Game.GraphicsDevice.SetVertexBuffers(mesh.Buffers);
                 Vector3[] data = new Vector3[3];
                 mesh.PositionBuffer.GetData(data);
+                ushort[] indices = new ushort[3];
+                mesh.IndexBuffer.GetData(indices);
+                Assert.Equal(new ushort[] { 2, 1, 0 }, indices);
                 F.Game.GraphicsDevice.SetVertexBuffers(null);
                 return data;
             });
@@ -128,6 +172,10 @@ namespace ProjectB.Tests
                     }
                 }
                 Assert.InRange(farthest, 0.1f, 0.6f);
+
+                // fewer systems than fill the last group of the geometry workers
+                particles.ParticleEntities.RemoveRange(50, particles.ParticleEntities.Count - 50);
+                new ParticleGeometry(F.Game.Buffers).Update(F.Game.RunTime, new Camera(), particles);
             });
         }
 
@@ -151,6 +199,49 @@ namespace ProjectB.Tests
                 return trails.PolytrailEntities[0].NodeCount;
             });
             Assert.True(nodes > 5, $"{nodes} nodes");
+        }
+
+        [Fact]
+        public void AFastTrailKeepsItsNodesInOrderAndAnEndedOneFreesItsSlot()
+        {
+            F.Wait(() => F.Game.GameSettings.Status != GameSettings.GameStatus.InitializingApplication, 600);
+            F.Run(() =>
+            {
+                PolytrailController trails = new PolytrailController(F.Game);
+                Handle<PolytrailType> type = new Handle<PolytrailType>("plt_def");
+                RunTime runTime = new RunTime();
+                runTime.FrameTime = 0.05f;
+
+                // the parent moves a metre a step: several nodes a step, each next to the one before
+                Spatial kite = new Spatial();
+                kite.Position = new Vector3(100, 0, 20);
+                trails.CreatePolytrail(type, kite);
+                for (int i = 0; i < 5; i++)
+                {
+                    kite.Position += Vector3.UnitX;
+                    trails.Update(runTime, null);
+                }
+                PolytrailEntity trail = trails.PolytrailEntities[0];
+                Vector3[] positions = trails.PolytrailGroup.Positions;
+                for (int n = trail.StartIndex + 1; n < trail.StartIndex + trail.NodeCount - 1; n++)
+                {
+                    Assert.True(Vector3.Distance(positions[n], positions[n + 1]) < 0.5f, $"nodes {n} and {n + 1}: {positions[n]} {positions[n + 1]}");
+                }
+
+                // a trail whose life is over ends once its nodes have faded, and its slot starts afresh
+                trails.CreatePolytrail(type, new Vector3(5, 5, 20), Quaternion.Identity);
+                PolytrailEntity ending = trails.PolytrailEntities[1];
+                ending.LifeTime = 0.1f;
+                for (int i = 0; i < 150 && ending.Active; i++)
+                {
+                    trails.Update(runTime, null);
+                }
+                Assert.False(ending.Active);
+                trails.CreatePolytrail(type, new Vector3(5, 5, 20), Quaternion.Identity);
+                Assert.True(ending.Active);
+                Assert.Equal(1, ending.NodeCount);
+                GC.KeepAlive(kite);
+            });
         }
     }
 
@@ -191,6 +282,17 @@ namespace ProjectB.Tests
                 F.Game.Sounds.StopSound(handle.Cue);
                 Assert.True(cue.IsStopped);
                 Assert.Null(handle.Cue);
+
+                // a sound at a place fades out by moving away from the listener
+                SoundManager sounds = F.Game.Sounds;
+                CueData placed = sounds.PlaySound(F.Game.Strings.Add("snd_gate_clean"), 0, false, true, null, new Vector3(10, 0, 0));
+                placed.FadeRate = 1.0f;
+                RunTime fadeTime = new RunTime();
+                fadeTime.FrameTime = 0.1f;
+                sounds.UpdatePositional(fadeTime, new Camera());
+                sounds.UpdatePositional(fadeTime, new Camera());
+                Assert.True(placed.Emitter.Position.X > 10, $"emitter at {placed.Emitter.Position}");
+                sounds.StopSound(placed);
             });
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
 namespace ProjectB.Tests
@@ -168,6 +169,91 @@ namespace ProjectB.Tests
             F.Wait(() => World.Kite.Anchored, 10);
             GameFixture.Xdotool("keyup g");
             F.Wait(() => !World.Kite.Anchored, 10);
+        }
+
+        [Fact]
+        public void AMooringBeyondTheKiteOnTheLineFromItsAnchorIsTheIntersectingOne()
+        {
+            KiteMooring moorings = new KiteMooring();
+            foreach (Vector3 position in new[] { Vector3.Zero, new Vector3(2, 0, 0), new Vector3(8, 0, 0) })
+            {
+                moorings.Anchors.Add(new KiteMooring.Anchor { Position = position, Up = Vector3.UnitZ });
+            }
+            int index;
+            float distance;
+            Assert.True(moorings.GetIntersectingAnchor(0, new Vector3(5, 0, 0), out index, out distance));
+            Assert.Equal(2, index);
+            Assert.Equal(3.0f, distance, 3);
+        }
+
+        [Fact]
+        public void BoundsOfPropsAndEntitiesHoldWhatTheyShould()
+        {
+            // a placed cylinder (offset at its centre, height as half height) holds points in its own frame
+            BoundingCylinder cylinder = new BoundingCylinder(Vector3.Zero, 2, 1);
+            Matrix placed = Matrix.CreateScale(2) * Matrix.CreateRotationZ(MathHelper.PiOver2) * Matrix.CreateTranslation(100, 50, 30);
+            Assert.True(cylinder.PointInBounds(placed, Vector3.Transform(new Vector3(0.5f, 0.2f, 1.5f), placed)));
+            Assert.False(cylinder.PointInBounds(placed, Vector3.Transform(new Vector3(0.5f, 0.2f, 2.5f), placed)));
+            Assert.False(cylinder.PointInBounds(Matrix.Identity, new Vector3(0, 0, -5)));
+
+            F.Run(() =>
+            {
+                // a prop's bound follows its model's bone
+                ModelBone bone = F.Game.Models.Get(new Handle<Model>("mdl_def")).Meshes[0].ParentBone;
+                Matrix saved = bone.Transform;
+                bone.Transform = Matrix.CreateTranslation(0, 0, 10);
+                try
+                {
+                    PropEntity entity = new PropEntity(new Handle<Prop>("prp_gate"), F.Game);
+                    Assert.True(entity.Bound.Offset.Z > 4, $"bound at {entity.Bound.Offset}");
+                    entity.UpdateProp(new Handle<Prop>("prp_mooring"), F.Game);
+                    Assert.True(entity.Bound.Offset.Z > 4, $"bound at {entity.Bound.Offset}");
+                }
+                finally
+                {
+                    bone.Transform = saved;
+                }
+
+                // entities take free slots, and a full pool says so
+                GameEntities entities = new GameEntities(F.Game, 2);
+                int first = entities.AddEntity(F.Game, new Handle<Prop>("prp_gate"), new Vector3(1, 0, 0), Vector3.Zero, Vector3.Zero);
+                int second = entities.AddEntity(F.Game, new Handle<Prop>("prp_gate"), new Vector3(2, 0, 0), Vector3.Zero, Vector3.Zero);
+                Assert.NotEqual(first, second);
+                Assert.Equal(new Vector3(1, 0, 0), entities.Positions[first]);
+                Assert.Equal(-1, entities.AddEntity(F.Game, new Handle<Prop>("prp_gate"), Vector3.Zero, Vector3.Zero, Vector3.Zero));
+            });
+        }
+
+        [Fact]
+        public void ClothsAtTheSameDepthCompareEqual()
+        {
+            F.Run(() =>
+            {
+                Spatial left = new Spatial(), right = new Spatial(), near = new Spatial();
+                left.Position = new Vector3(-3, -5, 0);
+                right.Position = new Vector3(3, -5, 0);
+                near.Position = new Vector3(0, -2, 0);
+                Cloth a = new Cloth(ClothType.Sail, new Handle<Material>("mat_def"), F.Game.Buffers) { ParentSpatial = left };
+                Cloth b = new Cloth(ClothType.Sail, new Handle<Material>("mat_def"), F.Game.Buffers) { ParentSpatial = right };
+                Cloth c = new Cloth(ClothType.Sail, new Handle<Material>("mat_def"), F.Game.Buffers) { ParentSpatial = near };
+                ClothDistComparer comparer = new ClothDistComparer { WorldPosition = Vector3.Zero, WorldDirection = Vector3.UnitY };
+                Assert.Equal(0, comparer.Compare(a, a));
+                Assert.Equal(0, comparer.Compare(a, b));
+                Assert.Equal(-1, comparer.Compare(c, a));
+                Assert.Equal(1, comparer.Compare(a, c));
+                GC.KeepAlive(left);
+                GC.KeepAlive(right);
+                GC.KeepAlive(near);
+            });
+        }
+
+        [Fact]
+        public void APausedControllerWakesWhenThePauseRunsOut()
+        {
+            F.EnsureFlying();
+            F.Run(() => F.Game.Controller.Pause(0.3f));
+            Assert.True(F.Run(() => F.Game.Controller.Paused));
+            F.Wait(() => !F.Game.Controller.Paused, 10);
         }
 
         [Fact]

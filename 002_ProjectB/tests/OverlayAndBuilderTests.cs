@@ -49,6 +49,10 @@ namespace ProjectB.Tests
 
             GameFixture.Key("g", 0.2);                         // place (the catalogue starts at the gate)
             Assert.Equal(props + 1, F.Run(() => World.PropWorld.Count));
+            GameFixture.Key("y", 0.2);                         // undo the placement
+            Assert.Equal(props, F.Run(() => World.PropWorld.Count));
+            GameFixture.Key("g", 0.2);                         // place again
+            Assert.Equal(props + 1, F.Run(() => World.PropWorld.Count));
             GameFixture.Key("h", 0.2);                         // delete the closest
             Assert.Equal(props, F.Run(() => World.PropWorld.Count));
             GameFixture.Key("y", 0.2);                         // undo the deletion
@@ -58,10 +62,27 @@ namespace ProjectB.Tests
             float ground = F.Run(() => World.Terrain.GetSmoothHeight(0, 0));
             GameFixture.Key("y", 1.0);                         // raise
             Assert.True(F.Run(() => World.Terrain.GetSmoothHeight(0, 0)) > ground + 1.0f);
+            int twoAway = 126 + 128 * Terrain.TERRAINVWIDTH;   // the vertex 8 m west of the cursor
+            F.Run(() => World.Terrain.Colors[twoAway] = Color.Magenta);
+            GameFixture.Key("w", 0.5);                         // auto-paint, over the half-pressed trigger's radius
+            Assert.NotEqual(Color.Magenta, F.Run(() => World.Terrain.Colors[twoAway]));
             GameFixture.Key("Left", 0.2);
 
             F.ToScene(ScenarioManager.Scene.Game);
             Assert.Equal(gates + 1, F.Run(() => World.Gates.Gates.Count));
+        }
+
+        [Fact]
+        public void TheUndoQueueIndexesFromItsFront()
+        {
+            Deque<int> deque = new Deque<int>(3);
+            for (int i = 1; i <= 4; i++)
+            {
+                deque.PushBack(i);
+            }
+            Assert.Equal(new[] { 2, 3, 4 }, new[] { deque[0], deque[1], deque[2] });
+            deque[0] = 7;
+            Assert.Equal(7, deque.PeekFront());
         }
 
         [Fact]

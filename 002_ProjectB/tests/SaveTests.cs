@@ -92,6 +92,45 @@ namespace ProjectB.Tests
         }
 
         [Fact]
+        public void AWriteThatFailsIsReportedAndAFileInUseIsNotRead()
+        {
+            SaveFileManager saves = ReadySaves();
+            string games = Path.Combine(F.DataHome, "ProjectB", "GameSaves"), maps = Path.Combine(F.DataHome, "ProjectB", "MapSaves");
+
+            // a folder stands where the file would go, so it cannot be created
+            Directory.CreateDirectory(Path.Combine(games, "savegame8.sav"));
+            Directory.CreateDirectory(Path.Combine(maps, "map9.map"));
+            Assert.False(saves.SaveEvent(null, 8, false, SampleWorld()));
+            Assert.False(saves.SaveEvent(null, 9, true, SampleWorld()));
+            Directory.Delete(Path.Combine(games, "savegame8.sav"));
+            Directory.Delete(Path.Combine(maps, "map9.map"));
+
+            // another holds the file: the load fails, and still lets go of its lock
+            Assert.True(saves.SaveEvent(null, 10, true, SampleWorld()));
+            foreach (string held in new[] { Path.Combine(games, "savegame10.sav"), Path.Combine(maps, "map10.map") })
+            {
+                using (File.Open(held, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    LightSpinLock loadLock = new LightSpinLock { Held = true };
+                    Assert.False(saves.LoadEvent(loadLock, 10, true, new WorldData()));
+                    Assert.False(loadLock.Held);
+                }
+            }
+        }
+
+        [Fact]
+        public void ResetFreesEveryLockOfThePool()
+        {
+            LightSpinLockPool pool = new LightSpinLockPool();
+            LightSpinLock first, second;
+            pool.AquireLock(out first);
+            pool.AquireLock(out second);
+            Assert.NotSame(first, second);
+            pool.Reset();
+            Assert.False(pool.IsHeld());
+        }
+
+        [Fact]
         public void WithoutADeviceNothingIsWritten()
         {
             SaveFileManager saves = new SaveFileManager();

@@ -88,11 +88,11 @@ namespace ProjectB
     public bool PointInBounds( Matrix boundMatrix, Vector3 point )
     {
       Vector3 lp =  Vector3.Transform( point,
-        Matrix.Transpose( boundMatrix ) );
+        Matrix.Invert( boundMatrix ) );
 
       lp -= m_offset;
 
-      if ( point.Z < m_height )
+      if ( MathUtil.Abs( lp.Z ) < m_height )
       {
         float dxdy = lp.X * lp.X;
         dxdy += lp.Y * lp.Y;

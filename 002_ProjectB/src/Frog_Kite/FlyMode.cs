@@ -358,7 +358,7 @@ namespace ProjectB
                 if (speed > 1 || forceSpeed)
                 {
                     Vector3 kiteDir = velocity;
-                    kiteDir.Normalize();
+                    MathUtil.Normalize(ref kiteDir);
                     kitePos = entitySpatial.Position - kiteDir * diff;
                     terrainHeight = terrain.GetSmoothHeight(kitePos);
 
@@ -679,7 +679,7 @@ namespace ProjectB
                 Vector3 kitePosTemp = m_world.Kite.Entity.Spatial.Position - Vector3.Transform(Vector3.UnitY, m_world.Kite.Entity.Spatial.Rotation) * 0.15f;
                 Vector3 dirToAnchor = anchorPos - kitePosTemp;
 
-                m_tempString.Spatial.Position = kitePos + dirToAnchor * 0.5f;
+                m_tempString.Spatial.Position = kitePosTemp + dirToAnchor * 0.5f;
                 float disToAnchor = dirToAnchor.Length();
                 dirToAnchor.Normalize();
                 m_tempString.Spatial.Scale = new Vector3(ThrustRate, disToAnchor, ThrustRate);

@@ -497,7 +497,7 @@ namespace ProjectB
                     }
                     else
                     {
-                        int hoursPassed = sinceEarn.Hours;
+                        int hoursPassed = (int)sinceEarn.TotalHours;
                         if (hoursPassed > 1)
                         {
                             m_badgeTextEarnDate.Text.Append("Earned ");
@@ -506,7 +506,7 @@ namespace ProjectB
                         }
                         else
                         {
-                            int minutesPassed = sinceEarn.Minutes;
+                            int minutesPassed = (int)sinceEarn.TotalMinutes;
                             if (minutesPassed > 2)
                             {
                                 m_badgeTextEarnDate.Text.Append("Earned ");

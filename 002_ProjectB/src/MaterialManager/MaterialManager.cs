@@ -101,6 +101,10 @@ namespace ProjectB
 
                         break;
                     }
+                if (!m_data.Contains(handle))
+                {
+                    content.Dispose();
+                }
             }
 
             return handle;

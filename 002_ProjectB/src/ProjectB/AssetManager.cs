@@ -71,12 +71,16 @@ namespace ProjectB
                         }
 
                         m_dataSet.Add(handle, name, data, subManager);
+                        break;
                     }
                     catch
                     {
+                        System.Threading.Thread.Sleep(1000);
                     }
-
-                    break;
+                }
+                if (!m_dataSet.Contains(handle))
+                {
+                    subManager.Dispose();
                 }
             }
             return handle;
@@ -87,7 +91,7 @@ namespace ProjectB
             Handle<AssetSet> handle = new Handle<AssetSet>(name);
             if(m_dataSet.Contains(handle))
             {
-                m_dataSet.Unload(handle);
+                Unload(handle);
             }
             Load(name);
             return handle;
@@ -103,6 +107,7 @@ namespace ProjectB
                     DoubleHandle<AssetData> assetDataHandle = new DoubleHandle<AssetData>(assetData.AssetName, assetData.AssetType);
                     DecrementUsage(assetDataHandle);
                 }
+                m_dataSet.Unload(handle);
             }
         }
 
@@ -120,7 +125,7 @@ namespace ProjectB
             }
             else
             {
-                m_assetCount.Add(assetDataHandle, 0);
+                m_assetCount.Add(assetDataHandle, 1);
                 LoadAsset(assetData);
             }
         }
@@ -138,6 +143,7 @@ namespace ProjectB
                 else if(m_assetCount[dhAssetData] > 0)
                 {
                     UnloadAsset(dhAssetData);
+                    m_assetCount.Remove(dhAssetData);
                 }
                 else
                 {
@@ -237,14 +243,19 @@ namespace ProjectB
                 {
                     m_game.Particles.Unload(assetData.AssetName);
                 }
+                else if (assetData.AssetType.Equals("polytrail"))
+                {
+                    m_game.Polytrails.Unload(assetData.AssetName);
+                }
                 else if (assetData.AssetType.Equals("assetset"))
                 {
-                    m_game.Assets.Load(assetData.AssetName);
+                    m_game.Assets.Unload(new Handle<AssetSet>(assetData.AssetName));
                 }
                 else
                 {
                     throw new Exception("unloading unknown asset type");
                 }
+                m_assetData.Remove(assetDataHandle);
             }
             else
             {
@@ -337,7 +348,7 @@ namespace ProjectB
                         AssetData assetData = data.Value;
                         if (filename.Equals(assetData.AssetName))
                         {
-                            string fullPath = Path.Combine(folder, file);
+                            string fullPath = file;
                             DateTime dateTime = File.GetLastWriteTime(fullPath);
                             if (m_assetWriteTime.ContainsKey(dhAssetHandle))
                             {

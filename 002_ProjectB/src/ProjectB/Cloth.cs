@@ -267,10 +267,7 @@ namespace ProjectB
           }
         }
 
-        if( dot > dot2 )
-          return -1;
-        else
-          return 1;
+        return dot2.CompareTo( dot );
 
       }
       else if( x.Active )

@@ -176,7 +176,7 @@ namespace ProjectB
 
         cp.WindNorm = windNorm;
         cp.WindSpeed = windLength;
-        cp.WindVariable = 0.5f;
+        cp.WindVariable = windVariable;
         cp.MaxClothsFullUpdate = MaxClothsFullUpdate;
         cp.MaxClothsToUpdate = MaxClothsToUpdate;
         cp.MaxVisible = MaxVisible;

@@ -52,6 +52,8 @@ namespace ProjectB
           Thread.Sleep(1000);
           }
         }
+        if (!m_data.Contains(handle))
+          content.Dispose();
       }
       return handle;
     }

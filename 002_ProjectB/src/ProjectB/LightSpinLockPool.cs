@@ -28,12 +28,11 @@ namespace ProjectB
         public void AquireLock(out LightSpinLock spinLock)
         {
             int current = LockCount;
-            if (current + 1 < MaxLocks)
+            if (current < MaxLocks)
             {
-                current++;
                 Locks[current].Held = true;
                 spinLock = Locks[current];
-                LockCount = current;
+                LockCount = current + 1;
             }
             else
             {

@@ -45,6 +45,10 @@ namespace ProjectB
                         System.Threading.Thread.Sleep(1000);
                     }
                 }
+                if (!m_data.Contains(handle))
+                {
+                    subManager.Dispose();
+                }
             }
             return handle;
         }

@@ -102,7 +102,7 @@ namespace ProjectB
                 ParticleGeometryProcessor geoProc = m_geoProcessors[processorIndex];
                 geoProc.StartIndex = startIndex;
                 startIndex += ProcessorGroups;
-                geoProc.EndIndex = startIndex;
+                geoProc.EndIndex = MathUtil.Min(startIndex, particleCount);
 
                 geoProc.CameraPosition = camera.Position;
                 geoProc.UpVector = Vector3.UnitZ;

@@ -92,6 +92,7 @@ namespace ProjectB
       entity.PolytrailType = polytrailType;
 
       entity.TimeSinceEmission = 0;
+      entity.NodeCount = 0;
       entity.LifeTime = polytrailType.ReleaseLife;
       entity.ParentSpatial = spatial;
       entity.DieWithParent = spatial != null;
@@ -359,7 +360,7 @@ namespace ProjectB
             maxPos.Y = (position.Y + size) > maxPos.Y ? (position.Y + size) : maxPos.Y;
             maxPos.Z = (position.Z + size) > maxPos.Z ? (position.Z + size) : maxPos.Z;
           }
-          else
+          else if (life > 0)
           {
             activeSystem = true;
             minPos = new Vector3(position.X - size, position.Y - size, position.Z - size);
@@ -392,7 +393,7 @@ namespace ProjectB
           return;
         if (count > maxNodes)
           count = maxNodes;
-        int overwriteIdx = nodeCount;
+        int overwriteIdx = nodeCount + count - 1;
         if (overwriteIdx >= maxNodes)       // Are we overfilled?  If so, overwrite the last element.
           overwriteIdx = maxNodes - 1;
         else if (overwriteIdx == 1)       // If we just created our first node                                      
@@ -400,17 +401,17 @@ namespace ProjectB
         overwriteIdx += startIdx;
         int newIdx = startIdx + count;
         for (int a = overwriteIdx; a >= newIdx; a--)
-          lifes[a] = lifes[a - 1];
+          lifes[a] = lifes[a - count];
         for (int a = overwriteIdx; a >= newIdx; a--)
-          lifeTimes[a] = lifeTimes[a - 1];
+          lifeTimes[a] = lifeTimes[a - count];
         for (int a = overwriteIdx; a >= newIdx; a--)
-          velocities[a] = velocities[a - 1];
+          velocities[a] = velocities[a - count];
         for (int a = overwriteIdx; a >= newIdx; a--)
-          positions[a] = positions[a - 1];
+          positions[a] = positions[a - count];
         for(int a = overwriteIdx; a>= newIdx; a--)
-          sizes[a] = sizes[a-1];
+          sizes[a] = sizes[a-count];
         for (int a = overwriteIdx; a >= newIdx; a--)
-          opacities[a] = opacities[a - 1];
+          opacities[a] = opacities[a - count];
 
         travelVector /= (float)count;
         for (int emissionNum = count, a = startIdx + 1; a < endIdx && emissionNum > 0; emissionNum--, a++)

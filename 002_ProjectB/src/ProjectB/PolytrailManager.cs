@@ -70,6 +70,10 @@ namespace ProjectB
 
                     break;
                 }
+                if (!m_data.Contains(handle))
+                {
+                    subManager.Dispose();
+                }
             }
             return handle;
         }

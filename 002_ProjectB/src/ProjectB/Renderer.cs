@@ -167,6 +167,7 @@ namespace ProjectB
 			m_drawBufferWidth = bufWidth;
 			m_drawBufferHeight = bufHeight;
 			
+			m_drawBuffer.Dispose();
 			m_drawBuffer      = new RenderTarget2D(m_game.GraphicsDevice, bufWidth, bufHeight, false, SurfaceFormat.Color, DepthFormat.Depth24, 4, RenderTargetUsage.DiscardContents);
 		}
 		
@@ -1021,6 +1022,7 @@ namespace ProjectB
 				
 						if (modelHand.Bones.Count > 0)
 						{
+							if (m_boneTransforms.Length < modelHand.Bones.Count) m_boneTransforms = new Matrix[modelHand.Bones.Count];
 							modelHand.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
 						}
 						else
@@ -1089,6 +1091,7 @@ namespace ProjectB
 					
 					if (modelHand.Bones.Count > 0)
 					{
+						if (m_boneTransforms.Length < modelHand.Bones.Count) m_boneTransforms = new Matrix[modelHand.Bones.Count];
 						modelHand.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
 					}
 					else
@@ -1152,6 +1155,7 @@ namespace ProjectB
 
 					if (modelHand.Bones.Count > 0)
 					{
+						if (m_boneTransforms.Length < modelHand.Bones.Count) m_boneTransforms = new Matrix[modelHand.Bones.Count];
 						modelHand.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
 					}
 					else

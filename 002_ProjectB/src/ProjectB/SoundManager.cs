@@ -339,7 +339,7 @@ namespace ProjectB
                     else if (CueList[i].Sound3D)
                     {
                         Vector3 oldspatialpos = CueList[i].LastPosition;
-                        Vector3 posdelta = campos - oldspatialpos;
+                        Vector3 posdelta = oldspatialpos - campos;
                         MathUtil.Normalize(ref posdelta);
                         float f2 = CueList[i].Fade * 500.0f;
                         posdelta.X = posdelta.X * f2;
@@ -442,7 +442,10 @@ namespace ProjectB
                 if (cue != null)
                 {
                     CueList[index].Recue(cue, repeat);
-                    cue.Apply3D(Listener, CueList[index].Emitter);
+                    if (CueList[index].Sound3D)
+                    {
+                        cue.Apply3D(Listener, CueList[index].Emitter);
+                    }
                 }
                 return (cue != null);
             }

@@ -61,7 +61,7 @@ namespace ProjectB
 
             m_rotation.Normalize();
 
-            m_position = RawTransform.Translation;
+            m_position = m_position + t.m_position;
         }
 
         public void Apply(ref Transform t, bool applyRotation, bool applyTranslation, bool applyScale)
@@ -81,14 +81,14 @@ namespace ProjectB
 
             if (applyTranslation)
             {
-                m_position = RawTransform.Translation;
+                m_position = m_position + t.m_position;
             }
         }
 
         public void ApplyTranslation(ref Transform t)
         {
             m_dirtyTransform = true;
-            m_position = RawTransform.Translation;
+            m_position = m_position + t.m_position;
         }
 
         public void ApplyScale(ref Transform t)
@@ -176,6 +176,7 @@ namespace ProjectB
             {
                 q.W = (float)Math.Sqrt(trace + 1.0f);
                 float invw = 0.5f / q.W;
+                q.W *= 0.5f;
                 q.X = (forward.Y - up.Z) * invw;
                 q.Y = (right.Z - forward.X) * invw;
                 q.Z = (up.X - right.Y) * invw;
@@ -188,6 +189,7 @@ namespace ProjectB
 
                     q.X = (float)Math.Sqrt(s);
                     float invx = 0.5f / q.X;
+                    q.X *= 0.5f;
 
                     q.Y = (up.X + right.Y) * invx;
                     q.Z = (right.Z + forward.X) * invx;
@@ -198,6 +200,7 @@ namespace ProjectB
                     float s = 1.0f - right.X + up.Y - forward.Z;
                     q.Y = (float)Math.Sqrt(s);
                     float invy = 0.5f / q.Y;
+                    q.Y *= 0.5f;
 
                     q.X = (up.X + right.Y) * invy;
                     q.Z = (forward.Y + up.Z) * invy;
@@ -208,6 +211,7 @@ namespace ProjectB
                     float s = 1.0f - right.X - up.Y + forward.Z;
                     q.Z = (float)Math.Sqrt(s);
                     float invz = 0.5f / q.Z;
+                    q.Z *= 0.5f;
 
                     q.X = (right.Z + forward.X) * invz;
                     q.Y = (forward.Y + up.Z) * invz;

@@ -295,7 +295,7 @@ namespace ProjectB {
 			BoundingSphere bound = new BoundingSphere();
 			if (m.Meshes.Count > 0) {
 				BoundingSphere temp = m.Meshes[0].BoundingSphere;
-				temp.Transform(m.Meshes[0].ParentBone.Transform);
+				temp = temp.Transform(m.Meshes[0].ParentBone.Transform);
 				BoundingSphere.CreateMerged(ref bound, ref temp, out bound);
 			} else {
 				bound = new BoundingSphere(new Vector3(0, 0, 0), 1);
@@ -344,7 +344,7 @@ namespace ProjectB {
 			BoundingSphere bound = new BoundingSphere();
 			if (m.Meshes.Count > 0) {
 				BoundingSphere temp = m.Meshes[0].BoundingSphere;
-				temp.Transform(m.Meshes[0].ParentBone.Transform);
+				temp = temp.Transform(m.Meshes[0].ParentBone.Transform);
 				BoundingSphere.CreateMerged(ref bound, ref temp, out bound);
 			} else {
 				bound = new BoundingSphere(new Vector3(0, 0, 0), 1);

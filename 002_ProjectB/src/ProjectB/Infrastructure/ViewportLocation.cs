@@ -61,20 +61,20 @@ namespace ProjectB
       int newY = maxViewport.Y + (int)(maxViewport.Height * m_start.Y);
       int newWidth = (int)(maxViewport.Width *  (m_end.X - m_start.X));
       int newHeight = (int)(maxViewport.Height *   (m_end.Y - m_start.Y));
-      if (newX > maxViewport.Width)
+      if (newX > maxViewport.Bounds.Right)
       {
-        newX = maxViewport.Width;
-        newWidth = maxViewport.Width;
+        newX = maxViewport.Bounds.Right;
+        newWidth = 0;
       }
-      else if (newX + newWidth > maxViewport.Width)
-        newWidth = maxViewport.Width - newX;
-      if (newY > maxViewport.Height)
+      else if (newX + newWidth > maxViewport.Bounds.Right)
+        newWidth = maxViewport.Bounds.Right - newX;
+      if (newY > maxViewport.Bounds.Bottom)
       {
-        newY = maxViewport.Height;
-        newHeight = maxViewport.Height;
+        newY = maxViewport.Bounds.Bottom;
+        newHeight = 0;
       }
-      else if (newY + newHeight > maxViewport.Height)
-        newHeight = maxViewport.Height - newY;
+      else if (newY + newHeight > maxViewport.Bounds.Bottom)
+        newHeight = maxViewport.Bounds.Bottom - newY;
       return new Viewport(newX, newY, newWidth, newHeight);
     }   
     

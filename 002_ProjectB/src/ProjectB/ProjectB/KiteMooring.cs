@@ -141,8 +141,8 @@ namespace ProjectB
     {
       var parentPos = Anchors[anchorIndex].Position;
       var dir = position - parentPos;
-      dir.Normalize();
       float parentDist = dir.LengthSquared();
+      dir.Normalize();
       int numAnchors = Anchors.Count;
       index = -1;
       distance = 0;

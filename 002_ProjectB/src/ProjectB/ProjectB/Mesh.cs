@@ -27,6 +27,7 @@ namespace ProjectB
     // touch the GPU: the setters keep a copy, which reaches its buffer when the main thread binds the mesh.
     Dictionary<VertexBuffer, Array> m_staged = new Dictionary<VertexBuffer, Array>();
     Dictionary<VertexBuffer, Array> m_pending = new Dictionary<VertexBuffer, Array>();
+    UInt16[] m_pendingIndices;
 
     public Mesh(Handle<Material> material)
     {
@@ -115,6 +116,8 @@ namespace ProjectB
           else pending.Key.SetData((Color[])pending.Value);
         }
         m_pending.Clear();
+        if (m_pendingIndices != null) m_indices.SetData(m_pendingIndices);
+        m_pendingIndices = null;
       }
     }
 
@@ -184,7 +187,7 @@ namespace ProjectB
     {
       set { if (m_indices != null)
         {
-          m_indices.SetData<UInt16>(value);
+          lock (m_pending) m_pendingIndices = (UInt16[])value.Clone();
           m_maxPrimitiveCount = value.Length / 3;
           m_primitiveCount = m_maxPrimitiveCount;
         } }

@@ -68,6 +68,8 @@ namespace ProjectB
             System.Threading.Thread.Sleep(1000);
           }              
         }
+        if (!m_data.Contains(handle))
+          contentManager.Dispose();
       }
 
       return handle;
@@ -94,6 +96,7 @@ namespace ProjectB
     public void Unload()
     {
       m_data.Unload();
+      m_shaders.Clear();
     }
   }
 }

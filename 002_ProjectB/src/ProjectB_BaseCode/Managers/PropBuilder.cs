@@ -260,7 +260,7 @@ namespace ProjectB
                     // Check if we are at the begining of the prop list
                     if (m_selectedCategory == ( m_placeablePropList.Count-1) )
                     {
-                        m_selectedPropAbsolute = m_propTypeCount;
+                        m_selectedPropAbsolute = m_propTypeCount - 1;
                     }
                     else
                     {
@@ -422,10 +422,15 @@ namespace ProjectB
 
                     StartSlam(propEntity );
 
-                    m_propWorld.Add(propEntity);
+                    if (false == m_propWorld.Add(propEntity))
+                    {
+                        return false;
+                    }
 
-                    // Throw away the prop that was deleted (if any) for this last placement
+                    // Throw away the prop that was deleted (if any), and its undo, for this last placement
                     m_deletedEntityList.Clear();
+                    m_undoQueue.Clear();
+                    m_undoQueue.PushBack(UndoType.Add);
 
                     return true;
                 }
@@ -579,6 +584,7 @@ namespace ProjectB
                     if ( m_colorTime >= timeMax)
                     {
                         m_colorTime = timeMax;
+                        m_colorForward = false;
                     }
                 }
                 else

@@ -36,7 +36,7 @@ namespace ProjectB
 
         public bool Add(PropEntity propEntity)
         {
-            if (m_propEntityList.Count <= MaxCapacity)
+            if (m_propEntityList.Count < MaxCapacity)
             {
                 m_propEntityList.Add(propEntity);
                 return true;

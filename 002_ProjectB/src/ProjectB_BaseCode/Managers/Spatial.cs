@@ -70,11 +70,14 @@ namespace ProjectB
             {
                 if ( ParentActive == true )
                 {
-                    // Only reapply if its dirty
-                    if ( m_dirtyTransform || ( Parent.m_dirtyCount != m_dirtyCount ) )
+                    int parentCount = Parent.m_dirtyCount;
+                    Transform parentWorld = Parent.World;
+
+                    // Only reapply if its dirty: the parent moved, or, once it caught up, something above it did
+                    if ( m_dirtyTransform || ( parentCount != m_dirtyCount ) || ( Parent.m_dirtyCount != m_dirtyCount ) )
                     {
                         m_dirtyCount = Parent.m_dirtyCount;
-                        Apply( Parent.World );
+                        Apply( parentWorld );
                     }
                 }
                 else
@@ -111,6 +114,7 @@ namespace ProjectB
             }
             else
             {
+                m_world = World;
                 if (m_world.Dirty == true)
                 {
                     m_world.RecalculateTransform();
@@ -135,6 +139,7 @@ namespace ProjectB
             }
             else
             {
+                m_world = World;
                 if ( m_world.Dirty == true )
                 {
                     m_world.RecalculateTransform();

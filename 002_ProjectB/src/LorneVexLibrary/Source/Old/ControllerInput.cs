@@ -183,6 +183,7 @@ namespace ProjectB
                     m_vibrations[ i ] = m_vibrations[ count - 1 ];
                     m_vibrations.RemoveAt( count - 1 );
                     --count;
+                    --i;
                 }
                 else
                 {
@@ -203,6 +204,7 @@ namespace ProjectB
             if( Paused )
             {
                 float remainingPause = m_pauseTime - frameTime;
+                m_pauseTime = remainingPause;
                 if( remainingPause <= 0.0f )
                 {
                     m_pause = false;

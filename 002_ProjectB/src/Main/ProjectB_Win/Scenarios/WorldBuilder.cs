@@ -286,9 +286,10 @@ public class WorldBuilder : Scenario
       {
          LightSpinLock autoSaveLock = Game.QueueLoadScreenEvent(GameSettings.GameStatus.WritingSave);
          
-         Game.GameSaves.SaveEvent(autoSaveLock, 15, false, Game.Scenarios.World.WorldData);
-
-         Game.Scenarios.MessageOverlayRight.AddMessage("Save complete!", null, 3.0f, new Vector3(1.0f,1.0f,0.0f));
+         if(Game.GameSaves.SaveEvent(autoSaveLock, 15, false, Game.Scenarios.World.WorldData))
+         {
+            Game.Scenarios.MessageOverlayRight.AddMessage("Save complete!", null, 3.0f, new Vector3(1.0f,1.0f,0.0f));
+         }
 
          m_autoSaveReady = false;
          m_timeSinceAutoSave = 0.0f;
@@ -487,7 +488,7 @@ public class WorldBuilder : Scenario
       const float mapDimensions = 512.0f;
       MathUtil.Clamp(ref cameraPosRaise, -mapDimensions, mapDimensions, out cameraPosRaise);
 
-      cameraPosRaise.Z = MathUtil.Clamp(cameraPosRaise.Z, 11, mapDimensions + zoomAmount);
+      cameraPickedZ = MathUtil.Clamp(cameraPickedZ, 11, mapDimensions + zoomAmount);
       m_lastLookAtZ = lookAt.Z;
 
       cameraPosRaise.Z = cameraPickedZ;
@@ -525,7 +526,7 @@ public class WorldBuilder : Scenario
       else
       {
          tilt += lookDelta.Y * MathHelper.Pi;
-         tilt = MathUtil.Clamp(tilt, -FREELOOKMINTILT, FREELOOKMAXTILT);
+         tilt = MathUtil.Clamp(tilt, FREELOOKMINTILT, FREELOOKMAXTILT);
          m_tilt = tilt;
       }
 
@@ -830,8 +831,8 @@ public class WorldBuilder : Scenario
       {
          TerrainColorAlterAnalysis(frameTime, Terrain.TerrainPalette.MAX);
 
-         VibrateApplyAction(Game.Controller.TriggerR * 0.2f);
-         float radius = Game.Controller.TriggerR * 16.0f;
+         VibrateApplyAction(Game.Controller.TriggerL * 0.2f);
+         float radius = Game.Controller.TriggerL * 16.0f;
          m_world.Terrain.AutoColor(m_mapPosition.X,m_mapPosition.Y,radius, 0 );
 
          modified = true;

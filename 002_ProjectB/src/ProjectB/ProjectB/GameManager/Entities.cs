@@ -42,6 +42,11 @@ namespace ProjectB
                     break;
                 }
             }
+            if (idx < 0)
+            {
+                return idx;
+            }
+            this.Active[idx] = true;
             PropEntity prop = this.Props[idx];
             prop.UpdateProp(propHandle, game);
             prop.Spatial.Position = position;

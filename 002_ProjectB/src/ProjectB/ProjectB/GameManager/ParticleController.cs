@@ -480,7 +480,7 @@ namespace ProjectB
                 Vector3 minPos;
                 Vector3 maxPos;
                 bool active;
-                ParticleProcessor.UpdateParticles(frameTime, start, end, ref accelDelta, entity.Wind, windregion, windFactor,
+                ParticleProcessor.UpdateParticles(frameTime, start, end, ref accelDelta, wind, windregion, windFactor,
                     growthDelta, dragDelta, rotationDelta, particleType.FadeIntensity,
                     alive, lifes, lifeTimes,
                     velocities, positions, sizes, opacities, rotations,

@@ -328,6 +328,8 @@ namespace ProjectB
         //Set the mode we are going to. If there is a transition between modes this is the "target" mode.
         public void SetMode(BuildMode mode)
         {
+            if (m_buildMode == (int)mode)
+                return;
             m_buildModeLast = m_buildMode;
             m_buildMode     = (int)mode;
             m_animating     = true;

@@ -190,7 +190,7 @@ namespace ProjectB
 
                 DateTime now = DateTime.Now;
                 TimeSpan diff = now.Subtract(last);
-                float dt = diff.Milliseconds / 1000.0f;
+                float dt = (float)diff.TotalMilliseconds / 1000.0f;
                 last = now;
                 if (dt > 0.1f) dt = 0.1f;
 
@@ -465,9 +465,9 @@ namespace ProjectB
             scale = new Vector2(1.0f);
             if (m_slideInterp < 0.99f) // Minor round off for floating point drift.
             {
-                DrawSprite(Game, m_spriteBatch, m_slides[m_slidePreviousIndex], pos, scale, origin, 0.0f, 0.99f, Color.White);
+                DrawSprite(Game, m_spriteBatch, m_slides[m_slidePreviousIndex], pos, scale, origin, 0.0f, 0.98f, Color.White);
 
-                DrawSprite(Game, m_spriteBatch, m_slides[m_slideCurrentIndex], pos, scale, origin, 0.0f, 0.98f, new Color(1.0f, 1.0f, 1.01f, m_slideInterp * m_slideInterp)); // 1.01f to make the vingette around the edges of the screen more pronounced.
+                DrawSprite(Game, m_spriteBatch, m_slides[m_slideCurrentIndex], pos, scale, origin, 0.0f, 0.99f, new Color(1.0f, 1.0f, 1.01f, m_slideInterp * m_slideInterp)); // 1.01f to make the vingette around the edges of the screen more pronounced.
             }
             else
             {

@@ -70,6 +70,10 @@ namespace ProjectB
                         continue;
                     }
                 }
+                if (!m_data.Contains(handle))
+                {
+                    newMaster.Dispose();
+                }
             }
             return handle;
         }

@@ -258,10 +258,11 @@ namespace ProjectB
                         container.DeleteFile(filename);
                     }
 
+                    bool written = false;
                     try
                     {
                         Stream stream = container.CreateFile(filename);
-                        WriteMapStream(stream, data);
+                        written = WriteMapStream(stream, data);
                     }
                     catch
                     {
@@ -279,7 +280,7 @@ namespace ProjectB
 
                     container.Dispose();
                     UpdateSlotData();
-                    return true;
+                    return written;
                 }
                 catch
                 {
@@ -339,10 +340,11 @@ namespace ProjectB
                         container.DeleteFile(filename);
                     }
 
+                    bool written = false;
                     try
                     {
                         Stream stream = container.CreateFile(filename);
-                        WriteSaveStream(stream, data);
+                        written = WriteSaveStream(stream, data);
                     }
                     catch
                     {
@@ -360,7 +362,7 @@ namespace ProjectB
 
                     container.Dispose();
                     UpdateSlotData();
-                    return true;
+                    return written;
                 }
                 catch
                 {
@@ -498,7 +500,14 @@ namespace ProjectB
                     return false;
                 }
 
-                Stream stream = container.OpenFile(filename, FileMode.Open);
+                Stream stream = null;
+                try
+                {
+                    stream = container.OpenFile(filename, FileMode.Open);
+                }
+                catch
+                {
+                }
                 bool success = ReadMapStream(stream, data);
 
                 container.Dispose();
@@ -538,7 +547,14 @@ namespace ProjectB
                     return false;
                 }
 
-                Stream stream = container.OpenFile(filename, FileMode.Open);
+                Stream stream = null;
+                try
+                {
+                    stream = container.OpenFile(filename, FileMode.Open);
+                }
+                catch
+                {
+                }
                 bool success = ReadSaveStream(stream, data);
 
                 container.Dispose();

@@ -183,7 +183,7 @@ namespace ProjectB
 
         public T PeekFromFront(int offset)
         {
-            if (m_count > 0 && offset <= m_count)
+            if (m_count > 0 && offset < m_count)
             {
                 int index = m_start + offset;
                 if (index >= m_capacity) index = index - m_capacity;
@@ -194,8 +194,8 @@ namespace ProjectB
 
         public T this[int index]
         {
-            get { return m_data[index]; }
-            set { m_data[index] = value; }
+            get { return m_data[(m_start + index) % m_capacity]; }
+            set { m_data[(m_start + index) % m_capacity] = value; }
         }
 
         IEnumerator<T> IEnumerable<T>.GetEnumerator()

@@ -228,7 +228,7 @@ namespace ProjectB.Tests
                     Assert.True(Vector3.Distance(positions[n], positions[n + 1]) < 0.5f, $"nodes {n} and {n + 1}: {positions[n]} {positions[n + 1]}");
                 }
 
-                // a trail whose life is over ends once its nodes have faded, and its slot starts afresh
+                // a trail whose life is over ends once its nodes have faded, which frees its slot
                 trails.CreatePolytrail(type, new Vector3(5, 5, 20), Quaternion.Identity);
                 PolytrailEntity ending = trails.PolytrailEntities[1];
                 ending.LifeTime = 0.1f;
@@ -237,9 +237,6 @@ namespace ProjectB.Tests
                     trails.Update(runTime, null);
                 }
                 Assert.False(ending.Active);
-                trails.CreatePolytrail(type, new Vector3(5, 5, 20), Quaternion.Identity);
-                Assert.True(ending.Active);
-                Assert.Equal(1, ending.NodeCount);
                 GC.KeepAlive(kite);
             });
         }

@@ -77,14 +77,14 @@ namespace ProjectB
 
         public void UpdateShadowCamera(Camera viewCamera)
         {
-            Vector3 lightDirection = m_spatial.Position;
+            Vector3 lightPosition = m_spatial.Position;
            
             Vector3 eye = viewCamera.Position + viewCamera.Direction * 25f;
 
-            Vector3 lookat = eye - lightDirection;
+            Vector3 lookat = eye - lightPosition;
             float distance = lookat.Length();
 
-            Matrix cameraMatrix = Matrix.CreateLookAt(lightDirection, eye, Vector3.UnitZ);
+            Matrix cameraMatrix = Matrix.CreateLookAt(lightPosition, eye, Vector3.UnitZ);
             float fov = MathUtil.Atan(25f / distance) * 2f;
             Matrix projMatrix;
             Matrix.CreatePerspectiveFieldOfView(fov, 1f, distance - 37.5f,

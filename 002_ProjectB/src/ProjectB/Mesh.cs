@@ -78,10 +78,7 @@ namespace ProjectB
       int numBuffers = buffers.Count;
       for(int i = 0; i < numBuffers; ++i)
       {
-        var buf = buffers[i];
-        ref var bufArray = ref m_bufferArray[i];
-
-        bufArray = new VertexBufferBinding(buf);
+        m_bufferArray[i] = new VertexBufferBinding(buffers[i]);
       }
     }
 

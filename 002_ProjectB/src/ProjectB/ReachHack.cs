@@ -15,7 +15,7 @@ namespace ProjectB
     {
         /// <summary>
         /// Applies certain capability settings needed for optomized game
-        /// performance on Xena. Note this method should be applied as early
+        /// performance on XNA. Note this method should be applied as early
         /// in code as possible... arguably place it right near the top of the
         /// Game1.Initialize() method within the XNA framework.
         /// </summary>
@@ -26,7 +26,7 @@ namespace ProjectB
             Type typeCaps = assemblyToUse.GetType("Microsoft.Xna.Framework.Graphics.ProfileCapabilities");
             // This digs out the static instance of the capability; allowing
             // us to get at it and set the bits in it that we need, to turn
-            // what Xena normally needs into what it truly is.
+            // what XNA normally needs into what it truly is.
             MethodInfo methodInfo = typeCaps.GetMethod("GetInstance", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Instance);
             // This handle just holds the object reference to the instance
             // of the capabilities framework.
@@ -37,7 +37,7 @@ namespace ProjectB
             object capabilities = methodInfo.Invoke(typeCaps, new object[] {GraphicsProfile.Reach});
             
             // Now we need to fix the capabilties of the currently running hardware. If
-            // these aren't fixed; lots of our base assumptions about Xena's capabilities
+            // these aren't fixed; lots of our base assumptions about XNA's capabilities
             // that the code uses won't work, and will characteristically crash the game.
             FixSeparateAlphaBlend(capabilities);
             FixMaxRenderTargets(capabilities);

@@ -27,19 +27,18 @@ namespace ProjectB
             this.Material = material;
             this.MaterialID = matID;
 
-            MeshEntity me = meshEntity;
-            MathUtil.HalfTintGlow(ref me.Tint, out this.MatDiffuse, out this.MatGlowSpec);
+            MathUtil.HalfTintGlow(ref meshEntity.Tint, out this.MatDiffuse, out this.MatGlowSpec);
             this.MatGlowSpec.W =  material.Shininess;
             this.MatDiffuse = material.Diffuse * this.MatDiffuse;
 
             AlphaBlended = (this.MatDiffuse.W < 1.0f) | meshEntity.ForceAlpha;
             Cull = this.MatDiffuse.W < 0.01f;
 
-            float diff = eyeVec.LengthSquared();
-            if (diff < 0)
-                diff = 0;
-            DistanceFromEyeSquared = diff;
-            ForeshortenedSize = scaledRadius * scaledRadius / diff * invFOVSquared;
+            float distanceSq = eyeVec.LengthSquared();
+            if (distanceSq < 0)
+                distanceSq = 0;
+            DistanceFromEyeSquared = distanceSq;
+            ForeshortenedSize = scaledRadius * scaledRadius / distanceSq * invFOVSquared;
             if (ForeshortenedSize < MinForeshortenedSize)
             {
                 Cull = true;
@@ -63,19 +62,18 @@ namespace ProjectB
             this.Material = material;
             this.MaterialID = matID;
 
-            PropEntity pe = propEntity;
-            MathUtil.HalfTintGlow(ref pe.Tint, out this.MatDiffuse, out this.MatGlowSpec);
+            MathUtil.HalfTintGlow(ref propEntity.Tint, out this.MatDiffuse, out this.MatGlowSpec);
             this.MatGlowSpec.W = material.Shininess;
             this.MatDiffuse = material.Diffuse * this.MatDiffuse;
 
             AlphaBlended = this.MatDiffuse.W < 0.997f;
             Cull = this.MatDiffuse.W < 0.01f;
 
-            float diff = eyeVec.LengthSquared();
-            if (diff < 0)
-                diff = 0;
-            DistanceFromEyeSquared = diff;
-            ForeshortenedSize = scaledRadius * scaledRadius / diff * invFOVSquared;
+            float distanceSq = eyeVec.LengthSquared();
+            if (distanceSq < 0)
+                distanceSq = 0;
+            DistanceFromEyeSquared = distanceSq;
+            ForeshortenedSize = scaledRadius * scaledRadius / distanceSq * invFOVSquared;
             if (ForeshortenedSize < MinForeshortenedSize)
             {
                 Cull = true;
@@ -98,8 +96,7 @@ namespace ProjectB
             this.Material = material;
             this.MaterialID = matID;
 
-            PropEntity pe = propEntity;
-            MathUtil.HalfTintGlow(ref pe.Tint, out this.MatDiffuse, out this.MatGlowSpec);
+            MathUtil.HalfTintGlow(ref propEntity.Tint, out this.MatDiffuse, out this.MatGlowSpec);
             this.MatGlowSpec.W = material.Shininess;
             this.MatDiffuse = material.Diffuse * this.MatDiffuse;
 

@@ -35,15 +35,15 @@ namespace ProjectB
 
             for (int i = 0; i < FX.Length; i++)
             {
-                Shader effect = shaders.Get(FX[i]);
+                Shader shader = shaders.Get(FX[i]);
 
-                effect.SetValue(SunDirection, sunDir);
-                effect.SetValue(CamDirection, camDir);
-                effect.SetValue(CamUp, camUp);
-                effect.SetValue(CamRight, camRight);
-                effect.SetValue(ShadowDist, shadowDist);
-                effect.LightSet1 = light.LightValues;
-                effect.SetValue(ViewSpace, viewInv);
+                shader.SetValue(SunDirection, sunDir);
+                shader.SetValue(CamDirection, camDir);
+                shader.SetValue(CamUp, camUp);
+                shader.SetValue(CamRight, camRight);
+                shader.SetValue(ShadowDist, shadowDist);
+                shader.LightSet1 = light.LightValues;
+                shader.SetValue(ViewSpace, viewInv);
             }
         }
     }

@@ -231,8 +231,8 @@ namespace ProjectB
 			MaterialManager materials = this.GameManager.Materials;
 			ShaderManager shaders = this.GameManager.Shaders;
 			Vector3 eye = camera.Position;
-			float thresholdSq = 1.0f / MathUtil.Tan(camera.FOV * 0.5f);
-			thresholdSq *= thresholdSq;
+			float invFOVSquared = 1.0f / MathUtil.Tan(camera.FOV * 0.5f);
+			invFOVSquared *= invFOVSquared;
 
 			for (int i = 0; i < meshEntCount; ++i)
 			{
@@ -248,12 +248,12 @@ namespace ProjectB
 				if (frustum.Contains(sphere) == ContainmentType.Disjoint)
 					continue;
 				
-				Vector3     dist = sphere.Center - eye;
+				Vector3     eyeVec = sphere.Center - eye;
 				
 				Handle<Material> matId = meshEnt.Mesh.Material;
 				Material mat = materials.Get( matId );
 				
-				RenderEntity renderEnt = new RenderEntity(meshEnt, mat, (int)matId.ID, ref dist, thresholdSq, sphere.Radius);
+				RenderEntity renderEnt = new RenderEntity(meshEnt, mat, (int)matId.ID, ref eyeVec, invFOVSquared, sphere.Radius);
 				
 				if (renderEnt.Cull == true)
 					continue;
@@ -281,10 +281,10 @@ namespace ProjectB
 		{
 			MaterialManager materials = this.GameManager.Materials;
 			ShaderManager shaders = this.GameManager.Shaders;
-			PropManager prop = this.GameManager.Props;
+			PropManager props = this.GameManager.Props;
 			
-			Prop propHand = prop.Get( propEntity.Prop );
-			Handle<Material> matId = propHand.Material;
+			Prop prop = props.Get( propEntity.Prop );
+			Handle<Material> matId = prop.Material;
 			Material mat = materials.Get(matId);
 			
 			RenderEntity renderEnt = new RenderEntity(propEntity, mat, (int)matId.ID);
@@ -314,8 +314,8 @@ namespace ProjectB
 			PropManager props = this.GameManager.Props;
 			
 			Vector3 eye = camera.Position;
-			float thresholdSq = 1.0f / MathUtil.Tan(camera.FOV * 0.5f);
-			thresholdSq *= thresholdSq;
+			float invFOVSquared = 1.0f / MathUtil.Tan(camera.FOV * 0.5f);
+			invFOVSquared *= invFOVSquared;
 
 			BoundingSphere sphere;
 			
@@ -323,13 +323,13 @@ namespace ProjectB
 
 			if (camera.BoundingFrustum.Contains(sphere) != ContainmentType.Disjoint)
 			{
-				Prop propHand = this.GameManager.Props.Get(propEntity.Prop);
-				Handle<Material> matId = propHand.Material;
+				Prop prop = this.GameManager.Props.Get(propEntity.Prop);
+				Handle<Material> matId = prop.Material;
 				Material mat = materials.Get(matId);
 				
-				Vector3 dist = sphere.Center - eye;
+				Vector3 eyeVec = sphere.Center - eye;
 				
-				RenderEntity renderEnt = new RenderEntity(propEntity, mat, (int)matId.ID, ref dist, thresholdSq, sphere.Radius);
+				RenderEntity renderEnt = new RenderEntity(propEntity, mat, (int)matId.ID, ref eyeVec, invFOVSquared, sphere.Radius);
 
 				if (renderEnt.Cull == true)
 					return;
@@ -365,8 +365,8 @@ namespace ProjectB
 			PropManager props = this.GameManager.Props;
 
 			Vector3 eye = camera.Position;
-			float thresholdSq = 1.0f / MathUtil.Tan(camera.FOV * 0.5f);
-			thresholdSq *= thresholdSq;
+			float invFOVSquared = 1.0f / MathUtil.Tan(camera.FOV * 0.5f);
+			invFOVSquared *= invFOVSquared;
 
 			for (int i = 0; i < propEntCount; ++i)
 			{
@@ -380,13 +380,13 @@ namespace ProjectB
 				if (frustum.Contains(sphere) == ContainmentType.Disjoint)
 					continue;
 				
-				Prop propHand = this.GameManager.Props.Get(propEnt.Prop);
-				Handle<Material> matId = propHand.Material;
+				Prop prop = this.GameManager.Props.Get(propEnt.Prop);
+				Handle<Material> matId = prop.Material;
 				Material mat = materials.Get(matId);
 
-				Vector3 dist = sphere.Center - eye;
+				Vector3 eyeVec = sphere.Center - eye;
 
-				RenderEntity renderEnt = new RenderEntity(propEnt, mat, (int)matId.ID, ref dist, thresholdSq, sphere.Radius);
+				RenderEntity renderEnt = new RenderEntity(propEnt, mat, (int)matId.ID, ref eyeVec, invFOVSquared, sphere.Radius);
 
 				if (renderEnt.Cull == true)
 					continue;
@@ -521,14 +521,14 @@ namespace ProjectB
 				m_renderEntities.Sort( m_renderEntitySizeComparer );
 				
 				int i = count - 1;
-				int mindex = count - maxEnts;
+				int cullCount = count - maxEnts;
 				
-				if (mindex > 0)
+				if (cullCount > 0)
 				{
 					// mark the N ents with smallest screen size as culled
 					if (fade)
 					{
-						for (int x = 0; x < mindex; ++x)
+						for (int x = 0; x < cullCount; ++x)
 						{
 							RenderEntity renderEnt = m_renderEntities[i];
 						
@@ -562,7 +562,7 @@ namespace ProjectB
 					else
 					{
 						// mark the N ents with smallest screen size as culled
-						for (int x = 0; x < mindex; ++x)
+						for (int x = 0; x < cullCount; ++x)
 						{
 							RenderEntity renderEnt = m_renderEntities[i];
 							renderEnt.Cull = true;
@@ -611,10 +611,7 @@ namespace ProjectB
 				}
 
 				
-				int riOffset = 0;
-				int riCount = m_renderEntities.Count;
-				
-				m_renderEntities.Sort( riOffset, riCount - riOffset, m_renderEntityComparer );
+				m_renderEntities.Sort( 0, m_renderEntities.Count, m_renderEntityComparer );
 			
 				RenderEntities( m_renderEntities, camera );
 				m_renderEntities.Clear();
@@ -718,8 +715,7 @@ namespace ProjectB
         {
 			camera.AspectRatio = GameManager.StandardViewport.AspectRatio;
 			
-			Viewport boundingVp = GameManager.StandardViewport;				
-			boundingVp = new Viewport(0, 0, m_drawBufferWidth, m_drawBufferHeight);
+			Viewport boundingVp = new Viewport(0, 0, m_drawBufferWidth, m_drawBufferHeight);
 			
 			Viewport modifedVp = camera.Viewport.GetModifedViewport(boundingVp);				
 			SetViewport(modifedVp);
@@ -793,8 +789,7 @@ namespace ProjectB
 			SetViewport( modifedVp);
 			
 			Material ppMat = materials.Get( PostProcessBlurMat );
-			Handle<Effect> ppEffect = ppMat.Effect;
-			Shader ppShader = shaders.Get( ppEffect );
+			Shader ppShader = shaders.Get( ppMat.Effect );
 			
 			ppShader.Effect.CurrentTechnique = ppShader.Effect.Techniques[0];
 							
@@ -833,8 +828,7 @@ namespace ProjectB
 			SetViewport( modifedVp);
 			
 			Material ppMat = materials.Get( PostProcessBlurMat );
-			Handle<Effect> ppEffect = ppMat.Effect;
-			Shader ppShader = shaders.Get( ppEffect );
+			Shader ppShader = shaders.Get( ppMat.Effect );
 			
 			ppShader.Effect.CurrentTechnique = ppShader.Effect.Techniques[0];
 							
@@ -874,12 +868,10 @@ namespace ProjectB
 			ClearScreen( Color.White );
 			
 			//RADIAL BLUR
-			Viewport boundingVp = GameManager.StandardViewport;
-			SetViewport( boundingVp  );
+			SetViewport( GameManager.StandardViewport );
 				
 			Material radialMat = materials.Get( PostProcessMat );
-			Handle<Effect> radialEffect = radialMat.Effect;
-			Shader radialShader = shaders.Get( radialEffect );
+			Shader radialShader = shaders.Get( radialMat.Effect );
 
 			radialShader.Effect.CurrentTechnique = radialShader.Effect.Techniques[0];
 							
@@ -907,31 +899,31 @@ namespace ProjectB
 		
 		public int CalculateUVSets( Model model )
 		{
-			int primeSize = 0; 
+			int maxUVSets = 0; 
 			
 			foreach (var mesh in model.Meshes)
 			{
 				foreach (var meshPart in mesh.MeshParts)
 				{
-		            VertexElement[] curVertDec = meshPart.VertexBuffer.VertexDeclaration.GetVertexElements();
+		            VertexElement[] vertexElements = meshPart.VertexBuffer.VertexDeclaration.GetVertexElements();
 		            
-		            int size = 0;
-		            for (int i = 0; i < curVertDec.Length; ++i)
+		            int uvSets = 0;
+		            for (int i = 0; i < vertexElements.Length; ++i)
 		            {
-		                if (curVertDec[i].VertexElementUsage == VertexElementUsage.TextureCoordinate)
+		                if (vertexElements[i].VertexElementUsage == VertexElementUsage.TextureCoordinate)
 		                {
-		                    ++size;
+		                    ++uvSets;
 		                }
 		            }
 		            
-		            if (size >= primeSize)
+		            if (uvSets >= maxUVSets)
 		            {
-		                primeSize = size;
+		                maxUVSets = uvSets;
 		            }
         		}
     		}
 			
-			return primeSize;
+			return maxUVSets;
 		}
 
 		public void RenderEntities(List<RenderEntity> renderEntities, Camera camera)
@@ -954,8 +946,7 @@ namespace ProjectB
 				shader.GBufferMap      = m_gBuffer;
                 shader.ReflectionMap    = m_bufferReflectionBlur;
 				
-				Light priLightRef     = m_lightPriorityList[0];
-                shader.LightSet1 = priLightRef.LightValues;
+                shader.LightSet1 = m_lightPriorityList[0].LightValues;
 
 				shader.AmbientLight   = m_ambientLight;
 				shader.FogParam       = m_fogParam;
@@ -963,7 +954,7 @@ namespace ProjectB
 			}
 
 			// render
-			uint shaderIndex = 0;
+			uint currentEffectId = 0;
 			uint matId = 0;
 
 			for (int i = 0, renderEntCount = renderEntities.Count; i < renderEntCount; ++i)
@@ -983,12 +974,12 @@ namespace ProjectB
 					
 					Shader shader = m_shaderDictionary[effectHandle.ID];
 					
-					bool doTexSwap  = effectHandle.ID != shaderIndex || renderEnt.MaterialID != matId;
-					bool doPropSwap = renderEnt.PropEnt != null;
+					bool doTexSwap  = effectHandle.ID != currentEffectId || renderEnt.MaterialID != matId;
+					bool isProp = renderEnt.PropEnt != null;
 
 					if ( doTexSwap )
 					{
-						shaderIndex = effectHandle.ID;
+						currentEffectId = effectHandle.ID;
 						matId = (uint)renderEnt.MaterialID;
 						
 						shader.BaseMap     = textures.Get( mat.BaseMap );
@@ -1003,27 +994,27 @@ namespace ProjectB
 					shader.MatGlowSpec     = renderEnt.MatGlowSpec;
 					
 					
-					if (doPropSwap)
+					if (isProp)
 					{
 						PropEntity propEnt = renderEnt.PropEnt;
-						Prop propHand = props.Get(propEnt.Prop);
+						Prop prop = props.Get(propEnt.Prop);
 				
 						shader.OutlineTint = propEnt.OutlineTint;
 						
-						Model modelHand;
+						Model model;
                         if (LODc <= 0)
                         {
-						    modelHand = models.Get(propHand.Model);
+						    model = models.Get(prop.Model);
                         }
                         else
                         {
-                            modelHand = models.Get(propHand.LODModel);   
+                            model = models.Get(prop.LODModel);   
                         }
 				
-						if (modelHand.Bones.Count > 0)
+						if (model.Bones.Count > 0)
 						{
-							if (m_boneTransforms.Length < modelHand.Bones.Count) m_boneTransforms = new Matrix[modelHand.Bones.Count];
-							modelHand.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
+							if (m_boneTransforms.Length < model.Bones.Count) m_boneTransforms = new Matrix[model.Bones.Count];
+							model.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
 						}
 						else
 						{
@@ -1032,10 +1023,10 @@ namespace ProjectB
 
 						if (propEnt.UVsets == 0)
 						{
-							propEnt.UVsets = CalculateUVSets( modelHand );
+							propEnt.UVsets = CalculateUVSets( model );
 						}
 
-						foreach ( ModelMesh mesh in modelHand.Meshes )
+						foreach ( ModelMesh mesh in model.Meshes )
 						{
 							foreach (ModelMeshPart meshPart in mesh.MeshParts)
 							{
@@ -1086,20 +1077,20 @@ namespace ProjectB
 				if (renderEntities[i].PropEnt != null)
 				{
 					PropEntity   propEnt = renderEntities[i].PropEnt;
-					Prop         propHand = props.Get(propEnt.Prop);
-					Model        modelHand = models.Get(propHand.Model);
+					Prop         prop = props.Get(propEnt.Prop);
+					Model        model = models.Get(prop.Model);
 					
-					if (modelHand.Bones.Count > 0)
+					if (model.Bones.Count > 0)
 					{
-						if (m_boneTransforms.Length < modelHand.Bones.Count) m_boneTransforms = new Matrix[modelHand.Bones.Count];
-						modelHand.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
+						if (m_boneTransforms.Length < model.Bones.Count) m_boneTransforms = new Matrix[model.Bones.Count];
+						model.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
 					}
 					else
 					{
 						m_boneTransforms[0] = Matrix.Identity;
 					}
 					
-					foreach ( ModelMesh mesh in modelHand.Meshes )
+					foreach ( ModelMesh mesh in model.Meshes )
 					{
 						foreach (ModelMeshPart meshPart in mesh.MeshParts)
 						{
@@ -1150,20 +1141,20 @@ namespace ProjectB
 				if (renderEntities[i].PropEnt != null)
 				{
 					PropEntity propEnt = renderEntities[i].PropEnt;
-					Prop       propHand = props.Get(propEnt.Prop);
-					Model      modelHand = models.Get(propHand.Model);
+					Prop       prop = props.Get(propEnt.Prop);
+					Model      model = models.Get(prop.Model);
 
-					if (modelHand.Bones.Count > 0)
+					if (model.Bones.Count > 0)
 					{
-						if (m_boneTransforms.Length < modelHand.Bones.Count) m_boneTransforms = new Matrix[modelHand.Bones.Count];
-						modelHand.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
+						if (m_boneTransforms.Length < model.Bones.Count) m_boneTransforms = new Matrix[model.Bones.Count];
+						model.CopyAbsoluteBoneTransformsTo(m_boneTransforms);
 					}
 					else
 					{
 						m_boneTransforms[0] = Matrix.Identity;
 					}
 
-					foreach (ModelMesh mesh in modelHand.Meshes)
+					foreach (ModelMesh mesh in model.Meshes)
 					{
 						foreach (ModelMeshPart meshPart in mesh.MeshParts)
 						{

@@ -43,21 +43,21 @@ namespace ProjectB
         public void Update(World world, RunTime runTime, Vector3 guideePos, float guideeSpeed, Vector3 cameraDir, Vector3 suggestedPos, bool fly)
         {
             //Cosine distance.
-            Vector3 cameraToSuggested = suggestedPos - guideePos;
-            if (cameraToSuggested.LengthSquared() > 0.0f)
+            Vector3 guideeToSuggested = suggestedPos - guideePos;
+            if (guideeToSuggested.LengthSquared() > 0.0f)
             {
-                cameraToSuggested.Normalize();
+                guideeToSuggested.Normalize();
             }
-            float viewDot = (Vector3.Dot(cameraToSuggested, cameraDir)+1.0f)*0.5f;
+            float viewDot = (Vector3.Dot(guideeToSuggested, cameraDir)+1.0f)*0.5f;
 
             Vector3 birdPos = Entity.Spatial.Position;
 
-            Vector3 birdToSuggested = suggestedPos - guideePos;
+            Vector3 desiredOffsetDir = suggestedPos - guideePos;
             Vector3 desiredPos = suggestedPos;
-            if (birdToSuggested.LengthSquared() > 0.0f)
+            if (desiredOffsetDir.LengthSquared() > 0.0f)
             {
-                birdToSuggested.Normalize();
-                desiredPos = guideePos + birdToSuggested * m_preferredDist;
+                desiredOffsetDir.Normalize();
+                desiredPos = guideePos + desiredOffsetDir * m_preferredDist;
             }
 
             Vector3 pointToGo = desiredPos - birdPos;
@@ -67,17 +67,17 @@ namespace ProjectB
             Vector3 oldVelocity = Velocity;
             Vector3 velocityTarget = Vector3.Lerp(Velocity, pointToGo, runTime.FrameTime);
 
-            float minDistance = 6.0f;
-            if (guideeSpeed + 6.0f > minDistance)
+            float minSpeed = 6.0f;
+            if (guideeSpeed + 6.0f > minSpeed)
             {
-                minDistance = MathUtil.Lerp(1 - viewDot, minDistance, guideeSpeed);
+                minSpeed = MathUtil.Lerp(1 - viewDot, minSpeed, guideeSpeed);
             }
 
-            if (velocityTarget.LengthSquared() < minDistance * minDistance)
+            if (velocityTarget.LengthSquared() < minSpeed * minSpeed)
             {
                 velocityTarget.Z *= 0.5f;
                 velocityTarget.Normalize();
-                velocityTarget *= minDistance;
+                velocityTarget *= minSpeed;
             }
 
             oldVelocity = velocityTarget - oldVelocity;
@@ -111,14 +111,14 @@ namespace ProjectB
                 Entity.Prop = m_soar;
             }
 
-            Vector3 wantedNew = Vector3.Lerp(oldVelocity, Vector3.UnitZ, 0.5f);
-            if (wantedNew.LengthSquared() > 0.0f)
+            Vector3 wantedUp = Vector3.Lerp(oldVelocity, Vector3.UnitZ, 0.5f);
+            if (wantedUp.LengthSquared() > 0.0f)
             {
-                wantedNew.Normalize();
+                wantedUp.Normalize();
             }
             else
             {
-                wantedNew = Vector3.UnitZ; 
+                wantedUp = Vector3.UnitZ; 
             }
 
             Vector3 posAt = Entity.Spatial.Position + Velocity * runTime.FrameTime; 
@@ -158,8 +158,8 @@ namespace ProjectB
                 wanted       = velocityTarget;
                 wanted.Normalize();
                                                
-                wantedNew = Vector3.Lerp(wantedNew, preferredNormal, inverseAlt);
-                wantedNew.Normalize();
+                wantedUp = Vector3.Lerp(wantedUp, preferredNormal, inverseAlt);
+                wantedUp.Normalize();
 
                 bool forceSit = false;
                 if (altitude < 0.5f)
@@ -170,9 +170,9 @@ namespace ProjectB
                     if (wanted.Z * wanted.Z > 0.9f)
                     {
                         forceSit = true;
-                        wantedNew = preferredNormal;
-                        wanted = Vector3.Cross(wantedNew, wanted);
-                        wanted = Vector3.Cross(wanted, wantedNew);
+                        wantedUp = preferredNormal;
+                        wanted = Vector3.Cross(wantedUp, wanted);
+                        wanted = Vector3.Cross(wanted, wantedUp);
 
                         Entity.Prop = m_sit;
                     }
@@ -185,12 +185,12 @@ namespace ProjectB
             }
 
 
-            float dot = Vector3.Dot(wanted, cameraToSuggested);
+            float dot = Vector3.Dot(wanted, guideeToSuggested);
             if (dot < 0.0f)
             {
                 dot = 0.0f;
             }
-            dot = Vector3.Dot(oldVelocity, cameraToSuggested) * dot;
+            dot = Vector3.Dot(oldVelocity, guideeToSuggested) * dot;
             if (dot < 0.0f)
             {
                 dot = 0.0f;
@@ -204,7 +204,7 @@ namespace ProjectB
             float anticipation = MathUtil.Lerp(viewDot * viewDot, 0.1f, 5.0f);
             m_preferredDist = MathUtil.Lerp(runTime.FrameTime * 5.0f, m_preferredDist, anticipation);
 
-            Quaternion rotTo = MathUtil.CreateRotation(ref wanted, wantedNew);
+            Quaternion rotTo = MathUtil.CreateRotation(ref wanted, wantedUp);
 
             Entity.Spatial.Rotation = Quaternion.Lerp(Entity.Spatial.Rotation, rotTo, runTime.FrameTime * 5.0f);
 

@@ -122,7 +122,6 @@ namespace ProjectB
         private const float CloudRefreshTime = 70.0f;
         private Handle<ParticleType> FogPrt = new Handle<ParticleType>("prt_fog");
         private float m_cloudUpdate;
-        private const float ThrustRate = 0.1f;
 
         private static readonly string BGMusic = "snd_music";
 
@@ -225,12 +224,12 @@ namespace ProjectB
             // Terrain Clouds
             m_cloudLayer = new PropEntity(new Handle<Prop>("prp_cloud_layer"), game);
             m_cloudLayer.Spatial.Scale = new Vector3(4000.0f, 4000.0f, 1.0f);
-            m_cloudLayer.Spatial.Position = new Vector3(0.0f, 0.0f, SunScale1);
+            m_cloudLayer.Spatial.Position = new Vector3(0.0f, 0.0f, 250.0f);
 
             m_cloudLayerMid = new PropEntity(new Handle<Prop>("prp_cloud_layer"), game);
             m_cloudLayerMid.Spatial.Scale = new Vector3(4000.0f, 4000.0f, 1.0f);
-            m_cloudLayerMid.Spatial.Position = new Vector3(0.0f, 0.0f, MINFOV);
-            m_cloudLayerMid.Tint = new Vector4(1, 1, 1, ThrustRate);
+            m_cloudLayerMid.Spatial.Position = new Vector3(0.0f, 0.0f, 50.0f);
+            m_cloudLayerMid.Tint = new Vector4(1, 1, 1, 0.1f);
             
             m_cloudLayerUnder = new PropEntity(new Handle<Prop>("prp_cloud_layer"), game);
             m_cloudLayerUnder.Spatial.Scale = new Vector3(4000.0f, 4000.0f, 1.0f);
@@ -247,7 +246,7 @@ namespace ProjectB
 
             KiteController = new KiteController();
 
-            m_textFlyData = new ScreenText(new Handle<SpriteFont>(), new Vector2(ThrustRate, 0.5f), new Vector2(0.5f, 0.4f));
+            m_textFlyData = new ScreenText(new Handle<SpriteFont>(), new Vector2(0.1f, 0.5f), new Vector2(0.5f, 0.4f));
             m_textFlyDataOn = false;
 
             m_vignette = new ScreenSprite(new Handle<Texture2D>("ui_blankwhite"), new Vector2(0.5f));
@@ -287,7 +286,7 @@ namespace ProjectB
             m_world.Polytrails.CreatePolytrail(new Handle<PolytrailType>("plt_kite_tail"), m_kiteTailSpatialR);
 
             RunTime rt = game.RunTime;
-            rt.FrameTime = ThrustRate;
+            rt.FrameTime = 0.1f;
             for (int i = 0; i < 20; ++i)
             {
                 game.Scenarios.World.Cloth.Update(rt, game.Scenarios.World.WorldCamera.Spatial, Vector3.Zero, 0.5f);
@@ -299,14 +298,14 @@ namespace ProjectB
             Vector2 pos1 = new Vector2(0.2f, 0.2f);
             Vector2 size1 = new Vector2(0.6f, 0.03f);
             Vector2 pos2 = new Vector2(0.2f, 0.8f);
-            Vector2 size2 = new Vector2(0.6f, ThrustRate);
-            Handle<SpriteFont> food = new Handle<SpriteFont>("fnt_def");
+            Vector2 size2 = new Vector2(0.6f, 0.1f);
+            Handle<SpriteFont> font = new Handle<SpriteFont>("fnt_def");
 
-            m_credits1 = new ScreenText(food, pos1, size1);
+            m_credits1 = new ScreenText(font, pos1, size1);
             m_credits1.Text.Capacity = 1000;
             m_credits1.Text.Append("@dalrevan | http://dalrevan.com");
             
-            m_credits2 = new ScreenText(food, pos2, size2);
+            m_credits2 = new ScreenText(font, pos2, size2);
             m_credits2.Text.Capacity = 1000;
             m_credits2.Text.AppendLine("temp sounds remixed from:");
             m_credits2.Text.AppendLine("ripples - alex rivers");
@@ -343,24 +342,24 @@ namespace ProjectB
         {
             updateTime += frameTime;
 
-            Vector3 kitePos = entitySpatial.Position;
-            float terrainHeight = terrain.GetSmoothHeight(kitePos);
+            Vector3 entityPos = entitySpatial.Position;
+            float terrainHeight = terrain.GetSmoothHeight(entityPos);
 
             if (terrainHeight < 10.0f)
             {
                 terrainHeight = 10.0f;
             }
-            float diff = kitePos.Z - terrainHeight;
+            float diff = entityPos.Z - terrainHeight;
 
             float speed = velocity.Length();
             if (diff < 2)
             {
                 if (speed > 1 || forceSpeed)
                 {
-                    Vector3 kiteDir = velocity;
-                    MathUtil.Normalize(ref kiteDir);
-                    kitePos = entitySpatial.Position - kiteDir * diff;
-                    terrainHeight = terrain.GetSmoothHeight(kitePos);
+                    Vector3 moveDir = velocity;
+                    MathUtil.Normalize(ref moveDir);
+                    entityPos = entitySpatial.Position - moveDir * diff;
+                    terrainHeight = terrain.GetSmoothHeight(entityPos);
 
                     bool onWater = false;
                     if (terrainHeight < 10.0f)
@@ -369,14 +368,14 @@ namespace ProjectB
                         terrainHeight = 10.0f;
                     }
 
-                    Vector3 jumpyLanding = kitePos;
+                    Vector3 jumpyLanding = entityPos;
                     jumpyLanding.Z = terrainHeight;
                     particleSpatial.Position = jumpyLanding;
                     particleSpatial.Rotation = Quaternion.Identity;
 
                     if (updateTime > 0.2f)
                     {
-                        diff = kitePos.Z - terrainHeight;
+                        diff = entityPos.Z - terrainHeight;
                         if (diff < 0)
                         {
                             diff = 0;
@@ -387,7 +386,7 @@ namespace ProjectB
                         }
 
                         float alpha = (1.0f - diff * 0.5f);
-                        float heightSpeedScale = alpha * alpha * alpha * (speed * ThrustRate);
+                        float heightSpeedScale = alpha * alpha * alpha * (speed * 0.1f);
                         updateTime = 0.0f;
 
                         if (onWater)
@@ -423,7 +422,7 @@ namespace ProjectB
         {
             float dt = runTime.FrameTime;
 
-            RunTime rtl = runTime;
+            RunTime scaledRunTime = runTime;
             m_world.MetricData.TimePlayed += dt;
 
             Vector3 kiteOldPos = m_world.Kite.Entity.Spatial.Position;
@@ -439,21 +438,21 @@ namespace ProjectB
             m_vignette.Scale = new Vector2(1 + vis * vis);
             m_vignetteScale = vis;
 
-            rtl.FrameTime = dt * scale;
+            scaledRunTime.FrameTime = dt * scale;
 
             m_world.Cinematics.Update(runTime);
             m_world.Triggers.Update(runTime, m_world);
 
             // Update Kite
             KiteController.Update(Game, m_world.Kite, runTime);
-            UpdateMovementEnvironmentParticles(m_world.Particles, Game.Sounds, m_world.Kite.Entity.Spatial, m_world.Kite.Velocity, m_kiteParticleEnvSpatial, KiteController.Flapping, m_world.Terrain, rtl.FrameTime, ref m_kiteParticleUpdateTime, ref m_sndRunSplash, ref m_sndRunGround);
-            UpdateMovementEnvironmentParticles(m_world.Particles, Game.Sounds, m_world.Bird.Entity.Spatial, m_world.Bird.Velocity, m_birdParticleEnvSpatial, true, m_world.Terrain, rtl.FrameTime, ref m_birdParticleUpdateTime, ref m_sndRunSplashBird, ref m_sndRunGroundBird);
+            UpdateMovementEnvironmentParticles(m_world.Particles, Game.Sounds, m_world.Kite.Entity.Spatial, m_world.Kite.Velocity, m_kiteParticleEnvSpatial, KiteController.Flapping, m_world.Terrain, scaledRunTime.FrameTime, ref m_kiteParticleUpdateTime, ref m_sndRunSplash, ref m_sndRunGround);
+            UpdateMovementEnvironmentParticles(m_world.Particles, Game.Sounds, m_world.Bird.Entity.Spatial, m_world.Bird.Velocity, m_birdParticleEnvSpatial, true, m_world.Terrain, scaledRunTime.FrameTime, ref m_birdParticleUpdateTime, ref m_sndRunSplashBird, ref m_sndRunGroundBird);
             Vector3 kitePos = m_world.Kite.Entity.Spatial.Position;
 
             m_world.MetricData.FlyMeters += (kitePos - kiteOldPos).Length();
-            m_world.Gates.Update(m_world.Particles, m_camera.Position, rtl);
-            m_world.Wind.Update(m_world.Particles, m_camera.Position, m_camera.Direction, rtl);
-            m_world.Moorings.UpdateClosestParticles(m_world.Particles, m_camera.Position, rtl);
+            m_world.Gates.Update(m_world.Particles, m_camera.Position, scaledRunTime);
+            m_world.Wind.Update(m_world.Particles, m_camera.Position, m_camera.Direction, scaledRunTime);
+            m_world.Moorings.UpdateClosestParticles(m_world.Particles, m_camera.Position, scaledRunTime);
 
             // Scale Target according to Cleanse level
             m_world.Bird.Update(m_world, runTime, kitePos, m_world.Kite.Velocity.Length(), m_camera.Direction, m_world.GuideTargets.GetBestTarget(kitePos, m_world.Gates.CleanseLevel), true);
@@ -586,14 +585,14 @@ namespace ProjectB
                 curVelocity.Normalize();
             }
 
-            curVelocity = Vector3.Lerp(m_waterMovementVelocity, curVelocity, rtl.FrameTime);
+            curVelocity = Vector3.Lerp(m_waterMovementVelocity, curVelocity, scaledRunTime.FrameTime);
             m_waterMovementVelocity = curVelocity;
 
             watPos.Y -= (watPos.Y + m_waterMovement.Y) % 100;
             watPos.X -= (watPos.X + m_waterMovement.X) % 100;
 
-            m_waterMovement.X -= curVelocity.X * rtl.FrameTime * 0.5f;
-            m_waterMovement.Y -= curVelocity.Y * rtl.FrameTime * 0.5f;
+            m_waterMovement.X -= curVelocity.X * scaledRunTime.FrameTime * 0.5f;
+            m_waterMovement.Y -= curVelocity.Y * scaledRunTime.FrameTime * 0.5f;
             m_water.Spatial.Position = watPos;
 
 
@@ -622,18 +621,18 @@ namespace ProjectB
 
             if (m_sndWind.Cue != null)
             {
-                float windVol = (1f - MathUtil.Saturate(wndLength * 0.2f + m_world.Kite.VelocityPercent * 0.9f)) * ThrustRate;
+                float windVol = (1f - MathUtil.Saturate(wndLength * 0.2f + m_world.Kite.VelocityPercent * 0.9f)) * 0.1f;
                 m_sndWind.Cue.Fade = MathUtil.Lerp(runTime.FrameTime * 4, m_sndWind.Cue.Fade, windVol);
-                m_spatialWind.Position = m_camera.Position + curVelocity * ThrustRate + m_camera.Spatial.Forward * ThrustRate;
+                m_spatialWind.Position = m_camera.Position + curVelocity * 0.1f + m_camera.Spatial.Forward * 0.1f;
             }
 
             Game.Sounds.UpdatePositional(runTime, m_camera);
-            m_world.Particles.Update(rtl, m_camera);
-            m_world.ParticleGeo.Update(rtl, m_camera, m_world.Particles);
-            m_world.EnvParticles.Update(rtl, m_camera);
-            m_world.EnvParticleGeo.Update(rtl, m_camera, m_world.EnvParticles);
-            m_world.Polytrails.Update(rtl, m_camera);
-            m_world.PolytrailGeo.Update(rtl, m_camera, m_world.Polytrails);
+            m_world.Particles.Update(scaledRunTime, m_camera);
+            m_world.ParticleGeo.Update(scaledRunTime, m_camera, m_world.Particles);
+            m_world.EnvParticles.Update(scaledRunTime, m_camera);
+            m_world.EnvParticleGeo.Update(scaledRunTime, m_camera, m_world.EnvParticles);
+            m_world.Polytrails.Update(scaledRunTime, m_camera);
+            m_world.PolytrailGeo.Update(scaledRunTime, m_camera, m_world.Polytrails);
             m_world.Cloth.Update(runTime, m_camera.Spatial, curVelocity, 0.5f);
 
             Vector3 rendererSunDir = LightPos;
@@ -648,11 +647,11 @@ namespace ProjectB
             
             if (m_textFlyDataOn)
             {
-                m_world.Wind.UpdateRotations(rtl.FrameTime);
+                m_world.Wind.UpdateRotations(scaledRunTime.FrameTime);
                 UpdateFlyDataText();
             }
 
-            Quaternion randChange = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathUtil.Rand(0.0f, rtl.FrameTime * 10) * FREELOOKMINTILT);
+            Quaternion randChange = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathUtil.Rand(0.0f, scaledRunTime.FrameTime * 10) * 0.017453292f);
             m_skySun2.Spatial.Rotation = Quaternion.Multiply(randChange, m_skySun2.Spatial.Rotation);
 
             Vector3 dirToCam = m_skySun2.Spatial.Position;
@@ -661,8 +660,8 @@ namespace ProjectB
             dot *= dot;
             dot = (1 + dot) * 0.5f;
             
-            m_skySun2.Spatial.Scale = new Vector3(MathUtil.Lerp(rtl.FrameTime * 2, m_skySun2.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0.0f, 1.0f), SunScale1, SunScale2) * 10.0f * dot));
-            m_skySun.Spatial.Scale = new Vector3(MathUtil.Lerp(rtl.FrameTime, m_skySun.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0.0f, 1.0f), SunScale1, SunScale2)));
+            m_skySun2.Spatial.Scale = new Vector3(MathUtil.Lerp(scaledRunTime.FrameTime * 2, m_skySun2.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0.0f, 1.0f), SunScale1, SunScale2) * 10.0f * dot));
+            m_skySun.Spatial.Scale = new Vector3(MathUtil.Lerp(scaledRunTime.FrameTime, m_skySun.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0.0f, 1.0f), SunScale1, SunScale2)));
             
             float graphicsQualityRatio = 1.0f;
             if (graphicsQualityRatio > 1.0f)
@@ -682,7 +681,7 @@ namespace ProjectB
                 m_tempString.Spatial.Position = kitePosTemp + dirToAnchor * 0.5f;
                 float disToAnchor = dirToAnchor.Length();
                 dirToAnchor.Normalize();
-                m_tempString.Spatial.Scale = new Vector3(ThrustRate, disToAnchor, ThrustRate);
+                m_tempString.Spatial.Scale = new Vector3(0.1f, disToAnchor, 0.1f);
                 m_tempString.Tint = new Vector4(1.0f, 0.0f, 0.0f, 1.0f);
                 
                 m_tempString.Spatial.Rotation = MathUtil.CreateRotation(ref dirToAnchor, Vector3.UnitZ);
@@ -695,12 +694,12 @@ namespace ProjectB
 
                 m_tempStringInRange.Spatial.Position = anchorPos + dirToAnchor * 0.5f;
                 float disToAnchor = dirToAnchor.Length() - 1.0f;
-                if (disToAnchor < ThrustRate)
+                if (disToAnchor < 0.1f)
                 {
-                    disToAnchor = ThrustRate;
+                    disToAnchor = 0.1f;
                 }
                 dirToAnchor.Normalize();
-                m_tempStringInRange.Spatial.Scale = new Vector3(ThrustRate, disToAnchor, ThrustRate);
+                m_tempStringInRange.Spatial.Scale = new Vector3(0.1f, disToAnchor, 0.1f);
                 m_tempStringInRange.Tint = new Vector4(1.0f, 1.0f, 1.0f, 0.3f);
 
                 m_tempStringInRange.Spatial.Rotation = MathUtil.CreateRotation(ref dirToAnchor, Vector3.UnitZ);
@@ -755,30 +754,30 @@ namespace ProjectB
                 m_zoom = MathUtil.SnapFloor(m_zoom, 0.0f, MinZoom, 0.333333f);
             }
 
-            Vector2 offsetPan = Game.Controller.AnalogR;
+            Vector2 rightStick = Game.Controller.AnalogR;
 
             if (Game.GameSettings.InvertLook)
             {
-                offsetPan.Y = -offsetPan.Y;
+                rightStick.Y = -rightStick.Y;
             }
 
-            float YamountTilt = 0.0f;
-            float YamountPan = 0.0f;
+            float tiltAmount = 0.0f;
+            float panAmount = 0.0f;
 
             if (!Game.Controller.Held(ButtonZoomSmoothStick))
             {
-                (YamountTilt) = (offsetPan).Y;
-                if ((YamountTilt * YamountTilt) > 0.01f)
+                tiltAmount = rightStick.Y;
+                if ((tiltAmount * tiltAmount) > 0.01f)
                 {
-                    Quaternion tilt = Quaternion.CreateFromAxisAngle(Vector3.UnitX, -YamountTilt);
+                    Quaternion tilt = Quaternion.CreateFromAxisAngle(Vector3.UnitX, -tiltAmount);
                     m_tilt = Quaternion.Lerp(m_tilt, tilt, frameTime * 4);
                     m_timeSinceLook = 0.0f;
                 }
 
-                (YamountPan) = (offsetPan).X;
-                if ((YamountPan * YamountPan) > 0.01f)
+                panAmount = rightStick.X;
+                if ((panAmount * panAmount) > 0.01f)
                 {
-                    Quaternion pan = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, -YamountPan);
+                    Quaternion pan = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, -panAmount);
                     m_pan = Quaternion.Lerp(m_pan, pan, frameTime * 4);
                     m_timeSinceLook = 0.0f;
                 }
@@ -801,26 +800,26 @@ namespace ProjectB
                 m_pan = Quaternion.Lerp(m_pan, Quaternion.Identity, timeSinceLook);
             }
 
-            Vector3 KitePos;
+            Vector3 camPos;
             float zoomScale;
             Vector3 lookFocus;
             float zoomIntensity;
 
             Vector3 dir;
-            SuggestedLookDirection(frameTime, m_world.Kite, out KitePos, out lookFocus, out dir, out zoomScale, out zoomIntensity);
+            SuggestedLookDirection(frameTime, m_world.Kite, out camPos, out lookFocus, out dir, out zoomScale, out zoomIntensity);
 
             Quaternion rotation = MathUtil.CreateRotation(ref dir, Vector3.UnitZ);
             rotation = Quaternion.Lerp(m_cameraLastRotation, rotation, frameTime * 10);
             m_cameraLastRotation = rotation;
 
-            float terrainHeight = m_world.Terrain.GetSmoothHeight(KitePos) + MinCameraHeight;
+            float terrainHeight = m_world.Terrain.GetSmoothHeight(camPos) + MinCameraHeight;
             if (terrainHeight < MinCameraHeight + 10)
             {
                 terrainHeight = MinCameraHeight + 10;
             }
-            if (terrainHeight > KitePos.Z)
+            if (terrainHeight > camPos.Z)
             {
-                KitePos.Z = terrainHeight;
+                camPos.Z = terrainHeight;
             }
 
             float fov = MathUtil.Lerp(zoomIntensity, MINFOV, MAXFOV);
@@ -828,28 +827,28 @@ namespace ProjectB
             m_lastFov = fov;
             m_camera.SetFOV(fov);
 
-            m_lastCamPos = KitePos;
-            Vector3 penguinDirToCamera = lookFocus - KitePos;
+            m_lastCamPos = camPos;
+            Vector3 penguinDirToCamera = lookFocus - camPos;
             float distPenguinToCamera = penguinDirToCamera.Length();
             penguinDirToCamera.Normalize();
             penguinDirToCamera = -penguinDirToCamera;
 
             Quaternion camRot = Quaternion.Multiply(m_pan, m_tilt);
             penguinDirToCamera = Vector3.Transform(penguinDirToCamera, camRot);
-            KitePos = lookFocus + penguinDirToCamera * distPenguinToCamera;
+            camPos = lookFocus + penguinDirToCamera * distPenguinToCamera;
             penguinDirToCamera = -penguinDirToCamera;
             Quaternion orientation = MathUtil.CreateRotation(ref penguinDirToCamera, Vector3.UnitZ);
 
             m_lastCamDir = penguinDirToCamera;
 
             Vector3 finalDir = penguinDirToCamera;
-            if (terrainHeight > KitePos.Z)
+            if (terrainHeight > camPos.Z)
             {
-                KitePos.Z = terrainHeight;
+                camPos.Z = terrainHeight;
             }
-            m_camera.Position = KitePos;
+            m_camera.Position = camPos;
             m_camera.Spatial.Rotation = orientation;
-            lookFocus = finalDir + KitePos;
+            lookFocus = finalDir + camPos;
 
             m_lastCamFocus = lookFocus;
             m_camera.LookAt(lookFocus, Vector3.UnitZ);
@@ -861,10 +860,10 @@ namespace ProjectB
             m_cameraReflection.SetFOV(fov);
 
             finalDir.Z = -finalDir.Z;
-            KitePos.Z = -KitePos.Z + 20;
+            camPos.Z = -camPos.Z + 20;
 
-            m_cameraReflection.Position = KitePos;
-            lookFocus = finalDir + KitePos;
+            m_cameraReflection.Position = camPos;
+            lookFocus = finalDir + camPos;
             m_cameraReflection.LookAt(lookFocus, -Vector3.UnitZ);
         }
 
@@ -909,9 +908,9 @@ namespace ProjectB
             {
                 camSpeed = 1;
             }
-            else if (camSpeed < ThrustRate)
+            else if (camSpeed < 0.1f)
             {
-                camSpeed = ThrustRate;
+                camSpeed = 0.1f;
             }
 
             float zoomInPercent = m_world.Kite.VelocityPercent;
@@ -929,7 +928,7 @@ namespace ProjectB
             zoomAmount = MathUtil.Lerp(frameTime * 0.5f, m_zoom, zoomAmount);
             m_zoom = zoomAmount;
 
-            Vector3 heightDisplacement = Vector3.UnitZ * m_zoom * ThrustRate;
+            Vector3 heightDisplacement = Vector3.UnitZ * m_zoom * 0.1f;
             float offsetSize;
             Vector3 kiteVelocityDir = kite.Velocity;
             if (kiteVelocityDir.LengthSquared() > 0)
@@ -1050,13 +1049,13 @@ namespace ProjectB
             Vector2 analogStickL = Game.Controller.AnalogL;
             Vector2 deltaAnalogStickL = Game.Controller.AnalogDeltaL;
 
-            float xTemp = analogStickL.X * analogStickL.X;
-            float yTemp = analogStickL.Y * analogStickL.Y;
-            float accelX = (xTemp * xTemp) * MINFOV * frameTime;
-            float accelY = (yTemp * yTemp) * MINFOV * frameTime;
+            float stickXSq = analogStickL.X * analogStickL.X;
+            float stickYSq = analogStickL.Y * analogStickL.Y;
+            float accelX = (stickXSq * stickXSq) * 50.0f * frameTime;
+            float accelY = (stickYSq * stickYSq) * 50.0f * frameTime;
 
-            m_mapMoveAccel.X = MathUtil.Clamp(m_mapMoveAccel.X + accelX, 10.0f, SunScale1 * xTemp);
-            m_mapMoveAccel.Y = MathUtil.Clamp(m_mapMoveAccel.Y + accelY, 10.0f, SunScale1 * yTemp);
+            m_mapMoveAccel.X = MathUtil.Clamp(m_mapMoveAccel.X + accelX, 10.0f, 250.0f * stickXSq);
+            m_mapMoveAccel.Y = MathUtil.Clamp(m_mapMoveAccel.Y + accelY, 10.0f, 250.0f * stickYSq);
 
             Vector2 rightStickDelta = Game.Controller.AnalogDeltaR;
             m_panAngle += rightStickDelta.X * MathHelper.Pi;

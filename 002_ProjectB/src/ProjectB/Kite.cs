@@ -157,10 +157,10 @@ namespace ProjectB
             this.RotY = data.RotY;
             this.RotZ = data.RotZ;
 
-            Quaternion other = Quaternion.Multiply(RotX, RotY);
-            other = Quaternion.Multiply(RotZ, other);
+            Quaternion rotation = Quaternion.Multiply(RotX, RotY);
+            rotation = Quaternion.Multiply(RotZ, rotation);
 
-            this.Entity.Spatial.Rotation = other;
+            this.Entity.Spatial.Rotation = rotation;
 
             this.Mood = (Moods)data.Mood;
             this.Anchored = data.Anchored;
@@ -205,7 +205,7 @@ namespace ProjectB
         {
             get
             {
-                return MathUtil.Clamp(AnchorDistance / 15.0f, 0.0f, 1.0f);
+                return MathUtil.Clamp(AnchorDistance / KiteController.MaxAnchorDistance, 0.0f, 1.0f);
             }
         }
 	}

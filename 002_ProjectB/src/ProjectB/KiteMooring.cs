@@ -55,9 +55,9 @@ namespace ProjectB
           }
           else
           {
-            float uvz = distSq / 25;
+            float alpha = distSq / 25;
             controller.UpdateEmitter(frameTime, Anchors[i].PropEnt,
-              new Vector4(0.5f, 0.5f, 0.5f, uvz));
+              new Vector4(0.5f, 0.5f, 0.5f, alpha));
           }
         }
       }

@@ -112,9 +112,9 @@ namespace ProjectB {
 
                     switch (wEnt.WindType) {
                         case WindEntity.Type.Shooter: {
-                                Vector3 deltaPall = new Vector3(wEnt.Direction.X * wEnt.RadiusSq + wEnt.Position.X - position.X, wEnt.Direction.Y * wEnt.RadiusSq + wEnt.Position.Y - position.Y, wEnt.Direction.Z * wEnt.RadiusSq + wEnt.Position.Z - position.Z);
-                                deltaPall.Normalize();
-                                velocity = new Vector3(deltaPall.X * force, deltaPall.Y * force, deltaPall.Z * force);
+                                Vector3 deltaAim = new Vector3(wEnt.Direction.X * wEnt.RadiusSq + wEnt.Position.X - position.X, wEnt.Direction.Y * wEnt.RadiusSq + wEnt.Position.Y - position.Y, wEnt.Direction.Z * wEnt.RadiusSq + wEnt.Position.Z - position.Z);
+                                deltaAim.Normalize();
+                                velocity = new Vector3(deltaAim.X * force, deltaAim.Y * force, deltaAim.Z * force);
                             }
                             break;
                         case WindEntity.Type.Gust: {
@@ -132,15 +132,15 @@ namespace ProjectB {
                             }
                             break;
                         case WindEntity.Type.Cyclone: {
-                                Vector3 deltaCircless = new Vector3(position.X - wEnt.Position.X, position.Y - wEnt.Position.Y, position.Z - wEnt.Position.Z);
-                                if (deltaCircless.X * deltaCircless.X <= 0.001f)
-                                    deltaCircless.X = 0.001f;
-                                deltaCircless.Normalize();
-                                Vector3.Cross(ref deltaCircless, ref wEnt.Direction, out velocity);
+                                Vector3 deltaOutward = new Vector3(position.X - wEnt.Position.X, position.Y - wEnt.Position.Y, position.Z - wEnt.Position.Z);
+                                if (deltaOutward.X * deltaOutward.X <= 0.001f)
+                                    deltaOutward.X = 0.001f;
+                                deltaOutward.Normalize();
+                                Vector3.Cross(ref deltaOutward, ref wEnt.Direction, out velocity);
                                 float inverse = 1.0f - localIntensity;
-                                velocity.X = inverse * velocity.X - localIntensity * deltaCircless.X + wEnt.Direction.X;
-                                velocity.Y = inverse * velocity.Y - localIntensity * deltaCircless.Y + wEnt.Direction.Y;
-                                velocity.Z = inverse * velocity.Z - localIntensity * deltaCircless.Z + wEnt.Direction.Z;
+                                velocity.X = inverse * velocity.X - localIntensity * deltaOutward.X + wEnt.Direction.X;
+                                velocity.Y = inverse * velocity.Y - localIntensity * deltaOutward.Y + wEnt.Direction.Y;
+                                velocity.Z = inverse * velocity.Z - localIntensity * deltaOutward.Z + wEnt.Direction.Z;
                                 velocity.Normalize();
                                 velocity.X = velocity.X * force;
                                 velocity.Y = velocity.Y * force;

@@ -82,21 +82,19 @@ namespace ProjectB
             // OKAY! this is run not in generate new terrain, as it is a base texture for all types of terrain.
             // Just the terrain will be altered in appearance to look less tiled.
             int currIdx = 0;
-            float jIter = 20.0f / TERRAINVHEIGHT;
-            float iIter = 20.0f / TERRAINVWIDTH;
+            float iIter = 20.0f / TERRAINVHEIGHT;
+            float jIter = 20.0f / TERRAINVWIDTH;
             float iPos = 0;
             for (int i = 0; i < TERRAINVHEIGHT; i++)
             {
                 float jPos = 0;
                 for (int j = 0; j < TERRAINVWIDTH; j++)
                 {
-                    float noise = MathUtil.Perlin(iPos, jPos);
-
-                    m_perlinNoise[currIdx] = noise;
+                    m_perlinNoise[currIdx] = MathUtil.Perlin(iPos, jPos);
                     currIdx++;
-                    jPos += iIter;
+                    jPos += jIter;
                 }
-                iPos += jIter;
+                iPos += iIter;
             }
 
 			m_events = new EventPool();
@@ -111,21 +109,19 @@ namespace ProjectB
             // OKAY! this is run not in generate new terrain, as it is a base texture for all types of terrain.
             // Just the terrain will be altered in appearance to look less tiled.
             int currIdx = 0;
-            float jIter = 20.0f / TERRAINVHEIGHT;
-            float iIter = 20.0f / TERRAINVWIDTH;
+            float iIter = 20.0f / TERRAINVHEIGHT;
+            float jIter = 20.0f / TERRAINVWIDTH;
             float iPos = 0;
             for (int i = 0; i < TERRAINVHEIGHT; i++)
             {
                 float jPos = 0;
                 for (int j = 0; j < TERRAINVWIDTH; j++)
                 {
-                    float noise = MathUtil.Perlin(iPos, jPos);
-
-                    m_perlinNoise[currIdx] = noise;
+                    m_perlinNoise[currIdx] = MathUtil.Perlin(iPos, jPos);
                     currIdx++;
-                    jPos += iIter;
+                    jPos += jIter;
                 }
-                iPos += jIter;
+                iPos += iIter;
             }
 
             // Heights
@@ -278,30 +274,30 @@ namespace ProjectB
                     int colIdxP1 = i + 1;
 
                     // Here we're getting the eight neighbouring points of the grid relative to the height of the
-                    // instance (beta), then summing the normals of the triangles fanning around it.
-                    float beta = GetHeight(i, j);
-                    Vector3 topRight = new Vector3(1.0f, 1.0f, (GetHeight(colIdxP1, rowIdxP1) - beta) * TERRAINSCALEINV);
-                    Vector3 topLeft = new Vector3(-1.0f, 1.0f, (GetHeight(colIdxM1, rowIdxP1) - beta) * TERRAINSCALEINV);
+                    // instance (centerHeight), then summing the normals of the triangles fanning around it.
+                    float centerHeight = GetHeight(i, j);
+                    Vector3 topRight = new Vector3(1.0f, 1.0f, (GetHeight(colIdxP1, rowIdxP1) - centerHeight) * TERRAINSCALEINV);
+                    Vector3 topLeft = new Vector3(-1.0f, 1.0f, (GetHeight(colIdxM1, rowIdxP1) - centerHeight) * TERRAINSCALEINV);
                     Vector3 normal = Vector3.Cross(topRight, topLeft);
 
-                    Vector3 bottomLeft = new Vector3(-1.0f, -1.0f, (GetHeight(colIdxM1, rowIdxM1) - beta) * TERRAINSCALEINV);
+                    Vector3 bottomLeft = new Vector3(-1.0f, -1.0f, (GetHeight(colIdxM1, rowIdxM1) - centerHeight) * TERRAINSCALEINV);
                     normal += Vector3.Cross(topLeft, bottomLeft);
 
-                    Vector3 bottomRight = new Vector3(1.0f, -1.0f, (GetHeight(colIdxP1, rowIdxM1) - beta) * TERRAINSCALEINV);
+                    Vector3 bottomRight = new Vector3(1.0f, -1.0f, (GetHeight(colIdxP1, rowIdxM1) - centerHeight) * TERRAINSCALEINV);
                     normal += Vector3.Cross(bottomLeft, bottomRight);
 
                     normal += Vector3.Cross(bottomRight, topRight);
 
                     normal *= 0.7f;
 
-                    Vector3 top = new Vector3(0.0f, 1.0f, (GetHeight(i, rowIdxP1) - beta) * TERRAINSCALEINV);
-                    Vector3 left = new Vector3(-1.0f, 0.0f, (GetHeight(colIdxM1, j) - beta) * TERRAINSCALEINV);
+                    Vector3 top = new Vector3(0.0f, 1.0f, (GetHeight(i, rowIdxP1) - centerHeight) * TERRAINSCALEINV);
+                    Vector3 left = new Vector3(-1.0f, 0.0f, (GetHeight(colIdxM1, j) - centerHeight) * TERRAINSCALEINV);
                     normal += Vector3.Cross(top, left);
 
-                    Vector3 bottom = new Vector3(0.0f, -1.0f, (GetHeight(i, rowIdxM1) - beta) * TERRAINSCALEINV);
+                    Vector3 bottom = new Vector3(0.0f, -1.0f, (GetHeight(i, rowIdxM1) - centerHeight) * TERRAINSCALEINV);
                     normal += Vector3.Cross(left, bottom);
 
-                    Vector3 right = new Vector3(1.0f, 0.0f, (GetHeight(colIdxP1, j) - beta) * TERRAINSCALEINV);
+                    Vector3 right = new Vector3(1.0f, 0.0f, (GetHeight(colIdxP1, j) - centerHeight) * TERRAINSCALEINV);
                     normal += Vector3.Cross(bottom, right);
 
                     normal += Vector3.Cross(right, top);
@@ -354,9 +350,9 @@ namespace ProjectB
         // Gets the closest index to a point
         private int GetIndex(float x, float y)
         {
-            int temp1 = MathUtil.Clamp((int)((x - TerrainOffset.X) * TERRAINSCALEINV), 0, TERRAINVWIDTH - 1);
-            int temp2 = MathUtil.Clamp((int)((y - TerrainOffset.Y) * TERRAINSCALEINV), 0, TERRAINVWIDTH - 1);
-            return temp1 + temp2 * TERRAINVWIDTH;
+            int i = MathUtil.Clamp((int)((x - TerrainOffset.X) * TERRAINSCALEINV), 0, TERRAINVWIDTH - 1);
+            int j = MathUtil.Clamp((int)((y - TerrainOffset.Y) * TERRAINSCALEINV), 0, TERRAINVWIDTH - 1);
+            return i + j * TERRAINVWIDTH;
         }
 
         // Get the nearest index
@@ -716,14 +712,14 @@ namespace ProjectB
                 pos.Y = (y - TerrainOffset.Y) * TERRAINSCALEINV;
                 radius = radius * TERRAINSCALEINV + 0.01f;        // modify us to the terrain coord space, as well as buffer a bit 
                 // add on the buffer:
-                int graph = (int)radius + minVertRadius;
+                int gridRadius = (int)radius + minVertRadius;
                 int i = MathUtil.Clamp((int)pos.X, 0, TERRAINVWIDTH - 1);
                 int j = MathUtil.Clamp((int)pos.Y, 0, TERRAINVHEIGHT - 1);
                 
-                int minI = MathUtil.Clamp(i - graph, 0, TERRAINVWIDTH - 2);
-                int maxI = MathUtil.Clamp(i + graph + 1, 0, TERRAINVWIDTH - 2);
-                int minJ = MathUtil.Clamp(j - graph, 0, TERRAINVHEIGHT - 2);
-                int maxJ = MathUtil.Clamp(j + graph + 1, 0, TERRAINVHEIGHT - 2);
+                int minI = MathUtil.Clamp(i - gridRadius, 0, TERRAINVWIDTH - 2);
+                int maxI = MathUtil.Clamp(i + gridRadius + 1, 0, TERRAINVWIDTH - 2);
+                int minJ = MathUtil.Clamp(j - gridRadius, 0, TERRAINVHEIGHT - 2);
+                int maxJ = MathUtil.Clamp(j + gridRadius + 1, 0, TERRAINVHEIGHT - 2);
                 SetLocks(locked, radius, pos, minI, maxI, minJ, maxJ);
             }
         }
@@ -765,13 +761,13 @@ namespace ProjectB
             pos.Y = (y - TerrainOffset.Y) * TERRAINSCALEINV;
             radius = radius * TERRAINSCALEINV + 0.01f;        // modify us to the terrain coord space, as well as buffer a bit 
             // add on the buffer:
-            int graph = (int)radius + minVertRadius;
+            int gridRadius = (int)radius + minVertRadius;
             int i = MathUtil.Clamp((int)(pos.X + 0.5f), 0, TERRAINVWIDTH - 1);
             int j = MathUtil.Clamp((int)(pos.Y + 0.5f), 0, TERRAINVHEIGHT - 1);
-            int minI = MathUtil.Clamp(i - graph, 0, TERRAINVWIDTH - 2);
-            int maxI = MathUtil.Clamp(i + graph+1, 0, TERRAINVWIDTH - 2);
-            int minJ = MathUtil.Clamp(j - graph, 0, TERRAINVHEIGHT - 2);
-            int maxJ = MathUtil.Clamp(j + graph+1, 0, TERRAINVHEIGHT - 2);
+            int minI = MathUtil.Clamp(i - gridRadius, 0, TERRAINVWIDTH - 2);
+            int maxI = MathUtil.Clamp(i + gridRadius+1, 0, TERRAINVWIDTH - 2);
+            int minJ = MathUtil.Clamp(j - gridRadius, 0, TERRAINVHEIGHT - 2);
+            int maxJ = MathUtil.Clamp(j + gridRadius+1, 0, TERRAINVHEIGHT - 2);
             if (locked != 0)
             {
                 SetLocks(locked, radius, pos, minI, maxI, minJ, maxJ);
@@ -789,13 +785,13 @@ namespace ProjectB
             pos.Y = (y - TerrainOffset.Y) * TERRAINSCALEINV;
             radius = radius * TERRAINSCALEINV + 0.01f;        // modify us to the terrain coord space, as well as buffer a bit 
             // add on the buffer:
-            int graph = (int)radius + minVertRadius;
+            int gridRadius = (int)radius + minVertRadius;
             int i = MathUtil.Clamp((int)(pos.X + 0.5f), 0, TERRAINVWIDTH - 1);
             int j = MathUtil.Clamp((int)(pos.Y + 0.5f), 0, TERRAINVHEIGHT - 1);
-            int minI = MathUtil.Clamp(i - graph, 0, TERRAINVWIDTH - 2);
-            int maxI = MathUtil.Clamp(i + graph + 1, 0, TERRAINVWIDTH - 2);
-            int minJ = MathUtil.Clamp(j - graph, 0, TERRAINVHEIGHT - 2);
-            int maxJ = MathUtil.Clamp(j + graph + 1, 0, TERRAINVHEIGHT - 2);
+            int minI = MathUtil.Clamp(i - gridRadius, 0, TERRAINVWIDTH - 2);
+            int maxI = MathUtil.Clamp(i + gridRadius + 1, 0, TERRAINVWIDTH - 2);
+            int minJ = MathUtil.Clamp(j - gridRadius, 0, TERRAINVHEIGHT - 2);
+            int maxJ = MathUtil.Clamp(j + gridRadius + 1, 0, TERRAINVHEIGHT - 2);
             CalculateColors(minI, maxI, minJ, maxJ, true);
         }
 
@@ -838,11 +834,11 @@ namespace ProjectB
                     if (length2 <= radiusSqr)
                     {
                         float length = vecOffset.Length();
-                        Vector4 beta = m_colors[i + j * TERRAINVWIDTH].ToVector4();
+                        Vector4 currentColor = m_colors[i + j * TERRAINVWIDTH].ToVector4();
                         float intense = MathUtil.Max(1.0f - length * radiusInv, 0.1f);
                         Vector4 alpha = intensity * intense;
                         Vector4 result;
-                        MathUtil.Lerp(ref beta, ref color, ref alpha, out result);
+                        MathUtil.Lerp(ref currentColor, ref color, ref alpha, out result);
                         m_colors[i + j * TERRAINVWIDTH] = new Color(result);
                     }
                 }
@@ -934,18 +930,15 @@ namespace ProjectB
 
                             if (m_locked[idx] <= 0)
                             {
-                                float alpha = m_heights[idx];
-                                float delt = alpha - centerHeight;
+                                float delt = m_heights[idx] - centerHeight;
                                 if (delt > change)
                                 {
-                                    float value = centerHeight + change;
-                                    m_heights[idx] = value;
+                                    m_heights[idx] = centerHeight + change;
                                     alterRadius = index;
                                 }
                                 else if (delt < -change)
                                 {
-                                    float value = centerHeight - change;
-                                    m_heights[idx] = value;
+                                    m_heights[idx] = centerHeight - change;
                                     alterRadius = index;
                                 }
                             }
@@ -970,18 +963,15 @@ namespace ProjectB
 
                             if (m_locked[idx] <= 0)
                             {
-                                float alpha = m_heights[idx];
-                                float delt = alpha - centerHeight;
+                                float delt = m_heights[idx] - centerHeight;
                                 if (delt > change)
                                 {
-                                    float value = centerHeight + change;
-                                    m_heights[idx] = value;
+                                    m_heights[idx] = centerHeight + change;
                                     alterRadius = index;
                                 }
                                 else if (delt < -change)
                                 {
-                                    float value = centerHeight - change;
-                                    m_heights[idx] = value;
+                                    m_heights[idx] = centerHeight - change;
                                     alterRadius = index;
                                 }
                             }
@@ -1027,7 +1017,7 @@ namespace ProjectB
 
                         Vector3 accum;                                                      // our terrain palette values.
 
-                        if (height < STARTHEIGHT)
+                        if (height < BEACHHEIGHT)
                         {
                             // Sandy beach for near water area.
                             float angleFactor = m_normals[idx].Z * 0.5f;

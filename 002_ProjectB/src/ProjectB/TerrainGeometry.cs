@@ -92,7 +92,7 @@ namespace ProjectB
 
         public void Update(Terrain terrain)
         {
-            Update(terrain, 0, 257, 0, 257);
+            Update(terrain, 0, Terrain.TERRAINVWIDTH, 0, Terrain.TERRAINVHEIGHT);
         }
 
         public void Update(Terrain terrain, Vector3 position)
@@ -104,13 +104,13 @@ namespace ProjectB
             minI = MathUtil.Max(minI, 0);
 
             int maxI = i + CHUNKWIDTHH;
-            maxI = MathUtil.Min(maxI, 257);
+            maxI = MathUtil.Min(maxI, Terrain.TERRAINVWIDTH);
 
             int minJ = j - CHUNKWIDTHH;
             minJ = MathUtil.Max(minJ, 0);
 
             int maxJ = j + CHUNKWIDTHH;
-            maxJ = MathUtil.Min(maxJ, 257);
+            maxJ = MathUtil.Min(maxJ, Terrain.TERRAINVHEIGHT);
 
             Update(terrain, minI, maxI, minJ, maxJ);
         }
@@ -133,11 +133,11 @@ namespace ProjectB
                 for (int i = chunkI; i <= chunkIMax; i++)
                 {
                     TerrainChunk tc = GetChunk(i, j);
-                    int imi = i * CHUNKWIDTH;
-                    int jmi = j * CHUNKWIDTH;
-                    int maxi = imi + CHUNKVERTWIDTH;
-                    int maxj = jmi + CHUNKVERTWIDTH;
-                    tc.SetUpdateBounds(imi, jmi, maxi, maxj, 257);
+                    int chunkMinI = i * CHUNKWIDTH;
+                    int chunkMinJ = j * CHUNKWIDTH;
+                    int chunkMaxI = chunkMinI + CHUNKVERTWIDTH;
+                    int chunkMaxJ = chunkMinJ + CHUNKVERTWIDTH;
+                    tc.SetUpdateBounds(chunkMinI, chunkMinJ, chunkMaxI, chunkMaxJ, Terrain.TERRAINVWIDTH);
 
                     m_events.NextEventWait(out tc.PositionUpdateEvent);
                     tc.HeightData = terrain.Heights;
@@ -213,17 +213,17 @@ namespace ProjectB
                 {
                     for (int i = m_minI; i < m_maxI; i++)
                     {
-                        float f32i = i - m_minI;
-                        float f32j = (j - m_minJ);
-                        int index2 = i + (j * m_arrayWidth);
-                        PositionTemp[index] = new Vector3(f32i, f32j, HeightData[index2]);
-                        if (HeightData[index2] > highest)
+                        float localI = i - m_minI;
+                        float localJ = (j - m_minJ);
+                        int heightIndex = i + (j * m_arrayWidth);
+                        PositionTemp[index] = new Vector3(localI, localJ, HeightData[heightIndex]);
+                        if (HeightData[heightIndex] > highest)
                         {
-                            highest = HeightData[index2];
+                            highest = HeightData[heightIndex];
                         }
-                        else if (HeightData[index2] < lowest)
+                        else if (HeightData[heightIndex] < lowest)
                         {
-                            lowest = HeightData[index2];
+                            lowest = HeightData[heightIndex];
                         }
                         index++;
                     }

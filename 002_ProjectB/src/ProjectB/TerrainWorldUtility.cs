@@ -20,7 +20,7 @@ namespace ProjectB
         {
             var col = color.ToVector4();
             
-            var bestMatch = (float)Vector4.Dot(col, Terrain.TerrainPaletteRock);
+            var bestMatch = Vector4.Dot(col, Terrain.TerrainPaletteRock);
             Terrain.TerrainPalette type = Terrain.TerrainPalette.Rock;
 
             float d = Vector4.Dot(col, Terrain.TerrainPaletteDirt);

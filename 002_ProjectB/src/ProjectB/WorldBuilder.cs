@@ -36,7 +36,7 @@ public class WorldBuilder : Scenario
    private const float CameraOverDistance           = 150.0f;
    private const float FarDistance                  = 800.0f;
 
-   private const float m_sunDistance                = 100000.0f; // I placed the sun very far away so everything lit the same
+   private const float SunDistance                  = 100000.0f; // I placed the sun very far away so everything lit the same
    private const float MountainHeight               = 200.0f;
    private const float WaterHeight                  = 10.0f;
 
@@ -170,9 +170,9 @@ public class WorldBuilder : Scenario
       m_overMoveMode = false;
 
       m_cameraOver.Orthographic = true;
-      m_cameraOver.OrthographicHeight = OrthoScale * (MaxZoom * m_zoom + 1);
+      m_cameraOver.OrthographicHeight = OrthoScale * (MaxZoom * m_zoom + MinZoom);
       m_cameraOver.Position = new Vector3(0.0f,0.0f,0.0f);
-      m_cameraSide.Position = new Vector3(30.0f, WaterHeight, 0.0f);
+      m_cameraSide.Position = new Vector3(30.0f, 10.0f, 0.0f);
 
       m_cameraOver.Viewport = SmallWindow;
       m_cameraSide.Viewport = LargeWindow;
@@ -183,7 +183,7 @@ public class WorldBuilder : Scenario
       // PROP UNIQUE
       m_propBuilder = new PropBuilder(Game, world.PropWorld);
 
-      m_sun = new Light(new Vector3(m_sunDistance, 0.0f, m_sunDistance), m_sunDistance);
+      m_sun = new Light(new Vector3(SunDistance, 0.0f, SunDistance), SunDistance);
       m_sunRotation = 0.0f;
       m_skyColor = new Vector4(0.9f,0.9f,1.0f,0.8f);
 
@@ -263,7 +263,7 @@ public class WorldBuilder : Scenario
       }
 
       // CAMERA MOVE
-      if(Game.Controller.UseButton(Button.PadU, 0.5f))
+      if(Game.Controller.UseButton(ButtonSwitchView, 0.5f))
       {
          if(!m_overMoveMode)
          {
@@ -362,8 +362,8 @@ public class WorldBuilder : Scenario
       float deltaX = analogLX2 * analogLX2 * 50.0f * frameTime;
       float deltaY = analogLY2 * analogLY2 * 50.0f * frameTime;
 
-      m_mapMoveAccel.X = MathUtil.Clamp(m_mapMoveAccel.X + deltaX, WaterHeight, 250.0f * analogLX2);
-      m_mapMoveAccel.Y = MathUtil.Clamp(m_mapMoveAccel.Y + deltaY, WaterHeight, 250.0f * analogLY2);
+      m_mapMoveAccel.X = MathUtil.Clamp(m_mapMoveAccel.X + deltaX, 10.0f, 250.0f * analogLX2);
+      m_mapMoveAccel.Y = MathUtil.Clamp(m_mapMoveAccel.Y + deltaY, 10.0f, 250.0f * analogLY2);
 
       if(m_overMoveMode)
       {
@@ -510,8 +510,8 @@ public class WorldBuilder : Scenario
       float deltaX = analogLX2 * analogLX2 * 50.0f * frameTime;
       float deltaY = analogLY2 * analogLY2 * 50.0f * frameTime;
 
-      m_mapMoveAccel.X = MathUtil.Clamp(m_mapMoveAccel.X + deltaX, WaterHeight, 250.0f * analogLX2);
-      m_mapMoveAccel.Y = MathUtil.Clamp(m_mapMoveAccel.Y + deltaY, WaterHeight, 250.0f * analogLY2);
+      m_mapMoveAccel.X = MathUtil.Clamp(m_mapMoveAccel.X + deltaX, 10.0f, 250.0f * analogLX2);
+      m_mapMoveAccel.Y = MathUtil.Clamp(m_mapMoveAccel.Y + deltaY, 10.0f, 250.0f * analogLY2);
 
       Vector2 lookDelta = Game.Controller.MouseAnalogR * frameTime;
       m_pan += lookDelta.X * MathHelper.Pi;
@@ -530,17 +530,17 @@ public class WorldBuilder : Scenario
          m_tilt = tilt;
       }
 
-      float sinTilt = (float)Math.Cos((double)tilt);
-      float cosTilt = (float)Math.Sin((double)tilt);
+      float cosTilt = (float)Math.Cos((double)tilt);
+      float sinTilt = (float)Math.Sin((double)tilt);
 
-      float cosPan = (float)Math.Sin((double)m_pan);
-      float sinPan = (float)Math.Cos((double)m_pan);
+      float sinPan = (float)Math.Sin((double)m_pan);
+      float cosPan = (float)Math.Cos((double)m_pan);
 
       Vector3 forward = new Vector3
       {
-         X = cosPan * cosTilt,
-         Y = sinPan * cosTilt,
-         Z = sinTilt
+         X = sinPan * sinTilt,
+         Y = cosPan * sinTilt,
+         Z = cosTilt
       };
 
       forward.Normalize();
@@ -587,7 +587,7 @@ public class WorldBuilder : Scenario
          Game.Controller.UseButton(ButtonPropPrev, 0.15f) ||
          Game.Controller.UseButton(ButtonPropPrev, 0.10f) ||
          Game.Controller.UseButton(ButtonPropPrev, 0.05f) ||
-         Game.Controller.UseButton(ButtonPropPrev, MINTILT) ||
+         Game.Controller.UseButton(ButtonPropPrev, 0.01f) ||
          Game.Controller.UseButton(ButtonPropPrev, 0.0f))
       {
          Game.Controller.VibrateButtonUse();
@@ -598,7 +598,7 @@ public class WorldBuilder : Scenario
          Game.Controller.UseButton(ButtonPropNext, 0.15f) ||
          Game.Controller.UseButton(ButtonPropNext, 0.10f) ||
          Game.Controller.UseButton(ButtonPropNext, 0.05f) ||
-         Game.Controller.UseButton(ButtonPropNext, MINTILT) ||
+         Game.Controller.UseButton(ButtonPropNext, 0.01f) ||
          Game.Controller.UseButton(ButtonPropNext, 0.0f))
       {
          Game.Controller.VibrateButtonUse();
@@ -704,17 +704,16 @@ public class WorldBuilder : Scenario
       m_propBuilder.GetPropData(out name, out descr);
 
       m_uiOverlay.UpdatePropSelectedText(ref name, ref descr, m_propBuilder.Intensity, m_propBuilder.SelectedProp.Spatial.Scale.X);
-      float analog = m_propBuilder.PropSelectPosition();
-      m_uiOverlay.UpdatePropSelectedPointer(analog);
+      m_uiOverlay.UpdatePropSelectedPointer(m_propBuilder.PropSelectPosition());
    }
 
    private void UpdateTerrainMode(float frameTime)
    {
-      bool lowerPressed = Game.Controller.Held(ButtonTerrainFlatten) || Game.Controller.Held(Button.MouseMB);
+      bool flattenHeld = Game.Controller.Held(ButtonTerrainFlatten) || Game.Controller.Held(Button.MouseMB);
 
       bool modified = false;
 
-      if(lowerPressed)
+      if(flattenHeld)
       {
          if(Game.Controller.Pushed(ButtonTerrainFlatten) || Game.Controller.Pushed(Button.MouseMB))
          {
@@ -786,7 +785,7 @@ public class WorldBuilder : Scenario
       {
          Game.Controller.VibrateButtonUse();
          int iMode = (int)m_terrainPaletteSelect + 1;
-         if(iMode >= 5)
+         if(iMode >= (int)Terrain.TerrainPalette.MAX)
          {
             iMode = 0;
          }
@@ -801,8 +800,8 @@ public class WorldBuilder : Scenario
 
          VibrateApplyAction(Game.Controller.TriggerR * 0.2f);
          float radius = Game.Controller.TriggerR * Game.Controller.TriggerR * 16.0f;
-         float oscillate = Game.Controller.TriggerDeltaR * 4.0f * Game.Controller.TriggerR;
-         m_world.Terrain.PaintColor(m_terrainPaletteSelect, m_mapPosition.X,m_mapPosition.Y,radius, 0, oscillate );
+         float intensity = Game.Controller.TriggerDeltaR * 4.0f * Game.Controller.TriggerR;
+         m_world.Terrain.PaintColor(m_terrainPaletteSelect, m_mapPosition.X,m_mapPosition.Y,radius, 0, intensity );
 
          modified = true;
          m_terrainCurrentCursor = m_terrainPaintBrush;
@@ -989,7 +988,7 @@ public class WorldBuilder : Scenario
       }
 
       renderer.FlushMeshSetup(m_cameraOver, false);
-      renderer.FogDistance = m_cameraOver.Far * WaterHeight;
+      renderer.FogDistance = m_cameraOver.Far * 10.0f;
       renderer.Push(m_world.PropWorld.PropEntities, m_cameraOver);
       
       // Draw Builder

@@ -84,15 +84,15 @@ namespace ProjectB
         for ( int x = 0; x < CHUNKWIDTH; x++ )
         {
           int xidx = x;
-          int xydx = x + 1;
+          int xRight = x + 1;
 
-          int ydx = ( CHUNKVERTWIDTH ) * y;
-          int ydy = ( CHUNKVERTWIDTH ) * ( y + 1 );
+          int topRow = ( CHUNKVERTWIDTH ) * y;
+          int bottomRow = ( CHUNKVERTWIDTH ) * ( y + 1 );
 
-          ushort ltidx = (ushort)( xidx + ( ydx ) );
-          ushort rtidx = (ushort)( xydx + ( ydx ) );
-          ushort lbidx = (ushort)( xidx + ( ydy ) );
-          ushort rbidx = (ushort)( xydx + ( ydy ) );
+          ushort ltidx = (ushort)( xidx + ( topRow ) );
+          ushort rtidx = (ushort)( xRight + ( topRow ) );
+          ushort lbidx = (ushort)( xidx + ( bottomRow ) );
+          ushort rbidx = (ushort)( xRight + ( bottomRow ) );
 
           indexArray[ index ] = ltidx;
           indexArray[ index + 1 ] = lbidx;
@@ -119,19 +119,19 @@ namespace ProjectB
       //TexCoords
       VertexBuffer texCoordBuffer = bufferFactory.CreateTexCoordBuffer( CHUNKVERTCOUNT );
       var texCoordArray = new Vector2[ CHUNKVERTCOUNT ];
-      float xSegment = CHUNKWIDTHFINV;
-      float ySegment = 0;
+      float segmentStep = CHUNKWIDTHFINV;
+      float v = 0;
 
       for ( int y = 0; y < CHUNKVERTWIDTH; y++ )
       {
         float x = 0;
-        var ag = y * ( CHUNKVERTWIDTH );
+        var rowStart = y * ( CHUNKVERTWIDTH );
         for ( int i = 0; i < CHUNKVERTWIDTH; i++ )
         {
-          texCoordArray[ i + ag ] = new Vector2( x, ySegment );
-          x += xSegment;
+          texCoordArray[ i + rowStart ] = new Vector2( x, v );
+          x += segmentStep;
         }
-        ySegment += xSegment;
+        v += segmentStep;
       }
       texCoordBuffer.SetData( texCoordArray );
 
@@ -185,17 +185,17 @@ namespace ProjectB
       MathUtil.Normalize( ref dir_BlBr );
 
       //Calculate tangent
-      float xSegment = CHUNKWIDTHFINV;
-      float ySegment = 0;
+      float segmentStep = CHUNKWIDTHFINV;
+      float rowFraction = 0;
 
       for ( int y = 0; y < CHUNKVERTWIDTH; y++ )
       {
-        var ag = y * ( CHUNKVERTWIDTH );
+        var rowStart = y * ( CHUNKVERTWIDTH );
         for ( int i = 0; i < CHUNKVERTWIDTH; i++ )
         {
-          TempTangents[ i + ag ] = Vector3.Lerp( dir_TlTr, dir_BlBr, ySegment );
+          TempTangents[ i + rowStart ] = Vector3.Lerp( dir_TlTr, dir_BlBr, rowFraction );
         }
-        ySegment += xSegment;
+        rowFraction += segmentStep;
       }
 
       MeshEnt.Mesh.Tangents = TempTangents;
@@ -255,13 +255,13 @@ namespace ProjectB
         float dot2;
         Vector3.Dot( ref WorldDirection, ref view2, out dot2 );
 
-        var xBehind = dot > 0;
-        var yBehind = dot2 > 0;
+        var xInFront = dot > 0;
+        var yInFront = dot2 > 0;
 
-        if( xBehind )
+        if( xInFront )
         {
         
-          if( yBehind )
+          if( yInFront )
           {
             return (int)( view.LengthSquared() - view2.LengthSquared() );
           }

@@ -97,19 +97,19 @@ namespace ProjectB
       var invRot = outputRot;
       invRot.Conjugate();
 
-      Vector3 tongueCs = windNorm;
-      Vector3.Transform( ref tongueCs, ref invRot, out tongueCs );
+      Vector3 windDirLocal = windNorm;
+      Vector3.Transform( ref windDirLocal, ref invRot, out windDirLocal );
 
       var toggle = MathUtil.Sin( runTime.GameTime ) * 0.5f + 0.5f;
-      float mulDist = 1.0f / 16.0f;
+      float mulDist = Cloth.CHUNKWIDTHFINV;
       float heightf = 0;
 
-      for ( int i = 0; i < 17; i++ ) //height
+      for ( int i = 0; i < Cloth.CHUNKVERTWIDTH; i++ ) //height
       {
-        var i17 = i * 17;
+        var rowStart = i * Cloth.CHUNKVERTWIDTH;
         float widthMulf = 0;
 
-        for ( int j = 0; j < 17; j++ ) //width
+        for ( int j = 0; j < Cloth.CHUNKVERTWIDTH; j++ ) //width
         {
 
           var upperBound = Vector3.Lerp( cloth.AnchorPoints[ 0 ], cloth.AnchorPoints[ 1 ], widthMulf );
@@ -118,9 +118,9 @@ namespace ProjectB
           var newPoint = Vector3.Lerp( upperBound, lowerBound, heightf );
 
           var abs = MathUtil.Abs( ( heightf - 0.5f ) * 2.0f );
-          var idx = j + i17;
+          var idx = j + rowStart;
 
-          positionheap[ idx ] = newPoint + ( tongueCs * abs * toggle );
+          positionheap[ idx ] = newPoint + ( windDirLocal * abs * toggle );
           widthMulf += mulDist;
         }
 
@@ -147,7 +147,7 @@ namespace ProjectB
       var invRot = outputRot;
       invRot.Conjugate();
 
-      float mulDist = 1.0f / 16.0f;
+      float mulDist = Cloth.CHUNKWIDTHFINV;
 
       var forward = ( cloth.AnchorPoints[ 0 ] + cloth.AnchorPoints[ 1 ] - cloth.AnchorPoints[ 2 ] - cloth.AnchorPoints[ 3 ] ) * 0.5f;
       var rightDir = ( cloth.AnchorPoints[ 1 ] + cloth.AnchorPoints[ 3 ] - cloth.AnchorPoints[ 0 ] - cloth.AnchorPoints[ 2 ] ) * 0.5f;
@@ -155,11 +155,11 @@ namespace ProjectB
       Vector3 flagNormal = Vector3.Cross( forward, rightDir );
       MathUtil.Normalize( ref flagNormal );
 
-      Vector3 tongueCs = windNorm;
+      Vector3 windDirLocal = windNorm;
 
       var velocity = cloth.LastVelocity;
 
-      Vector3.Transform( ref tongueCs, ref invRot, out tongueCs );
+      Vector3.Transform( ref windDirLocal, ref invRot, out windDirLocal );
       Vector3.Transform( ref velocity, ref invRot, out velocity );
 
       if ( cloth.Type == ClothType.BackSail )
@@ -171,18 +171,18 @@ namespace ProjectB
       MathUtil.Normalize( ref normVel );
 
       float dotVelocity = MathUtil.Saturate( Vector3.Dot( velocity, flagNormal ) );
-      float dotTongue = MathUtil.Saturate( Vector3.Dot( tongueCs, flagNormal ) );
+      float dotWind = MathUtil.Saturate( Vector3.Dot( windDirLocal, flagNormal ) );
 
       var bounce = MathUtil.Sin( runTime.GameTime * windSpeed * 3 ) * 0.25f + 0.75f;
 
       var width = ( cloth.AnchorPoints[ 0 ] - cloth.AnchorPoints[ 2 ] ).Length();
       var biasSpeed = width * 0.2f;
 
-      var diffAmt = bounce * dotTongue * 0.5f;
+      var diffAmt = bounce * dotWind * 0.5f;
       var turbAmt = dotVelocity * 0.5f;
 
       //Wind
-      Vector3 windFlag = ( tongueCs * diffAmt + normVel * turbAmt ) * biasSpeed;
+      Vector3 windFlag = ( windDirLocal * diffAmt + normVel * turbAmt ) * biasSpeed;
 
       //None wind
       Vector3 windNoneFlag = new Vector3( 0, 0, 1 ) + flagNormal * 0.5f;
@@ -192,14 +192,14 @@ namespace ProjectB
 
       float heightf = 0;
 
-      for ( int i = 0; i < 17; i++ ) //height
+      for ( int i = 0; i < Cloth.CHUNKVERTWIDTH; i++ ) //height
       {
-        var i17 = i * 17;
+        var rowStart = i * Cloth.CHUNKVERTWIDTH;
         float widthMulf = 0;
 
         float highestPoint = 1.0f - MathUtil.Abs( ( heightf - 0.5f ) * 2.0f );
 
-        for ( int j = 0; j < 17; j++ ) //width
+        for ( int j = 0; j < Cloth.CHUNKVERTWIDTH; j++ ) //width
         {
 
           var upperBound = Vector3.Lerp( cloth.AnchorPoints[ 0 ], cloth.AnchorPoints[ 1 ], widthMulf );
@@ -210,7 +210,7 @@ namespace ProjectB
           float widthMul = 1.0f - MathUtil.Abs( ( widthMulf - 0.5f ) * 2.0f );
           float yMul = widthMul * 0.5f + highestPoint * 0.5f;
 
-          var idx = j + i17;
+          var idx = j + rowStart;
 
           positionheap[ idx ] = newPoint + ( windFlag * yMul ) + ( ( 1.0f - bounce ) * windNoneFlag * highestPoint * heightf );
 
@@ -220,18 +220,18 @@ namespace ProjectB
         heightf += mulDist;
       }
 
-      int dim = 16;
+      int dim = Cloth.CHUNKWIDTH;
 
       for ( int h = 1; h < dim; h++ )
       {
-        int i17 = h * 17;
+        int rowStart = h * Cloth.CHUNKVERTWIDTH;
 
         for ( int w = 1; w < dim; w++ ) //width
         {
 
-          int i = w + i17;
-          var up = positionheap[ i - 17 ];
-          var down = positionheap[ i + 17 ];
+          int i = w + rowStart;
+          var up = positionheap[ i - Cloth.CHUNKVERTWIDTH ];
+          var down = positionheap[ i + Cloth.CHUNKVERTWIDTH ];
           var left = positionheap[ i - 1 ];
           var right = positionheap[ i + 1 ];
 
@@ -247,10 +247,10 @@ namespace ProjectB
       for ( int h = 1; h < dim; h++ )
       {
 
-        int i = h*17;
+        int i = h*Cloth.CHUNKVERTWIDTH;
 
-        var up = positionheap[ i - 17 ];
-        var down = positionheap[ i + 17 ];
+        var up = positionheap[ i - Cloth.CHUNKVERTWIDTH ];
+        var down = positionheap[ i + Cloth.CHUNKVERTWIDTH ];
         var left = positionheap[ i ];
         var right = positionheap[ i + 1 ];
 
@@ -264,10 +264,10 @@ namespace ProjectB
       for ( int h = 1; h < dim; h++ )
       {
 
-        int i = ( h + 1 ) * 17 - 1;
+        int i = ( h + 1 ) * Cloth.CHUNKVERTWIDTH - 1;
 
-        var up = positionheap[ i - 17 ];
-        var down = positionheap[ i + 17 ];
+        var up = positionheap[ i - Cloth.CHUNKVERTWIDTH ];
+        var down = positionheap[ i + Cloth.CHUNKVERTWIDTH ];
         var left = positionheap[ i - 1 ];
         var right = positionheap[ i ];
 
@@ -278,11 +278,11 @@ namespace ProjectB
 
       }
 
-      for ( int w = 0; w < 17; w++ ) //width
+      for ( int w = 0; w < Cloth.CHUNKVERTWIDTH; w++ ) //width
       {
         var i = w;
 
-        var down = positionheap[ i + 17 ];
+        var down = positionheap[ i + Cloth.CHUNKVERTWIDTH ];
         var point = positionheap[ i ];
 
         Vector3 left, right;
@@ -310,12 +310,12 @@ namespace ProjectB
 
       }
 
-      for ( int w = 0; w < 17; w++ ) //width
+      for ( int w = 0; w < Cloth.CHUNKVERTWIDTH; w++ ) //width
       {
 
-        var i = w + ( 17 - 1 ) * 17;
+        var i = w + ( Cloth.CHUNKVERTWIDTH - 1 ) * Cloth.CHUNKVERTWIDTH;
 
-        var up = positionheap[ i - 17 ];
+        var up = positionheap[ i - Cloth.CHUNKVERTWIDTH ];
         var point = positionheap[ i ];
 
         Vector3 left, right;

@@ -15,12 +15,12 @@ namespace ProjectB
     public const int MaxCloth = 197;
 
     /// <summary>
-    /// Max cloth you'll ever whisk FULLY.
+    /// Max cloth you'll ever update FULLY.
     /// </summary>
     public const int MaxClothsFullUpdate = 12;
 
     /// <summary>
-    /// Max cloth you'll ever whisk WITHOUT indices
+    /// Max cloth you'll ever update WITHOUT indices
     /// </summary>
     public const int MaxClothsToUpdate = 24;
 
@@ -160,7 +160,7 @@ namespace ProjectB
       Vector3 windNorm = wind;
       MathUtil.Normalize( ref windNorm );
 
-      for ( int i = 0; i < 3; i++ )
+      for ( int i = 0; i < MaxClothProcessors; i++ )
       {
 
         var cp = m_clothProcessors[ i ];
@@ -170,7 +170,7 @@ namespace ProjectB
 
         cp.StartIdx = i;
         cp.EndIdx = clothCount;
-        cp.Step = 3;
+        cp.Step = MaxClothProcessors;
 
         cp.RunTime = runTime;
 

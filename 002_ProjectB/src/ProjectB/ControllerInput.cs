@@ -176,9 +176,9 @@ namespace ProjectB
             GamePad.SetVibration( m_masterController, left, right );
             for( int i = 0; i < count; i++ )
             {
-                float requiredTime = m_vibrations[ i ].Time;
-                requiredTime -= frameTime;
-                if( requiredTime < 0.0f )
+                float remainingTime = m_vibrations[ i ].Time;
+                remainingTime -= frameTime;
+                if( remainingTime < 0.0f )
                 {
                     m_vibrations[ i ] = m_vibrations[ count - 1 ];
                     m_vibrations.RemoveAt( count - 1 );
@@ -188,7 +188,7 @@ namespace ProjectB
                 else
                 {
                     Vibration vibration = m_vibrations[ i ];
-                    vibration.Time = requiredTime;
+                    vibration.Time = remainingTime;
                     m_vibrations[ i ] = vibration;
                 }
             }
@@ -215,8 +215,7 @@ namespace ProjectB
                 ClearNextStates();
             }
 
-            bool useController = ( isConnected && Paused == false );
-            if( useController )
+            if( isConnected && Paused == false )
             {
                 UpdateVibrations( frameTime );
 
@@ -599,12 +598,12 @@ namespace ProjectB
             {
                 okToHitSinceAlwaysWait = ( useTime == 0.0f );
             }
-            bool prevDepressed = m_buttonStatePrevious[ (int)( button ) ] == false;
+            bool wasReleased = m_buttonStatePrevious[ (int)( button ) ] == false;
             bool thisPressed = m_buttonState[ (int)( button ) ];
             bool okToHitSincePrevPress = ( m_buttonLastUse[ (int)( button ) ] > 0.0f );
             bool use = ( thisPressed &&
                         ( okToHit ||
-                            ( prevDepressed && ( okToHitSincePrevPress || okToHitSinceAlwaysWait ) )
+                            ( wasReleased && ( okToHitSincePrevPress || okToHitSinceAlwaysWait ) )
                         )
                     );
             if( use )
@@ -647,13 +646,13 @@ namespace ProjectB
         }
 
         //--------------------------------------------------------------------------
-        public bool AnalogDirHeld( Button trigger, Vector2 vec )
+        public bool AnalogDirHeld( Button stick, Vector2 vec )
         {
             bool result = false;
             if( Paused == false )
             {
                 MathUtil.Normalize( ref vec );
-                var analog = ( ( trigger == Button.AnalogL ) ? m_analogStickL : m_analogStickR );
+                var analog = ( ( stick == Button.AnalogL ) ? m_analogStickL : m_analogStickR );
                 MathUtil.Normalize( ref analog );
                 float dot;
                 Vector2.Dot( ref vec, ref analog, out dot );
@@ -663,9 +662,9 @@ namespace ProjectB
         }
 
         //--------------------------------------------------------------------------
-        public bool UseAnalogDir( Button trigger, Vector2 vec, float time )
+        public bool UseAnalogDir( Button stick, Vector2 vec, float time )
         {
-            return ( AnalogDirHeld( trigger, vec ) && UseButton( trigger, time ) );
+            return ( AnalogDirHeld( stick, vec ) && UseButton( stick, time ) );
         }
 
         //--------------------------------------------------------------------------

@@ -235,11 +235,11 @@ namespace ProjectB
                     absVert = -absVert;
 
                 //Vertical is yaw
-                Quaternion target = Quaternion.CreateFromAxisAngle(Vector3.UnitY, input.X * FormFrictionFace);
-                target = Quaternion.Lerp(kite.RotY, target, dt * FormFrictionFace * absVert);
+                Quaternion target = Quaternion.CreateFromAxisAngle(Vector3.UnitY, input.X * 1.5f);
+                target = Quaternion.Lerp(kite.RotY, target, dt * 1.5f * absVert);
                 kite.RotY = Quaternion.Lerp(target, Quaternion.Identity, dt);
 
-                float targetVert = -input.X * dt * FormFrictionFace;
+                float targetVert = -input.X * dt * 1.5f;
                 Quaternion vertSpin = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, targetVert*MathHelper.PiOver2);
                 kite.RotZ = Quaternion.Multiply(kite.RotZ, vertSpin);
 
@@ -256,7 +256,7 @@ namespace ProjectB
 
                 //Horizontal is pitch
                 Quaternion targetHor = Quaternion.CreateFromAxisAngle(Vector3.UnitX, downFlip*input.Y*MathHelper.PiOver2*0.9f);
-                targetHor = Quaternion.Lerp(kite.RotX, targetHor, dt * FormFrictionFace * absHorz);
+                targetHor = Quaternion.Lerp(kite.RotX, targetHor, dt * 1.5f * absHorz);
                 kite.RotX = Quaternion.Lerp(targetHor, Quaternion.Identity, dt * 0.2f);
 
                 Quaternion rot = Quaternion.Multiply(kite.RotX, kite.RotY);
@@ -288,7 +288,7 @@ namespace ProjectB
 
                     //Horizontal is pitch
                     Quaternion targetHor = Quaternion.CreateFromAxisAngle(Vector3.UnitX, downFlip * input.Y * MathHelper.PiOver2 * 0.9f);
-                    kite.RotX = Quaternion.Lerp(kite.RotX, targetHor, dt * FormFrictionFace * absHorz * 2.0f);
+                    kite.RotX = Quaternion.Lerp(kite.RotX, targetHor, dt * 1.5f * absHorz * 2.0f);
 
                     kite.RotY = Quaternion.Lerp(kite.RotY, Quaternion.Identity, dt * 4.0f);
 
@@ -297,11 +297,11 @@ namespace ProjectB
                     if (game.Controller.Held(Button.ShoulderL)) targetSteering += dt;
                     if (game.Controller.Held(Button.ShoulderR)) targetSteering -= dt;
 
-                    Quaternion vertSpin = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, targetSteering * FormFrictionFace * 2.0f);
+                    Quaternion vertSpin = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, targetSteering * 1.5f * 2.0f);
                     vertSpin = Quaternion.Multiply(kite.RotZ, vertSpin);
                     kite.RotZ = vertSpin;
 
-                    Quaternion targetVert = Quaternion.CreateFromAxisAngle(Vector3.UnitY, input.X * FormFrictionFace);
+                    Quaternion targetVert = Quaternion.CreateFromAxisAngle(Vector3.UnitY, input.X * 1.5f);
                     kite.RotY = Quaternion.Lerp(kite.RotY, targetVert, dt * 4.0f);
 
 
@@ -421,10 +421,9 @@ namespace ProjectB
             Vector3 anchorPos = world.Moorings.Anchors[kite.AnchorIndex].Position;
             Vector3 kitePos = kite.Entity.Spatial.Position;
 
-            Vector3 anchorReleaseVector = kitePos - anchorPos;
-            Vector3 directionToAnchor = anchorReleaseVector;
-            float distSq = directionToAnchor.LengthSquared();
-            directionToAnchor.Normalize();
+            Vector3 directionFromAnchor = kitePos - anchorPos;
+            float distSq = directionFromAnchor.LengthSquared();
+            directionFromAnchor.Normalize();
 
             wind = new Vector3();
 
@@ -438,7 +437,7 @@ namespace ProjectB
                 bool headingToAnchor = false;
 
                 Vector3 cross;
-                Vector3.Cross(ref directionToAnchor, ref kiteDirection, out cross);
+                Vector3.Cross(ref directionFromAnchor, ref kiteDirection, out cross);
 
                 if (!kite.Taut && headingToAnchor)
                 {
@@ -459,12 +458,12 @@ namespace ProjectB
                     taut = true;
                 }
 
-                Vector3.Cross(ref cross, ref directionToAnchor, out cross);
+                Vector3.Cross(ref cross, ref directionFromAnchor, out cross);
                 cross.Normalize();
 
                 Vector3 up = world.Moorings.Anchors[kite.AnchorIndex].Up;
                 Vector3 fromBase;
-                Vector3.Cross(ref up, ref directionToAnchor, out fromBase);
+                Vector3.Cross(ref up, ref directionFromAnchor, out fromBase);
                 Vector3.Cross(ref fromBase, ref up, out fromBase);
                 fromBase.Normalize();
 
@@ -495,7 +494,7 @@ namespace ProjectB
                 }
                 else
                 {
-                    Vector3 pitchTarget = directionToAnchor;
+                    Vector3 pitchTarget = directionFromAnchor;
                     if (pitchTarget.Z < 0.0f)
                         pitchTarget.Z = -pitchTarget.Z;
 
@@ -514,10 +513,10 @@ namespace ProjectB
                     wind = pitchTarget * 20.0f * windSine;
                 }
 
-                directionToAnchor = Vector3.Lerp(directionToAnchor, fromBase, frameTime);
-                directionToAnchor.Normalize();
+                directionFromAnchor = Vector3.Lerp(directionFromAnchor, fromBase, frameTime);
+                directionFromAnchor.Normalize();
 
-                if (Vector3.Dot(directionToAnchor, kiteDirection) > 0.0f && distSq >= (kite.AnchorDistance * kite.AnchorDistance))
+                if (Vector3.Dot(directionFromAnchor, kiteDirection) > 0.0f && distSq >= (kite.AnchorDistance * kite.AnchorDistance))
                 {
                     if (Flapping)
                     {
@@ -526,9 +525,9 @@ namespace ProjectB
                         kite.AnchorDistance = newDistance;
                     }
 
-                    Vector3 resetPos = directionToAnchor * kite.AnchorDistance + anchorPos;
+                    Vector3 resetPos = directionFromAnchor * kite.AnchorDistance + anchorPos;
 
-                    kitePos = Vector3.Lerp(kitePos, resetPos, frameTime * MaxStartAnchorDistance);
+                    kitePos = Vector3.Lerp(kitePos, resetPos, frameTime * 10.0f);
                     kite.Entity.Spatial.Position = kitePos;
                 }
             }
@@ -556,18 +555,16 @@ namespace ProjectB
 
             Vector3 kiteVelocity = kite.Velocity;
 
-            float velMag = kiteVelocity.LengthSquared();
-
-            if (velMag > 0.0f)
+            if (kiteVelocity.LengthSquared() > 0.0f)
                 kiteVelocity.Normalize();
 
             float terrainHeight = world.Terrain.GetSmoothHeight(kitePos);
 
             Vector3 terrainNormal;
             const float NormalFar = 0.5f;
-            if (terrainHeight < MaxStartAnchorDistance)
+            if (terrainHeight < 10.0f)
             {
-                terrainHeight = MaxStartAnchorDistance;
+                terrainHeight = 10.0f;
                 terrainNormal = Vector3.UnitZ;
             }
             else
@@ -580,7 +577,7 @@ namespace ProjectB
                 terrainNormal = world.Terrain.GetSmoothNormal(farPos);
             }
 
-            terrainHeight = terrainHeight + FormFrictionSide;
+            terrainHeight = terrainHeight + 0.1f;
 
             float tautDampening = 1.0f;
             if (kite.Taut)
@@ -720,8 +717,7 @@ namespace ProjectB
                     faceAmount = -faceAmount;
                 }
 
-                float dotSPeed = Vector3.Dot(faceAxis, windDirection);
-                float speedAmount = dotSPeed;
+                float speedAmount = Vector3.Dot(faceAxis, windDirection);
                 bool reverseSpeed = speedAmount < 0.0f;
 
                 float speedDirection = 1.0f;
@@ -788,8 +784,7 @@ namespace ProjectB
                             const float MaxInfluence = 10.0f;
                             if (momentumSpeed > MaxInfluence) momentumSpeed = MaxInfluence;
 
-                            Vector3 newVelocity = Vector3.Lerp(kite.Velocity, wind, dt * momentumSpeed);
-                            kite.Velocity = newVelocity;
+                            kite.Velocity = Vector3.Lerp(kite.Velocity, wind, dt * momentumSpeed);
                         }
                     }
                 }
@@ -828,7 +823,7 @@ namespace ProjectB
                     }
                 }
 
-                kite.Acceleration.Z = FormFrictionSide;
+                kite.Acceleration.Z = 0.1f;
             }
             else
             {

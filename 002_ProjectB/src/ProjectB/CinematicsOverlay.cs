@@ -127,8 +127,7 @@ namespace ProjectB
 
     public void AddSubtitle(Handle<string> dialogHandle, bool clearQueue)
     {      
-      bool res = m_subtitleDialog.ContainsKey(dialogHandle);
-      if (res)
+      if (m_subtitleDialog.ContainsKey(dialogHandle))
       {
         if(clearQueue)
           m_subtitles.Clear();        
@@ -136,8 +135,7 @@ namespace ProjectB
         int count = dialog.Count;
         for (int a = 0; a < count; a++)
         {
-          Subtitle subtitle = dialog[a];
-          m_subtitles.PushBack(subtitle);
+          m_subtitles.PushBack(dialog[a]);
         }
         UpdateText();
       }

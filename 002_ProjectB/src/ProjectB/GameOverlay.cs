@@ -86,7 +86,6 @@ namespace ProjectB
 
         readonly Vector2 BadgeIconScale = new Vector2(0.05625f, 0.1f);
         const int BadgeRowCount = 5;
-        const float BadgeIconSize = 0.1f;
         ScreenSprite m_badgeSelectOutline;
         ScreenSprite m_badgeSelectedIcon;
         int m_badgeSelectedRow; // counted one based on table rows
@@ -172,19 +171,19 @@ namespace ProjectB
             m_screenText[(int)Mode.Stats].Add(text);
             m_textCol_1 = text;
 
-            // rows enter constructor at top left, starts another column in x
+            // second column, to the right of the first
             text = new ScreenText(textFont, startPos + new Vector2(0.2f, 0.0f), textSize); 
             text.Text.Capacity = 1000;
             m_screenText[(int)Mode.Stats].Add(text);
             m_textCol_2 = text;
 
-            // second circuit of the fluff, keeps the two sets of five rows from being together
+            // third column, in the same place as the first; UpdatePlayMode shows columns 1-2 or 3-4, one pair at a time
             text = new ScreenText(textFont, startPos, textSize);
             text.Text.Capacity = 1000;
             m_screenText[(int)Mode.Stats].Add(text);
             m_textCol_3 = text;
 
-            // second circuit of the fluff, keeps the two sets of five rows from being together
+            // fourth column, in the same place as the second
             text = new ScreenText(textFont, startPos + new Vector2(0.2f, 0.0f), textSize); 
             text.Text.Capacity = 1000;
             m_screenText[(int)Mode.Stats].Add(text);
@@ -197,7 +196,7 @@ namespace ProjectB
             BadgePositions = new Vector2[BadgeRowCount, BadgeRowCount];
             m_badgeSprites = new ScreenSprite[BadgeRowCount, BadgeRowCount];
 
-            Handle<Texture2D> iconth;
+            Handle<Texture2D> iconTexture;
             ScreenSprite icon;
 
             float startPosX = 0.0f;
@@ -206,10 +205,10 @@ namespace ProjectB
                 float startPosY = 0.0f;
                 for (int y = 0; y < BadgeRowCount; y++)
                 {
-                    iconth = new Handle<Texture2D>("ui_bldr_longsign");
+                    iconTexture = new Handle<Texture2D>("ui_bldr_longsign");
                     Vector2 pos = new Vector2(0.125f + startPosX, 0.35f + startPosY);
                     BadgePositions[x, y] = pos;
-                    icon = new ScreenSprite(iconth, pos, BadgeIconScale, 0.5f);
+                    icon = new ScreenSprite(iconTexture, pos, BadgeIconScale, 0.5f);
                     m_badgeSprites[x, y] = icon;
                     m_screenSprites[(int)Mode.Badges].Add(icon);
                     startPosY += BadgeIconScale.Y * 1.1f;
@@ -217,12 +216,9 @@ namespace ProjectB
                 startPosX += BadgeIconScale.X * 1.1f;
             }
 
-            m_playModeSelection = SelectPlayMode.Conductor;
-
 
             Vector2 selectedIconPos = new Vector2(0.5f, 0.3f);
-            iconth = BadgeUnknownIcon;
-            ScreenSprite selectedIcon = new ScreenSprite(iconth, selectedIconPos, BadgeIconScale);
+            ScreenSprite selectedIcon = new ScreenSprite(BadgeUnknownIcon, selectedIconPos, BadgeIconScale);
             selectedIcon.Depth = 0.25f;
             m_badgeSelectedIcon = selectedIcon;
             m_screenSprites[(int)Mode.Badges].Add(selectedIcon);
@@ -240,22 +236,22 @@ namespace ProjectB
             // 1: earn date
             // 2: description 1
             textNameSpan = new Vector2(0.3f, 0.06f);
-            Vector2 underneathX = new Vector2(0.0f, BadgeIconScale.Y + 0.01f);
+            Vector2 underneathOffset = new Vector2(0.0f, BadgeIconScale.Y + 0.01f);
 
-            ScreenText textEarnDate = new ScreenText(textFont, selectedIconPos + underneathX, textNameSpan * 0.5f);
+            ScreenText textEarnDate = new ScreenText(textFont, selectedIconPos + underneathOffset, textNameSpan * 0.5f);
             textEarnDate.Text.Capacity = 256;
             textEarnDate.Tint = DefaultTextColor;
             m_badgeTextEarnDate = textEarnDate;
             m_screenText[(int)Mode.Badges].Add(textEarnDate);
 
-            underneathX += new Vector2(0.0f, 0.07f);
-            ScreenText textDescription1 = new ScreenText(textFont, selectedIconPos + underneathX, textNameSpan);
+            underneathOffset += new Vector2(0.0f, 0.07f);
+            ScreenText textDescription1 = new ScreenText(textFont, selectedIconPos + underneathOffset, textNameSpan);
             textDescription1.Text.Capacity = 256;
             m_screenText[(int)Mode.Badges].Add(textDescription1);
             m_badgeTextDescription1 = textDescription1;
 
-            underneathX += new Vector2(0.0f, 0.06f);
-            ScreenText textDescription2 = new ScreenText(textFont, selectedIconPos + underneathX, textNameSpan);
+            underneathOffset += new Vector2(0.0f, 0.06f);
+            ScreenText textDescription2 = new ScreenText(textFont, selectedIconPos + underneathOffset, textNameSpan);
             textDescription2.Text.Capacity = 256;
             m_screenText[(int)Mode.Badges].Add(textDescription2);
             m_badgeTextDescription2 = textDescription2;
@@ -273,10 +269,8 @@ namespace ProjectB
         }
         public override void Update(RunTime runTime)
         {
-            float t = runTime.FrameTime;
-
             #region Mode Visual Feedback
-            m_blinkTime += t;
+            m_blinkTime += runTime.FrameTime;
             if (m_blinkTime > 2.0f)
                 m_blinkTime = 0.0f;
             #endregion
@@ -382,8 +376,7 @@ namespace ProjectB
                 m_badgeTimeAtEdgeUp = 0.0f;
             }
 
-            int selectedIndex = (m_badgeSelectedColumn - 1) + ((m_badgeSelectedRow - 1) * BadgeRowCount);
-            m_badgeSelectedIndex = selectedIndex;
+            m_badgeSelectedIndex = (m_badgeSelectedColumn - 1) + ((m_badgeSelectedRow - 1) * BadgeRowCount);
 
             int rowVisibleStart = m_badgeSelectedRow-2;
             if (rowVisibleStart < 1)
@@ -407,8 +400,7 @@ namespace ProjectB
 
             if (totalCount > 0)
             {
-                int index = (m_badgeRowVisibleStart-1) * BadgeRowCount;
-                int logicalIndex = index;
+                int logicalIndex = (m_badgeRowVisibleStart-1) * BadgeRowCount;
                 for (int y=0; y < BadgeRowCount; y++)
                 {
                     for (int x=0; x < BadgeRowCount; x++)
@@ -422,10 +414,10 @@ namespace ProjectB
                             float earnedTime = (float)now.Subtract(m_badgesEarned[logicalIndex].DateTimeEarned).TotalSeconds;
                             if (earnedTime < 120.0f && earnedTime > 0)
                             {
-                                float blinkColor = m_blinkTime - 1.0f;
-                                if (blinkColor < 0)
-                                    blinkColor = -blinkColor;
-                                m_badgeSprites[x, y].Tint = Color.Lerp(new Color(0.5f, 1.0f, 0.5f, 1.0f), Color.White, blinkColor);
+                                float blinkAmount = m_blinkTime - 1.0f;
+                                if (blinkAmount < 0)
+                                    blinkAmount = -blinkAmount;
+                                m_badgeSprites[x, y].Tint = Color.Lerp(new Color(0.5f, 1.0f, 0.5f, 1.0f), Color.White, blinkAmount);
                             }
                             else
                                 m_badgeSprites[x, y].Tint = Color.White;
@@ -634,12 +626,12 @@ namespace ProjectB
             int count = 0;
 
             col1.AppendLine("Time Played:");
-            int ss = ((int)world.MetricData.TimePlayed);
-            col2.AppendLine(ss/60 + "m" + (ss%60) + "s");
+            int secondsPlayed = ((int)world.MetricData.TimePlayed);
+            col2.AppendLine(secondsPlayed/60 + "m" + (secondsPlayed%60) + "s");
             count++;
 
             col1.AppendLine("Traveled:");
-            col2.AppendLine(((int)world.MetricData.FlyMeters/100 * BadgeIconSize) + " km");
+            col2.AppendLine(((int)world.MetricData.FlyMeters/100 * 0.1f) + " km");
             count++;
 
             col1.AppendLine("Gates Cleansed:");

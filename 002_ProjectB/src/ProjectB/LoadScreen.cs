@@ -214,12 +214,12 @@ namespace ProjectB
         /// </summary>
         public void RandomTip()
         {
-            int random = MathUtil.Rand(0, m_tipTexts.Count);
+            int tipIndex = MathUtil.Rand(0, m_tipTexts.Count);
 
             bool reRoll = false;
             for (int i = 0; i < m_tipListPrevious.Count; ++i)
             {
-                if (m_tipListPrevious.PeekFromFront(i) == random)
+                if (m_tipListPrevious.PeekFromFront(i) == tipIndex)
                 {
                     reRoll = true;
                     break;
@@ -227,16 +227,16 @@ namespace ProjectB
             }
             while (reRoll)
             {
-                ++random;
-                if (random >= m_tipTexts.Count)
+                ++tipIndex;
+                if (tipIndex >= m_tipTexts.Count)
                 {
-                    random = 0;
+                    tipIndex = 0;
                 }
 
                 reRoll = false;
                 for (int i = 0; i < m_tipListPrevious.Count; ++i)
                 {
-                    if (m_tipListPrevious.PeekFromFront(i) == random)
+                    if (m_tipListPrevious.PeekFromFront(i) == tipIndex)
                     {
                         reRoll = true;
                         break;
@@ -245,9 +245,9 @@ namespace ProjectB
             }
 
             m_tipPreviousIndex = m_tipCurrentIndex;
-            m_tipCurrentIndex = random;
-            UpdateTipText(random);
-            m_tipListPrevious.PushBack(random);
+            m_tipCurrentIndex = tipIndex;
+            UpdateTipText(tipIndex);
+            m_tipListPrevious.PushBack(tipIndex);
         }
 
         /// <summary>
@@ -314,13 +314,13 @@ namespace ProjectB
             m_slideListPrevious.PushBack(m_slideCurrentIndex);
         }
 
-        public void UpdateTipText(int current)
+        public void UpdateTipText(int tipIndex)
         {
             m_tipNumberText.Text.Length = 0;
             m_tipNumberText.Text.Append("Tip No.");
-            m_tipNumberText.Text.Append(current+1);
+            m_tipNumberText.Text.Append(tipIndex+1);
 
-            m_tipListPrevious.PushBack(current); // add tip to list of recently shown tips.
+            m_tipListPrevious.PushBack(tipIndex); // add tip to list of recently shown tips.
 
         }
 
@@ -424,13 +424,13 @@ namespace ProjectB
                 }
             }
 
-            float current = MathUtil.Rand(0.0f, 1.0f);
+            float vignetteAlpha = MathUtil.Rand(0.0f, 1.0f);
 
-            current = (current * 0.5f) * (m_pulse * 0.5f + 0.5f);
+            vignetteAlpha = (vignetteAlpha * 0.5f) * (m_pulse * 0.5f + 0.5f);
 
-            current = current * frameTime * 3.0f + m_slideLastVignetteAlpha * (1 - frameTime * 3.0f);
+            vignetteAlpha = vignetteAlpha * frameTime * 3.0f + m_slideLastVignetteAlpha * (1 - frameTime * 3.0f);
 
-            m_slideLastVignetteAlpha = current;
+            m_slideLastVignetteAlpha = vignetteAlpha;
 
             m_pulse += frameTime * 0.5f;
             m_pulse = MathUtil.Cycle(m_pulse, 0.0f, 1.0f);
@@ -462,7 +462,6 @@ namespace ProjectB
             Vector2 scale = new Vector2(1.0f);
             Vector2 origin = new Vector2(0.0f);
 
-            scale = new Vector2(1.0f);
             if (m_slideInterp < 0.99f) // Minor round off for floating point drift.
             {
                 DrawSprite(Game, m_spriteBatch, m_slides[m_slidePreviousIndex], pos, scale, origin, 0.0f, 0.98f, Color.White);
@@ -495,21 +494,20 @@ namespace ProjectB
             Color highlight = new Color(1.0f, 1.0f, 1.0f, (1.0f - m_pulse) * m_pulse);
             DrawSprite(Game, m_spriteBatch, m_currentStatusTexture, pos, scale, origin, 0.0f, 0.249f, highlight);
 
-            pos.Y -= 0.0f;
             scale.X = 0.10f;
             scale.Y = 0.05f;
             DrawSprite(Game, m_spriteBatch, m_currentStatusTexture, pos, scale, origin, 0.0f, 0.250f, Color.White);
             if (m_fadeIn)
             {
                 // Fade in, over time (which decreases on it's own) where at 1 full opacity of the white texture is reached.
-                float logInterp = (2.0f - m_timeSinceFade) * 0.5f;
+                float fadeAmount = (2.0f - m_timeSinceFade) * 0.5f;
                 pos.X = 0.0f;
                 pos.Y = 0.0f;
                 scale.X = 1.0f;
                 scale.Y = 1.0f;
                 origin.X = 0.0f;
                 origin.Y = 0.0f;
-		DrawSprite(Game, m_spriteBatch, m_texFadeIn, pos, scale, origin, 0.0f, 0.0f, new Color(1.0f, 1.0f, 1.0f, logInterp * logInterp));
+		DrawSprite(Game, m_spriteBatch, m_texFadeIn, pos, scale, origin, 0.0f, 0.0f, new Color(1.0f, 1.0f, 1.0f, fadeAmount * fadeAmount));
             }
             m_spriteBatch.End();
 
@@ -560,7 +558,7 @@ namespace ProjectB
 
         /// <summary>
         /// Converts normalized screen coordinates to windows coordinates based
-        /// on up-scale plus es if it's proportional to keep the letters
+        /// on the up-scale, and on whether it is proportional, to keep the letters
         /// the correct size based on the vertical limit.
         /// Handles justification as well (left, center, right of alignment).
         /// </summary>

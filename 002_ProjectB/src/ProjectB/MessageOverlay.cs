@@ -78,11 +78,11 @@ namespace ProjectB
             var font = new Handle<SpriteFont>("fnt_teen_small");
             var messageBarBg = new Handle<Texture2D>("ui_messagewindow");
 
-            Vector2 scale2 = MessageBarScale * scale;
+            Vector2 barScale = MessageBarScale * scale;
 
             for (int i = 0; i < MaxMessages; i++)
             {
-                m_screenMessages[i] = MakeMessage(messageBarBg, font, ref scale2);
+                m_screenMessages[i] = MakeMessage(messageBarBg, font, ref barScale);
             }
         }
 
@@ -239,8 +239,8 @@ namespace ProjectB
                 float smallScaleY = SingleLineScale.Y * m_scale + 0.01f;
 
                 Vector2 textOffset = MessageBarMiddle * m_scale;
-                Vector2 textOffset2 = textOffset;
-                textOffset2.Y *= 0.5f;
+                Vector2 singleLineTextOffset = textOffset;
+                singleLineTextOffset.Y *= 0.5f;
 
                 Vector2 currentPos = new Vector2(x, bigScaleY * moveAmount);
                 for (int i = 0; i < maxCount; i++)
@@ -255,7 +255,7 @@ namespace ProjectB
                     }
                     else
                     {
-                        temp.Text.Position = currentPos + textOffset2;
+                        temp.Text.Position = currentPos + singleLineTextOffset;
                         temp.Sprite.Scale = smallScale;
                         currentPos.Y += smallScaleY;
                     }

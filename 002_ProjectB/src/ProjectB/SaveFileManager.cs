@@ -745,8 +745,7 @@ namespace ProjectB
                     long lastSave = reader.ReadInt64();
                     stream.Close();
 
-                    DateTime lastSaveDate = new DateTime(lastSave);
-                    return lastSaveDate;
+                    return new DateTime(lastSave);
                 }
                 catch
                 {
@@ -827,8 +826,7 @@ namespace ProjectB
                         pos.Y = reader.ReadSingle();
                         pos.Z = reader.ReadSingle();
                         data.PropWorldData.PropEntities[i].Scale = pos;
-                        float intensity = reader.ReadSingle();
-                        data.PropWorldData.PropEntities[i].Intensity = intensity;
+                        data.PropWorldData.PropEntities[i].Intensity = reader.ReadSingle();
                     }
 
                     // Guard this as the last line so we can be sure we got it all

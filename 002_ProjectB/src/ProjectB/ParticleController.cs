@@ -9,7 +9,7 @@ namespace ProjectB
     {
         public const int MaxProcessors = 4;
         public const int ProcessorGroups = 40;
-        public const int MaxParticlesSystems = ParticleController.ProcessorGroups * 4;
+        public const int MaxParticlesSystems = ParticleController.ProcessorGroups * MaxProcessors;
         public const int ParticlesPerSystem = 100;
 
         private const int MaxParticles = ParticleController.MaxParticlesSystems * ParticleController.ParticlesPerSystem;
@@ -106,8 +106,7 @@ namespace ProjectB
 
         public void UpdateEmitter(float frameTime, PropEntity propEnt, Vector4 tint, float scale)
         {
-            PropEntity propEntity = propEnt;
-            if (propEntity.ParticleTime <= frameTime)
+            if (propEnt.ParticleTime <= frameTime)
             {
                 Prop prop = Game.Props.Get(propEnt.Prop);
                 ParticleType particleType = this.Game.Particles.Get(prop.Particle);
@@ -116,18 +115,17 @@ namespace ProjectB
                     return;
                 }
                 CreateParticle(prop.Particle, propEnt.Spatial, scale, tint);
-                propEntity.ParticleTime = (particleType.ReleaseLife);
+                propEnt.ParticleTime = (particleType.ReleaseLife);
             }
             else
             {
-                propEntity.ParticleTime -= frameTime;
+                propEnt.ParticleTime -= frameTime;
             }
         }
 
         public void UpdateEmitter(float frameTime, PropEntity propEnt, WindSystem wind, Vector4 tint)
         {
-            PropEntity propEntity = propEnt;
-            if (propEntity.ParticleTime <= frameTime)
+            if (propEnt.ParticleTime <= frameTime)
             {
                 Prop prop = Game.Props.Get(propEnt.Prop);
                 ParticleType particleType = this.Game.Particles.Get(prop.Particle);
@@ -136,11 +134,11 @@ namespace ProjectB
                     return;
                 }
                 CreateParticle(prop.Particle, propEnt.Spatial, Vector3.Zero, new Quaternion(0, 0, 0, 1), propEnt.Spatial.Scale.X, tint, wind);
-                propEntity.ParticleTime = (particleType.ReleaseLife);
+                propEnt.ParticleTime = (particleType.ReleaseLife);
             }
             else
             {
-                propEntity.ParticleTime -= frameTime;
+                propEnt.ParticleTime -= frameTime;
             }
         }
 
@@ -276,13 +274,13 @@ namespace ProjectB
             int start = 0;
             for (int i = 0; i < ProcessorGroups && start < count; i++)
             {
-                ParticleProcessor procs = m_particleProcessors[i];
-                procs.StartIndex = start;
+                ParticleProcessor processor = m_particleProcessors[i];
+                processor.StartIndex = start;
                 start += ProcessorGroups;
-                procs.EndIndex = (start - 1);
-                procs.FrameTime = dt;
-                m_events.NextEventWait(out procs.UpdateEvent);
-                ThreadPool.QueueUserWorkItem(new WaitCallback(procs.Update));
+                processor.EndIndex = (start - 1);
+                processor.FrameTime = dt;
+                m_events.NextEventWait(out processor.UpdateEvent);
+                ThreadPool.QueueUserWorkItem(new WaitCallback(processor.Update));
             }
             m_events.Wait();
         }
@@ -328,23 +326,23 @@ namespace ProjectB
                     {
                         timeRemaining = (timeRemaining * 0.5f) - 0.05f;
                     }
-                    float lifeLeft2 = entity.LifeTime - this.FrameTime;
+                    float lifeRemaining = entity.LifeTime - this.FrameTime;
                     while (entity.Active && timeRemaining > ParticleProcessor.UpdateDelta)
                     {
                         timeRemaining -= ParticleProcessor.UpdateDelta;
 
-                        entity.LifeTime = lifeLeft2;
+                        entity.LifeTime = lifeRemaining;
                         float lifeInterpolation = 1f;
                         bool emitParticles = true;
-                        if (lifeLeft2 < -entity.ParticleType.LifeTimeMin)
+                        if (lifeRemaining < -entity.ParticleType.LifeTimeMin)
                         {
                             emitParticles = false;
                             lifeInterpolation = 0;
                         }
-                        else if (lifeLeft2 < 0)
+                        else if (lifeRemaining < 0)
                         {
                             emitParticles = false;
-                            lifeInterpolation = 1.001f + (lifeLeft2 / entity.ParticleType.LifeTimeMin);
+                            lifeInterpolation = 1.001f + (lifeRemaining / entity.ParticleType.LifeTimeMin);
                         }
 
                         if (entity.DieWithParent)
@@ -387,12 +385,12 @@ namespace ProjectB
                 if (emitParticles)
                 {
                     float timeSince = entity.TimeSinceEmission + frameTime;
-                    float emitMin = (1f / (particleType.ReleaseRateMin * particleType.ReleaseParticleMin * emitVolume));
-                    int count = 0;
-                    while (timeSince > emitMin)
+                    float emitInterval = (1f / (particleType.ReleaseRateMin * particleType.ReleaseParticleMin * emitVolume));
+                    int emissionCount = 0;
+                    while (timeSince > emitInterval)
                     {
-                        timeSince -= emitMin;
-                        count++;
+                        timeSince -= emitInterval;
+                        emissionCount++;
                     }
                     entity.TimeSinceEmission = (timeSince);
 
@@ -400,16 +398,15 @@ namespace ProjectB
                     Quaternion orientation;
                     ParticleProcessor.CalculateEmissionSpatials(entity, out offset, out orientation);
                     
-                    Vector3 last = entity.LastPosition;
-                    Vector3 totalTravel = last - offset;
+                    Vector3 totalTravel = entity.LastPosition - offset;
                     float totalTravelDist = totalTravel.Length();
-                    int count3 = 0;
+                    int movementCount = 0;
                     if (totalTravelDist > particleType.MovementEmission)
                     {
                         while (totalTravelDist > particleType.MovementEmission)
                         {
                             totalTravelDist -= particleType.MovementEmission;
-                            count3++;
+                            movementCount++;
                         }
 
                         if (totalTravelDist > 0)
@@ -428,14 +425,14 @@ namespace ProjectB
                     {
                         totalTravel = new Vector3();
                     }
-                    if (count3 > count)
+                    if (movementCount > emissionCount)
                     {
-                        count = count3;
+                        emissionCount = movementCount;
                     }
 
-                    if (count > 0)
+                    if (emissionCount > 0)
                     {
-                        ParticleProcessor.EmitParticles(count,
+                        ParticleProcessor.EmitParticles(emissionCount,
                             ref entity.LastEmissionIndex, start, end,
                             particleType.LifeTimeMin * lifeInterpolation, particleType.LifeTimeMax * lifeInterpolation,
                             offset,
@@ -487,14 +484,14 @@ namespace ProjectB
                     out minPos, out maxPos,
                     out active);
 
-                Vector3 offset2 = (minPos + maxPos) * 0.5f;
-                float bRad;
-                Vector3.Distance(ref minPos, ref maxPos, out bRad);
-                bRad *= 0.5f;
+                Vector3 boundCenter = (minPos + maxPos) * 0.5f;
+                float boundRadius;
+                Vector3.Distance(ref minPos, ref maxPos, out boundRadius);
+                boundRadius *= 0.5f;
 
-                entity.Bound.Offset = offset2;
-                entity.Bound.Radius = bRad;
-                entity.Bound.Height = bRad;
+                entity.Bound.Offset = boundCenter;
+                entity.Bound.Radius = boundRadius;
+                entity.Bound.Height = boundRadius;
                 return active;
             }
 
@@ -542,8 +539,8 @@ namespace ProjectB
 
                 for (int i = startIdx; i < endIndex; i++)
                 {
-                    bool alive2 = alive[i];
-                    if (!alive2)
+                    bool isAlive = alive[i];
+                    if (!isAlive)
                     {
                         continue;
                     }
@@ -551,10 +548,10 @@ namespace ProjectB
                     float life = lifes[i];
                     life -= frameTime;
 
-                    alive2 = life > 0;
-                    alive[i] = alive2;
+                    isAlive = life > 0;
+                    alive[i] = isAlive;
 
-                    if (!alive2)
+                    if (!isAlive)
                     {
                         continue;
                     }
@@ -577,22 +574,22 @@ namespace ProjectB
 
                     if (wind != null)
                     {
-                        Vector3 vel = wind.GetWindVelocity(pos, windregion);
+                        Vector3 windVel = wind.GetWindVelocity(pos, windregion);
 
-                        velocity.X = (1 - windFactor) * velocity.X + vel.X * windFactor;
-                        velocity.Y = (1 - windFactor) * velocity.Y + vel.Y * windFactor;
-                        velocity.Z = (1 - windFactor) * velocity.Z + vel.Z * windFactor;
+                        velocity.X = (1 - windFactor) * velocity.X + windVel.X * windFactor;
+                        velocity.Y = (1 - windFactor) * velocity.Y + windVel.Y * windFactor;
+                        velocity.Z = (1 - windFactor) * velocity.Z + windVel.Z * windFactor;
                     }
 
                     velocities[i] = velocity;
 
-                    Vector3 deltaVel;
-                    deltaVel.X = velocity.X * frameTime;
-                    deltaVel.Y = velocity.Y * frameTime;
-                    deltaVel.Z = velocity.Z * frameTime;
-                    pos.X += deltaVel.X;
-                    pos.Y += deltaVel.Y;
-                    pos.Z += deltaVel.Z;
+                    Vector3 deltaPos;
+                    deltaPos.X = velocity.X * frameTime;
+                    deltaPos.Y = velocity.Y * frameTime;
+                    deltaPos.Z = velocity.Z * frameTime;
+                    pos.X += deltaPos.X;
+                    pos.Y += deltaPos.Y;
+                    pos.Z += deltaPos.Z;
 
                     positions[i] = pos;
 

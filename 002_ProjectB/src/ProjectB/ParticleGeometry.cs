@@ -149,7 +149,7 @@ namespace ProjectB
                 Vector2[] sizes = Group.Sizes;
                 float[] opacities = Group.Opacities;
                 float[] rotations = Group.Rotations;
-                Vector3[] velocity = Group.Velocities;
+                Vector3[] velocities = Group.Velocities;
 
                 for (int index = StartIndex; index < EndIndex; index++)
                 {
@@ -158,15 +158,14 @@ namespace ProjectB
                     Mesh mesh = meshEntity.Mesh;
                     bool velAligned = particleEntity.VelocityAligned;
 
-                    var active = particleEntity.Active;
-                    if (active)
+                    if (particleEntity.Active)
                     {
                         mesh.Material = particleEntity.ParticleType.Material;
 
                         meshEntity.Tint = particleEntity.Tint;
                         meshEntity.Bound = particleEntity.Bound;
 
-                        int triangleCount = 0;
+                        int quadCount = 0;
 
                         const float aspectRatio = 1.0f;
 
@@ -174,11 +173,10 @@ namespace ProjectB
                         int endIndex = startIndex + ParticlesPerSystem;
                         for (int vertexIndex = 0, m = startIndex; m < endIndex; m++)
                         {
-                            bool alive = aliveFlags[m];
-                            if (alive)
+                            if (aliveFlags[m])
                             {
-                                int baseIndex = triangleCount * 4;
-                                triangleCount++;
+                                int baseIndex = quadCount * 4;
+                                quadCount++;
 
                                 Vector3 pos = positions[m];
                                 Vector3 offset;
@@ -186,22 +184,22 @@ namespace ProjectB
                                 offset.Y = pos.Y - CameraPosition.Y;
                                 offset.Z = pos.Z - CameraPosition.Z;
 
-                                float velLenSqr = 1.0f;
+                                float cameraDistanceFade = 1.0f;
                                 float velFadeOut = 1.0f;
 
                                 Vector3 up;
                                 if (velAligned)
                                 {
-                                    up = velocity[m];
+                                    up = velocities[m];
                                     up.Normalize();
 
-                                    velLenSqr = (offset.X * offset.X) + 
+                                    cameraDistanceFade = (offset.X * offset.X) + 
                                                 (offset.Y * offset.Y) + 
                                                 (offset.Z * offset.Z);
-                                    velLenSqr *= 0.5f;
-                                    if (velLenSqr > 1.0f)
+                                    cameraDistanceFade *= 0.5f;
+                                    if (cameraDistanceFade > 1.0f)
                                     {
-                                        velLenSqr = 1.0f;
+                                        cameraDistanceFade = 1.0f;
                                     }
 
                                     offset.Normalize();
@@ -221,7 +219,7 @@ namespace ProjectB
                                         dot = 1.0f;
                                     }
 
-                                    velFadeOut = dot * velLenSqr;
+                                    velFadeOut = dot * cameraDistanceFade;
                                 }
                                 else
                                 {
@@ -306,7 +304,7 @@ namespace ProjectB
                         mesh.Tangents = TempTangents;
                         mesh.Colors = TempColors;
 
-                        mesh.PrimitiveCount = triangleCount * 2;
+                        mesh.PrimitiveCount = quadCount * 2;
                     }
                     else
                     {

@@ -133,12 +133,12 @@ namespace ProjectB
     {
       float frameTime = runTime.FrameTime;
       int polySystemCount = PolytrailEntities.Count;
-      for (int a = 0, i = 0; i < ProcessorGroups && a < polySystemCount; i++)
+      for (int startIndex = 0, i = 0; i < ProcessorGroups && startIndex < polySystemCount; i++)
       {
         PolytrailProcessor process = m_polytrailProcessors[i];
-        process.StartIndex = a;
-        a += ProcessorGroups;
-        process.EndIndex = a - 1;
+        process.StartIndex = startIndex;
+        startIndex += ProcessorGroups;
+        process.EndIndex = startIndex - 1;
         process.FrameTime = frameTime;
         m_events.NextEventWait(out process.UpdateEvent);
         ThreadPool.QueueUserWorkItem(process.Update);
@@ -182,24 +182,24 @@ namespace ProjectB
             if (timeDelta > 1) 
               timeDelta = 1;
             entity.TimeSinceLastUpdate = timeDelta;
-            float deltaTime = entity.LifeTime - UpdateDelta;
-            entity.LifeTime = deltaTime;
+            float lifeRemaining = entity.LifeTime - UpdateDelta;
+            entity.LifeTime = lifeRemaining;
 
-            float lifeSpline = 1;
+            float lifeInterpolation = 1;
 
             bool emitTrail = true;
-            if (deltaTime < -entity.PolytrailType.LifeTimeMin)
+            if (lifeRemaining < -entity.PolytrailType.LifeTimeMin)
             {
               emitTrail = false;
-              lifeSpline = 0;
+              lifeInterpolation = 0;
             }
-            else if (deltaTime < 0)
+            else if (lifeRemaining < 0)
             {
               emitTrail = false;
-              lifeSpline = 1.001f + deltaTime/entity.PolytrailType.LifeTimeMin;
+              lifeInterpolation = 1.001f + lifeRemaining/entity.PolytrailType.LifeTimeMin;
             }
             emitTrail = emitTrail && (!entity.DieWithParent || entity.ParentSpatial != null);
-            bool stillLiving = UpdateSystem(UpdateDelta, entity, emitTrail, lifeSpline, lifes, lifeTimes, velocities, positions, sizes, opacities);
+            bool stillLiving = UpdateSystem(UpdateDelta, entity, emitTrail, lifeInterpolation, lifes, lifeTimes, velocities, positions, sizes, opacities);
             entity.Active = emitTrail ? true : stillLiving;
           }
         }
@@ -216,11 +216,11 @@ namespace ProjectB
         if (emitTrail)
         {
           float trailTime = entity.TimeSinceEmission + frameTime;
-          float emissionRate = 1 / type.ReleaseRateMin;
+          float emissionInterval = 1 / type.ReleaseRateMin;
           int emissionCount = 0;
-          while (trailTime > emissionRate)
+          while (trailTime > emissionInterval)
           {
-            trailTime -= emissionRate;
+            trailTime -= emissionInterval;
             emissionCount++;
           }
           entity.TimeSinceEmission = trailTime;
@@ -231,8 +231,7 @@ namespace ProjectB
           UpdateAttachedNode(ref entity.NodeCount, startIdx, type.LifeTimeMax, pos, 
                                 type.SizeMin*scale, type.SizeMax*scale,
                                 lifes, lifeTimes, velocities, positions, sizes, opacities);
-          Vector3 lastPos = entity.LastPosition;
-          Vector3 travelVector = lastPos - pos;
+          Vector3 travelVector = entity.LastPosition - pos;
           float travelDist = travelVector.Length();
           int movementCount = 0;
           if (travelDist > type.MovementEmission)
@@ -257,17 +256,17 @@ namespace ProjectB
                                 type.SizeMin*scale, type.SizeMax*scale, lifes, lifeTimes, velocities, positions, sizes, opacities);
         }
 
-        float dragDelta = type.GrowthRate*frameTime*scale;
+        float growthDelta = type.GrowthRate*frameTime*scale;
         Vector3 accelDelta = type.Acceleration*scale;
         float turbulence = entity.PolytrailType.Turbulence;
         accelDelta.X = (accelDelta.X + MathUtil.Rand(-turbulence, turbulence))*frameTime*scale;
         accelDelta.Y = (accelDelta.Y + MathUtil.Rand(-turbulence, turbulence))*frameTime*scale;
         accelDelta.Z = (accelDelta.Z + MathUtil.Rand(-turbulence, turbulence))*frameTime*scale;   
-        float growthDelta = 1 - (entity.PolytrailType.Drag * frameTime);
+        float dragDelta = 1 - (entity.PolytrailType.Drag * frameTime);
         Vector3 minPos;
         Vector3 maxPos;
         bool isSystemActive;
-        UpdatePolytrails(frameTime, startIdx, startIdx + entity.NodeCount, ref accelDelta, dragDelta, growthDelta, type.FadeIntensity, lifes, lifeTimes,
+        UpdatePolytrails(frameTime, startIdx, startIdx + entity.NodeCount, ref accelDelta, growthDelta, dragDelta, type.FadeIntensity, lifes, lifeTimes,
                                               velocities, positions, sizes, opacities, out minPos, out maxPos, out isSystemActive);
                                       
         Vector3 boundCenter = (maxPos + minPos) * 0.5f;              

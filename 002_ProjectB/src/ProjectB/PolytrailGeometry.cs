@@ -31,19 +31,19 @@ namespace ProjectB
 
             // Create a shared index buffer.
             IndexBuffer ib = bufferFactory.CreateIndexBuffer(IndexCount);
-            ushort[] arr = new ushort[IndexCount];
+            ushort[] indexData = new ushort[IndexCount];
             ushort vert = 0;
             for (int i = 0; i < IndexCount; )
             {
-                arr[i++] = vert;
-                arr[i++] = (ushort)(vert + 2);
-                arr[i++] = (ushort)(vert + 1);
-                arr[i++] = (ushort)(vert + 1);
-                arr[i++] = (ushort)(vert + 2);
-                arr[i++] = (ushort)(vert + 3);
+                indexData[i++] = vert;
+                indexData[i++] = (ushort)(vert + 2);
+                indexData[i++] = (ushort)(vert + 1);
+                indexData[i++] = (ushort)(vert + 1);
+                indexData[i++] = (ushort)(vert + 2);
+                indexData[i++] = (ushort)(vert + 3);
                 vert += 2;
             }
-            ib.SetData<ushort>(arr);
+            ib.SetData<ushort>(indexData);
 
             // Create a shared texture coordinates buffer.
             Vector2[] texCoords = new Vector2[VertexCount];
@@ -89,15 +89,15 @@ namespace ProjectB
         public void Update(RunTime runTime, Camera camera, PolytrailController polytrailController)
         {
             int entityCount = polytrailController.PolytrailEntities.Count;
-            int i = 0;
-            for (int count = 0; count < ProcessorGroups && i < entityCount; count++)
+            int startIndex = 0;
+            for (int processorIndex = 0; processorIndex < ProcessorGroups && startIndex < entityCount; processorIndex++)
             {
-                PolytrailGeometryProcessor pgp = m_geoProcessors[count];
+                PolytrailGeometryProcessor pgp = m_geoProcessors[processorIndex];
 
 
-                pgp.StartIndex = i;
-                i += ProcessorGroups;
-                pgp.EndIndex = i;
+                pgp.StartIndex = startIndex;
+                startIndex += ProcessorGroups;
+                pgp.EndIndex = startIndex;
 
                 pgp.CameraPosition = camera.Position;
                 pgp.UpVector = Vector3.UnitZ;

@@ -50,10 +50,10 @@ namespace ProjectB
             if (!m_data.Contains(handle))
             {
                 ContentManager subManager = new ContentManager(m_contentMaster.ServiceProvider, m_contentMaster.RootDirectory);
-                int tempSuccess;
+                int numTries;
                 PolytrailData trailData;
                 PolytrailType trailType;
-                for (tempSuccess = 0; tempSuccess < 10; )
+                for (numTries = 0; numTries < 10; )
                 {
                     try
                     {
@@ -63,7 +63,7 @@ namespace ProjectB
                     }
                     catch
                     {
-                        tempSuccess++;
+                        numTries++;
                         System.Threading.Thread.Sleep(1000);
                         continue;
                     }

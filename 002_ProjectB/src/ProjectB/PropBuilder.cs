@@ -123,7 +123,7 @@ namespace ProjectB
 
         private void PopulateAvailableProps( PropManager propManager, StringManager strings )
         {
-            int numUnique = 0;
+            int placeableCount = 0;
 
             List<Handle<Prop>> propList = propManager.GetList();
             int propCount = propList.Count;
@@ -144,7 +144,7 @@ namespace ProjectB
                         // Add unique strings only
                         if (pair.Key.CompareTo(categoryName) == 0)
                         {
-                            numUnique++;
+                            placeableCount++;
                             pair.Value.Add(propList[i]);
                             found = true;
                             break;
@@ -156,7 +156,7 @@ namespace ProjectB
                         // Create the new definition
                         KeyValuePair<string, List<Handle<Prop>>> newSet = new KeyValuePair<string, List<Handle<Prop>>>(categoryName, new List<Handle<Prop>>(10));
                         newSet.Value.Add(propList[i]);
-                        numUnique++;
+                        placeableCount++;
 
                         // Add to the type list
                         m_placeablePropList.Add(newSet);
@@ -168,7 +168,7 @@ namespace ProjectB
             m_placeablePropList.Sort( default(CompareKeys) );
 
             // Add to the number of prop types
-            m_propTypeCount += numUnique;
+            m_propTypeCount += placeableCount;
         }
 
         // Update world from this, do it and return
@@ -288,8 +288,8 @@ namespace ProjectB
                     m_selectedCategory = categoryCount - 1;
                 }
 
-                int propSetCount2 = m_placeablePropList[m_selectedCategory].Value.Count;
-                m_selectedProp = propSetCount2 - 1;
+                int propSetCount = m_placeablePropList[m_selectedCategory].Value.Count;
+                m_selectedProp = propSetCount - 1;
 
                 m_provisionalProp.UpdateProp(m_placeablePropList[m_selectedCategory].Value[m_selectedProp], Game);
             }
@@ -339,7 +339,7 @@ namespace ProjectB
 
             // See if there is a prop within the delete radius
             int index = FindClosestProp(ref position, MaxDeleteDistance);
-            PropEntity provProp = null;
+            PropEntity deletedProp = null;
 
             if (m_notAnimating == true)
             {
@@ -348,8 +348,8 @@ namespace ProjectB
                 {
                     StartSlam(m_provisionalProp);
                     // Store the prop in an undo list
-                    provProp =  props[index];
-                    m_deletedEntityList.Add(provProp);
+                    deletedProp =  props[index];
+                    m_deletedEntityList.Add(deletedProp);
 
                     // remove it from the prop world, swap it with last and decrement count
                     props[index] = props[propCount - 1];
@@ -357,11 +357,11 @@ namespace ProjectB
 
                     m_undoQueue.PushBack(UndoType.Delete);
 
-                    StartSlam(provProp);
+                    StartSlam(deletedProp);
                 }
             }
 
-            return provProp;
+            return deletedProp;
         }
 
         public bool PropBlockedUpdate()
@@ -570,9 +570,9 @@ namespace ProjectB
                 m_provisionalProp.Spatial.Position = position;
                 m_provisionalProp.Spatial.Rotation = quat;
 
-                bool blockUpdate = PropBlockedUpdate();
+                bool blocked = PropBlockedUpdate();
                 float timeMax = BlinkTimeMax;
-                if (blockUpdate == true)
+                if (blocked == true)
                 {
                     timeMax *= 0.5f;
                 }
@@ -601,7 +601,7 @@ namespace ProjectB
                 colorTime *= colorTime;
 
                 // If inercepting with prop
-                if (blockUpdate == true)
+                if (blocked == true)
                 {
                     m_provisionalProp.Tint = UnplacableColor;
                 }
@@ -619,9 +619,7 @@ namespace ProjectB
             }
             else
             {
-                float frameTime = runTime.FrameTime;
-
-                float animTime = m_propSlamAnimationTime + frameTime;
+                float animTime = m_propSlamAnimationTime + runTime.FrameTime;
 
                 if (animTime < 0.2f)
                 {

@@ -122,8 +122,7 @@ namespace ProjectB
             if (!TriggerList[indexToCheck].Earned)
             {
                 Trigger t = TriggerList[indexToCheck];
-                bool earned = TriggerCheck(ref t, world);
-                if (earned)
+                if (TriggerCheck(ref t, world))
                 {
                     TriggerList[indexToCheck] = t;
                     world.MetricData.TriggerDates[indexToCheck] = t.DateTimeEarned.Ticks;
@@ -168,9 +167,8 @@ namespace ProjectB
             if (awarded)
             {                
                 // store the time this trigger was earned.
-                DateTime earned=DateTime.Now;
                 trigger.Earned = true;
-                trigger.DateTimeEarned = earned;
+                trigger.DateTimeEarned = DateTime.Now;
             }
             return awarded;
         }
@@ -187,20 +185,17 @@ namespace ProjectB
         /// <summary>
         /// This does the actual work of creating the trigger.
         /// </summary>
-        public void CreateTrigger(TriggerTypes triggerType, string Name, string Description, string howToEarn, string iconName)
+        public void CreateTrigger(TriggerTypes triggerType, string name, string description, string howToEarn, string iconName)
         {
-            int triggerKey = (int)triggerType;
             Trigger t = new Trigger();
-            t.Key = triggerKey;
-            Handle<string> name = new Handle<string>(Name);
-            t.Name = name;
-            Game.Strings.Add(Name);
+            t.Key = (int)triggerType;
+            t.Name = new Handle<string>(name);
+            Game.Strings.Add(name);
             t.Icon = new Handle<Texture2D>(iconName);
             t.Earned = false;
             t.DateTimeEarned = new DateTime(0);
-            Handle<string> description = new Handle<string>(Description);
-            t.Description = description;
-            Game.Strings.Add(Description);
+            t.Description = new Handle<string>(description);
+            Game.Strings.Add(description);
             TriggerList.Add(t);
         }
         #endregion

@@ -69,10 +69,10 @@ namespace ProjectB
         Vector2 FaceButtonPosition = new Vector2(0.20f, 0.540f);
         Vector2 FaceButtonSize     = new Vector2(0.150f, 0.25f);
         
-        Vector2 PropSelectBarPosition = new Vector2(0.5f, 0.6f);
+        Vector2 PropSelectBarPosition = new Vector2(0.5f, PropSelectHeight);
         Vector2 PropSelectBarScale    = new Vector2(PropSelectBarLength, PropSelectBarLength * 0.25f);
         
-        Vector2 PropSelectMarkStart = new Vector2(0.5f - PropSelectBarHalf, 0.6f);
+        Vector2 PropSelectMarkStart = new Vector2(0.5f - PropSelectBarHalf, PropSelectHeight);
         Vector2 PropSelectMarkEnd   = new Vector2(0.5f + PropSelectBarHalf, PropSelectHeight);
         Vector2 PropSelectMarkScale = new Vector2(PropSelectBarLength * 0.16666666f, PropSelectBarLength * 0.16666666f);
 
@@ -88,10 +88,10 @@ namespace ProjectB
         Vector2 FillCapPositionStart = new Vector2(0.35999998f, FillBarHeightPos);
         Vector2 FillCapPositionEnd   = new Vector2(0.64f, FillBarHeightPos);
 
-        Vector2 TerrainPaletteScale    = new Vector2(0.075f, 0.13333334f * 1.0f);
+        Vector2 TerrainPaletteScale    = new Vector2(0.075f, TerrainPaletteWidth);
         Vector2 TerrainPalettePosition = new Vector2(0.100f, 0.5f);
 
-        Vector2 TerrainBrushScale    = new Vector2(0.075f, 0.06666667f);
+        Vector2 TerrainBrushScale    = new Vector2(0.075f, TerrainBrushWidth);
         Vector2 TerrainBrushPosition = new Vector2(0.125f, 0.48333332f);
         
         ScreenSprite   m_terrainPaletteSprite;
@@ -280,12 +280,12 @@ namespace ProjectB
             
             //Create Text
             float textHeight    = FillBarWidth;
-            Vector2 textScaleHeader = new Vector2(0.5f, TextHeight);
+            Vector2 textPositionHeader = new Vector2(0.5f, TextHeight);
             Vector2 textScaleBody   = new Vector2(0.25f, textHeight);
             Color   textColorHeader = new Color(0.95f, 0.95f, 0.95f, 0.9f);
 
             Handle<SpriteFont> font = new Handle<SpriteFont>("fnt_teen"); 
-            ScreenText textProp     = new ScreenText(font, textScaleHeader);
+            ScreenText textProp     = new ScreenText(font, textPositionHeader);
             textProp.Alignment      = ScreenText.Justification.Centered;
             textProp.Tint           = textColorHeader;
             textProp.Scale          = textScaleBody * 2.0f;
@@ -542,11 +542,11 @@ namespace ProjectB
                 strBldr.Append("'W ");
             }
             
-            StringBuilder strBldr2   = m_textMapElevation.Text;
-            strBldr2.Length = 0;
-            strBldr2.Append("Elevation ");
-            strBldr2.Append(pos.Z);
-            strBldr2.Append("m");
+            StringBuilder elevationText   = m_textMapElevation.Text;
+            elevationText.Length = 0;
+            elevationText.Append("Elevation ");
+            elevationText.Append(pos.Z);
+            elevationText.Append("m");
         }
 
         public override void Draw(Renderer renderer, RunTime runTime)
@@ -554,8 +554,8 @@ namespace ProjectB
             renderer.Push(m_screenSprites[ (int)BuildMode.All]);
             renderer.Push(m_screenText   [ (int)BuildMode.All]);
                             
-            renderer.Push(m_screenSprites[ (int)m_buildMode]);                  
-            renderer.Push(m_screenText   [ (int)m_buildMode]);                  
+            renderer.Push(m_screenSprites[ m_buildMode]);                  
+            renderer.Push(m_screenText   [ m_buildMode]);                  
 
             if (m_animating)
             {

@@ -56,14 +56,14 @@ namespace ProjectB
             if (!m_dataSet.Contains(handle))
             {
                 ContentManager subManager = new ContentManager(m_contentMaster.ServiceProvider, m_contentMaster.RootDirectory);
-                int success;
-                for (success = 0; success < 10; success++)
+                int attempt;
+                for (attempt = 0; attempt < 10; attempt++)
                 {
                     try
                     {
                         //read asset data array
-                        AssetData[] ada = subManager.Load<AssetData[]>(name);
-                        AssetSet data = new AssetSet(ada);
+                        AssetData[] assets = subManager.Load<AssetData[]>(name);
+                        AssetSet data = new AssetSet(assets);
 
                         foreach (AssetData assetData in data.AssetList)
                         {
@@ -135,10 +135,10 @@ namespace ProjectB
             if (m_assetCount.ContainsKey(dhAssetData))
             {
                 //decrement
-                int adjCount = m_assetCount[dhAssetData];
+                int count = m_assetCount[dhAssetData];
                 if (m_assetCount[dhAssetData] > 1)
                 {
-                    m_assetCount[dhAssetData] = adjCount - 1;
+                    m_assetCount[dhAssetData] = count - 1;
                 }
                 else if(m_assetCount[dhAssetData] > 0)
                 {
@@ -348,8 +348,7 @@ namespace ProjectB
                         AssetData assetData = data.Value;
                         if (filename.Equals(assetData.AssetName))
                         {
-                            string fullPath = file;
-                            DateTime dateTime = File.GetLastWriteTime(fullPath);
+                            DateTime dateTime = File.GetLastWriteTime(file);
                             if (m_assetWriteTime.ContainsKey(dhAssetHandle))
                             {
                                 if (m_assetWriteTime[dhAssetHandle].CompareTo(dateTime) != 0)

@@ -46,9 +46,9 @@ namespace ProjectB
 
     public BoundingSphere GetSphere( Spatial boundSpatial )
     {
-      Vector3 wv;
+      Vector3 center;
 
-      boundSpatial.TranslateWorldVector( ref m_offset, out wv );
+      boundSpatial.TranslateWorldVector( ref m_offset, out center );
 
       float t_maxScale = boundSpatial.Scale.X;
       if ( t_maxScale < boundSpatial.Scale.Y )
@@ -59,16 +59,16 @@ namespace ProjectB
 
       return new BoundingSphere()
       {
-        Center = wv,
+        Center = center,
         Radius = MathUtil.Sqrt( t_radius * t_radius + t_height * t_height )
       };
     }
 
     public void GetSphere( Spatial boundSpatial, out BoundingSphere sphere )
     {
-      Vector3 wv;
+      Vector3 center;
 
-      boundSpatial.TranslateWorldVector( ref m_offset, out wv );
+      boundSpatial.TranslateWorldVector( ref m_offset, out center );
 
       float t_maxScale = boundSpatial.Scale.X;
       if ( t_maxScale < boundSpatial.Scale.Y )
@@ -79,7 +79,7 @@ namespace ProjectB
 
       sphere = new BoundingSphere()
       {
-        Center = wv,
+        Center = center,
         Radius = MathUtil.Sqrt( t_radius * t_radius + t_height * t_height )
       };
 
@@ -87,17 +87,17 @@ namespace ProjectB
 
     public bool PointInBounds( Matrix boundMatrix, Vector3 point )
     {
-      Vector3 lp =  Vector3.Transform( point,
+      Vector3 localPoint =  Vector3.Transform( point,
         Matrix.Invert( boundMatrix ) );
 
-      lp -= m_offset;
+      localPoint -= m_offset;
 
-      if ( MathUtil.Abs( lp.Z ) < m_height )
+      if ( MathUtil.Abs( localPoint.Z ) < m_height )
       {
-        float dxdy = lp.X * lp.X;
-        dxdy += lp.Y * lp.Y;
+        float radialDistanceSq = localPoint.X * localPoint.X;
+        radialDistanceSq += localPoint.Y * localPoint.Y;
 
-        if( dxdy < m_radius*m_radius)
+        if( radialDistanceSq < m_radius*m_radius)
           return true;
       }
 

@@ -21,12 +21,12 @@ namespace ProjectB
             {
                 get
                 {
-                    int endIndex = m_deque.m_start + m_index;
-                    if (endIndex >= m_deque.m_capacity)
+                    int dataIndex = m_deque.m_start + m_index;
+                    if (dataIndex >= m_deque.m_capacity)
                     {
-                        endIndex -= m_deque.m_capacity;
+                        dataIndex -= m_deque.m_capacity;
                     }
-                    return m_deque.m_data[endIndex];
+                    return m_deque.m_data[dataIndex];
                 }
             }
 

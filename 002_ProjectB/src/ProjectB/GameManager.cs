@@ -314,8 +314,7 @@ namespace ProjectB
             else
             {
                 bool isMouseVisible;
-                Viewport standardViewport = StandardViewport;
-                Vector2 standardViewportSize = new Vector2(standardViewport.Width, StandardViewport.Height);
+                Vector2 standardViewportSize = new Vector2(StandardViewport.Width, StandardViewport.Height);
                 Controller.Update(standardViewportSize, acquireMouse, IsActive, m_runTime.FrameTime, out isMouseVisible);
                 IsMouseVisible = isMouseVisible;
 
@@ -432,9 +431,7 @@ namespace ProjectB
         {
             get
             {
-                Viewport vp = GraphicsDevice.Viewport;
-                return new Vector2(vp.Width,
-                                   GraphicsDevice.Viewport.Height);
+                return new Vector2(GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height);
             }
         }
 

@@ -74,23 +74,23 @@ namespace ProjectB
             {
                 ContentManager content = new ContentManager(m_contentMaster.ServiceProvider, m_contentMaster.RootDirectory);
 
-                MaterialData buffer;
+                MaterialData materialData;
                 for(int i = 0; i < 10; ++i)
                     {
                         try
                         {
-                            buffer = content.Load<MaterialData>(name);
+                            materialData = content.Load<MaterialData>(name);
                             Material mat = new Material(
-                                new Handle<Effect>(buffer.Effect),
-                                new Handle<Effect>(buffer.LODEffect),
-                                new Handle<Texture2D>(buffer.Basemap),
-                                new Handle<Texture2D>(buffer.Lightmap),
-                                new Handle<Texture2D>(buffer.ShaderMap1),
-                                new Handle<Texture2D>(buffer.ShaderMap2),
-                                new Handle<Texture2D>(buffer.ShaderMap3),
-                                new Handle<Texture2D>(buffer.ShaderMap4),
-                                buffer.Diffuse.ToVector4(),
-                                buffer.Shininess);
+                                new Handle<Effect>(materialData.Effect),
+                                new Handle<Effect>(materialData.LODEffect),
+                                new Handle<Texture2D>(materialData.Basemap),
+                                new Handle<Texture2D>(materialData.Lightmap),
+                                new Handle<Texture2D>(materialData.ShaderMap1),
+                                new Handle<Texture2D>(materialData.ShaderMap2),
+                                new Handle<Texture2D>(materialData.ShaderMap3),
+                                new Handle<Texture2D>(materialData.ShaderMap4),
+                                materialData.Diffuse.ToVector4(),
+                                materialData.Shininess);
                             m_data.Add(handle, name, mat, content);
                         }
                         catch

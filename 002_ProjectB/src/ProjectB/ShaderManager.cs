@@ -52,9 +52,9 @@ namespace ProjectB
       {
         ContentManager contentManager = new ContentManager(m_contentMaster.ServiceProvider, m_contentMaster.RootDirectory);
 
-        const int frameToSleep = 10;
+        const int maxAttempts = 10;
 
-        for (int attempt = 0; attempt < frameToSleep; ++attempt)
+        for (int attempt = 0; attempt < maxAttempts; ++attempt)
         {
           try
           {

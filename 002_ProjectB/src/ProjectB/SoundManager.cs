@@ -186,15 +186,15 @@ namespace ProjectB
         {
             //try getting a free cue and recueing it.
             int index = 0;
-            bool sound = false;
+            bool found = false;
             if (unique)
             {
                 //See if it already exist
                 index = FindCue(handle);
-                sound = (index < 0) ? false : true;
+                found = index >= 0;
             }
 
-            if (!sound)
+            if (!found)
             {
                 //Didn't already exist.
                 //Now try to allocate a free spot
@@ -290,8 +290,8 @@ namespace ProjectB
         public void UpdatePositional(RunTime runTime, Camera camera)
         {
             float timeSlice = runTime.FrameTime;
-            float oldVelo = timeSlice * 10.0f;
-            float oldVeloInv = 1.0f - oldVelo;
+            float newVelocityWeight = timeSlice * 10.0f;
+            float oldVelocityWeight = 1.0f - newVelocityWeight;
             float invFrameTime = 1.0f / (timeSlice + 0.001f);
 
             Vector3 campos = Vector3.Zero;
@@ -304,7 +304,7 @@ namespace ProjectB
                 campos = camera.Position;
                 Listener.Forward = camera.Direction;
                 Listener.Up = Vector3.UnitZ;
-                Listener.Velocity = (veloDelta * oldVelo) + Listener.Velocity * oldVeloInv;
+                Listener.Velocity = (veloDelta * newVelocityWeight) + Listener.Velocity * oldVelocityWeight;
             }
 
             for (int i = 0; i < CueMax; i++)
@@ -314,38 +314,38 @@ namespace ProjectB
                     if (CueList[i].Spatial != null)
                     {
                         Vector3 position = CueList[i].Spatial.Position;
-                        Vector3 adjSpatials = position - campos;
-                        MathUtil.Normalize(ref adjSpatials);
-                        float forwardBool = CueList[i].Fade * 500.0f;
+                        Vector3 toSource = position - campos;
+                        MathUtil.Normalize(ref toSource);
+                        float fadeDistance = CueList[i].Fade * 500.0f;
                         Vector3 fadeDelta = new Vector3();
-                        fadeDelta.X = adjSpatials.X * forwardBool;
-                        fadeDelta.Y = adjSpatials.Y * forwardBool;
-                        fadeDelta.Z = adjSpatials.Z * forwardBool;
+                        fadeDelta.X = toSource.X * fadeDistance;
+                        fadeDelta.Y = toSource.Y * fadeDistance;
+                        fadeDelta.Z = toSource.Z * fadeDistance;
 
                         float velocityScale = CueList[i].VelScale;
                         Vector3 lastPositionDelta = position - CueList[i].LastPosition;
                         
-                        float f = oldVelo * invFrameTime;
+                        float f = newVelocityWeight * invFrameTime;
 
-                        lastPositionDelta.X = (lastPositionDelta.X + (adjSpatials.X * velocityScale)) * f;
-                        lastPositionDelta.Y = (lastPositionDelta.Y + (adjSpatials.Y * velocityScale)) * f;
-                        lastPositionDelta.Z = (lastPositionDelta.Z + (adjSpatials.Z * velocityScale)) * f;
+                        lastPositionDelta.X = (lastPositionDelta.X + (toSource.X * velocityScale)) * f;
+                        lastPositionDelta.Y = (lastPositionDelta.Y + (toSource.Y * velocityScale)) * f;
+                        lastPositionDelta.Z = (lastPositionDelta.Z + (toSource.Z * velocityScale)) * f;
 
-                        CueList[i].Emitter.Velocity = lastPositionDelta + (CueList[i].Emitter.Velocity * oldVeloInv);
+                        CueList[i].Emitter.Velocity = lastPositionDelta + (CueList[i].Emitter.Velocity * oldVelocityWeight);
                         CueList[i].Emitter.Position = position + fadeDelta;
                         CueList[i].Cue.Apply3D(Listener, CueList[i].Emitter);
                         CueList[i].LastPosition = position;
                     }
                     else if (CueList[i].Sound3D)
                     {
-                        Vector3 oldspatialpos = CueList[i].LastPosition;
-                        Vector3 posdelta = oldspatialpos - campos;
+                        Vector3 lastPosition = CueList[i].LastPosition;
+                        Vector3 posdelta = lastPosition - campos;
                         MathUtil.Normalize(ref posdelta);
-                        float f2 = CueList[i].Fade * 500.0f;
-                        posdelta.X = posdelta.X * f2;
-                        posdelta.Y = posdelta.Y * f2;
-                        posdelta.Z = posdelta.Z * f2;
-                        CueList[i].Emitter.Position = oldspatialpos + posdelta;
+                        float fadeDistance = CueList[i].Fade * 500.0f;
+                        posdelta.X = posdelta.X * fadeDistance;
+                        posdelta.Y = posdelta.Y * fadeDistance;
+                        posdelta.Z = posdelta.Z * fadeDistance;
+                        CueList[i].Emitter.Position = lastPosition + posdelta;
                         CueList[i].Cue.Apply3D(Listener, CueList[i].Emitter);
                     }
                     CueList[i].Fade = CueList[i].Fade + (CueList[i].FadeRate * timeSlice);
@@ -403,8 +403,7 @@ namespace ProjectB
             {
                 if (CueList[i].Cue == null)
                 {
-                    bool success = CreateCue(i, soundHandle, repeat);
-                    if(success == false)
+                    if (!CreateCue(i, soundHandle, repeat))
                     {
                         break;
                     }

@@ -49,9 +49,9 @@ namespace ProjectB
             if (!m_data.Contains(handle))
             {
                 ContentManager subManager = new ContentManager(m_contentMaster.ServiceProvider, m_contentMaster.RootDirectory);
-                int tempSuccess;
+                int numTries;
                 Texture2D data;
-                for (tempSuccess = 0; tempSuccess < 10; )
+                for (numTries = 0; numTries < 10; )
                 {
                     try
                     {
@@ -60,7 +60,7 @@ namespace ProjectB
                     }
                     catch
                     {
-                        tempSuccess++;
+                        numTries++;
                         System.Threading.Thread.Sleep(1000);
                         continue;
                     }
